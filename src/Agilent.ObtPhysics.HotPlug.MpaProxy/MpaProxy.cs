@@ -5,11 +5,11 @@ using Agilent.Physics;
 using Agilent.SAPhysics;
 using Agilent.Physics.Logging;
 using HADS;
-using Agilent.Physics.AbortHandler;
 using System.Collections;
 using System.Collections.Generic;
 using System.Text;
-using Agilent.PhysicsServer;
+using HWCapability = Agilent.SAPhysics.HWCapability;
+using PhysicsHardwareStatistics = Agilent.SAPhysics.PhysicsHardwareStatistics;
 
 namespace Agilent.ObtPhysics.HotPlug
 {

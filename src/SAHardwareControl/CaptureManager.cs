@@ -5,10 +5,7 @@ using Agilent.Physics.Logging;
 using Agilent.SAPhysics;
 using Agilent.SAPhysics.CapturePlayback;
 using Agilent.SAPhysics.ResourceLock;
-using Agilent.SAPhysics.Interfaces11;
-using Agilent.SAPhysics.Interfaces17; //MeasurementSettings
 using Agilent.ObtPhysics;
-using Agilent.SAPhysics.Interfaces;
 using System.Net.Sockets;
 
 namespace HADS
@@ -63,6 +60,7 @@ namespace HADS
         /// </summary>
         public void Bind(HardwareManager hwMgr)
         {
+            Receiver = hwMgr.GetReceiver();
 
         }
 

@@ -7,8 +7,6 @@ using System.Net.Sockets;
 using Agilent.Physics.Logging;
 using Agilent.SAPhysics;
 using Agilent.SAPhysics.ResourceLock;
-using Agilent.SAPhysics.Interfaces;
-using Agilent.SAPhysics.Interfaces11;
 
 namespace HADS
 {

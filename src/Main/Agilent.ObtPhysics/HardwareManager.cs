@@ -12,7 +12,6 @@ using Agilent.Physics.Logging;
 using Agilent.ObtPhysics.Mpa;
 using Agilent.ObtPhysics.HotPlug;
 using Agilent.ObtPhysics.ModuleDriver;
-using Agilent.ModularInstruments.TRxModule.Security.SecureStorage;
 
 namespace Agilent.ObtPhysics
 {

@@ -7,9 +7,6 @@ using Agilent;
 using Agilent.Physics;
 using Agilent.Physics.Logging;
 using Agilent.ObtPhysics;
-using Agilent.ObtPhysics.PimB2Receiver;
-using Agilent.PhysicsServices;
-using Agilent.ModularInstruments.TRxModule.Security.SecureStorage;
 using Microsoft.Win32;
 
 namespace Agilent.SAPhysics.VersionInformation
@@ -42,7 +39,7 @@ namespace Agilent.SAPhysics.VersionInformation
 					case CommandEnum.GET_INFORMATION:		// Get EEPROM information
 						AddControllerInfo();
 
-						System.Collections.ObjectModel.ReadOnlyCollection<PimObject> collection = 
+						System.Collections.Generic.IEnumerable<PimObject> collection = 
 							HADS.HardwareFactory.Instance.HardwareManager.GetAllHardware(); // get all detected hardware
 						foreach(PimObject pimObj in collection)
 						{

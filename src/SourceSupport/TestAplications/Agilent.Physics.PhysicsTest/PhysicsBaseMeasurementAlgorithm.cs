@@ -1,6 +1,5 @@
 using System;
 using Agilent.Physics;
-using Agilent.SAPhysics.Interfaces;
 
 
 namespace Agilent.SAPhysics

@@ -6,7 +6,6 @@ using System.Management;
 using System.Text;
 using Agilent.Physics.Logging;
 using Agilent.Physics.Timing;
-using Agilent.Physics.Tools;
 
 namespace Agilent.Physics
 {

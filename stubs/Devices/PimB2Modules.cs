@@ -1,0 +1,186 @@
+// Stand-ins for the M9430A module drivers of the E6640A/E6650A and M9420A (PimB2Receiver, PimB2Source),
+// the M9300A frequency reference (PimM9300aReference) and the PXI chassis (PimChassis). The B2 modules are
+// simulated like the virtual ones; the reference and chassis keep their settings in memory.
+using System;
+
+namespace Agilent.ObtPhysics
+{
+    public class PimB2Receiver : PimVirtualRx
+    {
+        public PimB2Receiver(string address) : base("MY0001R")
+        {
+            Address = address;
+        }
+
+        /// <summary>True when the external reference the receiver expects is missing.</summary>
+        public bool IsExtRefMissing
+        {
+            get { return false; }
+        }
+
+        /// <summary>Trigger latency between chassis in multiple-chassis operation, in seconds.</summary>
+        public double SyncMultipleChassisLatency { get; set; }
+
+        /// <summary>The frequency reference changed: the receiver reports the reference it now runs on.</summary>
+        public void ReferenceStatusChangedHandler(object sender, EventArgs args)
+        {
+            PimM9300aReference reference = sender as PimM9300aReference;
+            StatusReporter.SetFrequencyReferenceStatus(FrequencyReferenceType.FrequencyReferenceDefault,
+                reference == null || reference.SetupStatus, reference == null || reference.SetupStatus, false);
+        }
+    }
+
+    public class PimB2Source : PimVirtualSource, IPimLedControl
+    {
+        public PimB2Source(string address) : base("MY0001S")
+        {
+            Address = address;
+        }
+
+        public double SyncMultipleChassisLatency { get; set; }
+
+        public void ReferenceStatusChangedHandler(object sender, EventArgs args)
+        {
+        }
+    }
+
+    public class PimM9300aReference : PimObject, IPimReference
+    {
+        private readonly bool m_ControlsReference;
+        private readonly bool m_IsSimulated;
+
+        /// <param name="name">Address of the M9300A.</param>
+        /// <param name="controlsReference">This group controls the reference.</param>
+        /// <param name="isSimulated">The driver runs in simulation.</param>
+        public PimM9300aReference(string name, bool controlsReference, bool isSimulated)
+        {
+            Address = name;
+            m_ControlsReference = controlsReference;
+            m_IsSimulated = isSimulated;
+        }
+
+        public event EventHandler ReferenceStatusChange;
+
+        public bool InitStatus { get; private set; }
+
+        public bool SetupStatus { get; private set; }
+
+        public bool IsOpen { get; private set; }
+
+        public override string ModelName
+        {
+            get { return "M9300A"; }
+        }
+
+        public override string SerialNumber
+        {
+            get { return "MY0001F"; }
+        }
+
+        public override HwDeploymentType Type
+        {
+            get { return HwDeploymentType.Reference; }
+        }
+
+        public override void Open()
+        {
+            IsOpen = true;
+            InitStatus = true;
+            SetupStatus = true;
+        }
+
+        public override void Initialize()
+        {
+            ReferenceStatusChange?.Invoke(this, EventArgs.Empty);
+        }
+
+        public override void Shutdown()
+        {
+            IsOpen = false;
+        }
+
+        public override bool FpgaVersionMismatch
+        {
+            get { return false; }
+        }
+
+        public override bool OFCalDataMissingFromEE
+        {
+            get { return false; }
+        }
+
+        public System.Diagnostics.SourceLevels TraceLevel { get; private set; }
+
+        public override void SetTraceLevel(System.Diagnostics.SourceLevels debugLevelSource)
+        {
+            TraceLevel = debugLevelSource;
+        }
+    }
+
+    public class PimChassis : PimObject
+    {
+        public PimChassis(bool controlsChassis, bool isSimulated)
+        {
+            Address = "PXI0::CHASSIS1";
+        }
+
+        /// <summary>Empty when the chassis initialized, else what failed.</summary>
+        public string InitStatus { get; private set; } = "";
+
+        public double MaxRPMTemperature { get; private set; }
+
+        public bool IsOpen { get; private set; }
+
+        public bool SetMaxRPMTemperature(double temperature)
+        {
+            MaxRPMTemperature = temperature;
+            return true;
+        }
+
+        public override string ModelName
+        {
+            get { return "M9018B"; }
+        }
+
+        public override string SerialNumber
+        {
+            get { return "MY0001C"; }
+        }
+
+        public override HwDeploymentType Type
+        {
+            get { return HwDeploymentType.Chassis; }
+        }
+
+        public override void Open()
+        {
+            IsOpen = true;
+        }
+
+        public override void Initialize()
+        {
+        }
+
+        public override void Shutdown()
+        {
+            IsOpen = false;
+        }
+
+        public override bool FpgaVersionMismatch
+        {
+            get { return false; }
+        }
+
+        public override bool OFCalDataMissingFromEE
+        {
+            get { return false; }
+        }
+
+        public System.Diagnostics.SourceLevels TraceLevel { get; private set; }
+
+        public override void SetTraceLevel(System.Diagnostics.SourceLevels debugLevelSource)
+        {
+            TraceLevel = debugLevelSource;
+        }
+    }
+}
