@@ -51,7 +51,7 @@ namespace Agilent.ObtPhysics.HotPlug
 
         public override string SerialNumber => m_Mpa == null ? "" : m_Mpa.SerialNumber;
 
-        public override HwDeploymentType Type => HwDeploymentType.External;
+        public override HwDeploymentType Type => HwDeploymentType.MpaProxy;
 
         public override void Open()
         {

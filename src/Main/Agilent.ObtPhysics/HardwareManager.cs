@@ -1091,6 +1091,17 @@ namespace Agilent.ObtPhysics
 
         public void StartHotPlugMonitor(HadsErrorBuilder hadsErrorBuilder)
         {
+            MpaProxy.SetConfiguration(GetE6618ConfigDirectory(), hadsErrorBuilder);
+            FindUsbMpaAssignment(HardwareConfigurationGroup);
+            m_MpaProxy.DetailedHotplugTracing = m_mpaConfig.ExtraTracing;
+            m_HotPlugMonitor = new HotPlugMonitor(m_MpaProxy);
+            if (!m_HotPlugMonitor.Init())
+            {
+                hadsErrorBuilder.insertConstructionReport(ReportEnumType.CONSTRUCT_NOT_OPEN, "USB hot plug monitor failed to initialize");
+                return;
+            }
+            m_HotPlugMonitor.SelectAndRefreshDevices(m_mpaConfig.HwId, m_mpaConfig.SerialNumber);
+            PhysicsHotplugLock.Startup = false;
         }
 
         private string GetE6618ConfigDirectory()
