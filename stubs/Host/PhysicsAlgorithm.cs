@@ -103,6 +103,12 @@ namespace Agilent.Physics
             m_server.AbortParameter(parameters);
         }
 
+        /// <summary>Tells the host that the client's abort of its request was taken.</summary>
+        protected void FireAbort(IPhysicsParameters parameters)
+        {
+            m_server.OnRequestAborted(this, parameters);
+        }
+
         /// <summary>Predicts the settings of a request without executing it, under the algorithm lock.</summary>
         public EventArgs PreviewSettings(IPhysicsParameters parameters)
         {

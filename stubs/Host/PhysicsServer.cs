@@ -110,6 +110,14 @@ namespace Agilent.Physics
             GetAlgorithm(requestName).Abort(parameters);
         }
 
+        /// <summary>Raised when an algorithm has taken a client's abort.</summary>
+        public event NewRequestEventHandler RequestAborted;
+
+        public void OnRequestAborted(IPhysicsAlgorithm algorithm, IPhysicsParameters parameters)
+        {
+            RequestAborted?.Invoke(algorithm, new NewRequestEventArgs(parameters));
+        }
+
         /// <summary>Raises the abort flag of the executing request made with these parameters.</summary>
         public void AbortParameter(IPhysicsParameters parameters)
         {
