@@ -25,3 +25,21 @@ namespace Agilent.Physics
         public abstract IPhysicsAlgorithm ConstructAlgorithmForInternalUse(PhysicsServer server, Hashtable args);
     }
 }
+
+namespace Agilent.Physics
+{
+    /// <summary>Builder of the alignment request: one algorithm per alignment name, in groups.</summary>
+    public abstract partial class PhysicsAlignmentAlgorithmBuilder : PhysicsAlgorithmBuilder
+    {
+        /// <summary>Alignment names (ArrayList) by group name.</summary>
+        public abstract Hashtable AlignmentsHT { get; }
+
+        /// <summary>Group names in the order their alignments run.</summary>
+        public abstract ArrayList GroupsList { get; }
+
+        /// <summary>Returns the algorithm of the named alignment, or null when there is none.</summary>
+        public abstract IPhysicsAlgorithm ConstructAlgorithm(PhysicsServer server, string name);
+
+        public abstract IPhysicsAlgorithm ConstructAlgorithmForInternalUse(PhysicsServer server, string name, Hashtable args);
+    }
+}
