@@ -48,7 +48,7 @@ namespace Agilent.SAPhysics.CRFSPlay
 				if (m_source != null)
 				{
 					CheckResourceIsAvailable(inputs);
-					m_source.PreviewStepSettleTimes(inputs, settleTimes);
+					m_source.PreviewStepSettleTimes(inputs, out settleTimes);
 				}
 				else
 				{

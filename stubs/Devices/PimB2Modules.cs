@@ -42,6 +42,14 @@ namespace Agilent.ObtPhysics
         public void ReferenceStatusChangedHandler(object sender, EventArgs args)
         {
         }
+
+        /// <summary>When a request last accessed the module; the front panel access LED lights briefly after it.</summary>
+        public DateTime LastPhysicsAccess { get; private set; }
+
+        public void SetPhysicsAccessLed()
+        {
+            LastPhysicsAccess = DateTime.Now;
+        }
     }
 
     public class PimM9300aReference : PimObject, IPimReference
@@ -117,7 +125,7 @@ namespace Agilent.ObtPhysics
         }
     }
 
-    public class PimChassis : PimObject
+    public partial class PimChassis : PimObject
     {
         public PimChassis(bool controlsChassis, bool isSimulated)
         {
