@@ -6,7 +6,6 @@ using System.Diagnostics;
 
 using HADS;
 using Agilent.ObtPhysics;
-using Agilent.PhysicsServices;
 using Agilent.Physics;
 using Agilent.Physics.Logging;
 
