@@ -1,6 +1,6 @@
 // Stand-ins for the M9430A module drivers of the E6640A/E6650A and M9420A (PimB2Receiver, PimB2Source),
-// the M9300A frequency reference (PimM9300aReference) and the PXI chassis (PimChassis). The B2 modules are
-// simulated like the virtual ones; the reference and chassis keep their settings in memory.
+// the M9300A frequency reference (PimM9300aReference) and the PXI chassis (PimChassis), all simulated modules
+// that keep their state in memory like the virtual ones.
 using System;
 
 namespace Agilent.ObtPhysics
@@ -52,19 +52,15 @@ namespace Agilent.ObtPhysics
         }
     }
 
-    public class PimM9300aReference : PimObject, IPimReference
+    public class PimM9300aReference : SimulatedModule, IPimReference
     {
-        private readonly bool m_ControlsReference;
-        private readonly bool m_IsSimulated;
-
         /// <param name="name">Address of the M9300A.</param>
         /// <param name="controlsReference">This group controls the reference.</param>
         /// <param name="isSimulated">The driver runs in simulation.</param>
         public PimM9300aReference(string name, bool controlsReference, bool isSimulated)
+            : base("MY0001F", new[] { "80", "Frequency Reference" })
         {
             Address = name;
-            m_ControlsReference = controlsReference;
-            m_IsSimulated = isSimulated;
         }
 
         public event EventHandler ReferenceStatusChange;
@@ -73,16 +69,9 @@ namespace Agilent.ObtPhysics
 
         public bool SetupStatus { get; private set; }
 
-        public bool IsOpen { get; private set; }
-
         public override string ModelName
         {
             get { return "M9300A"; }
-        }
-
-        public override string SerialNumber
-        {
-            get { return "MY0001F"; }
         }
 
         public override HwDeploymentType Type
@@ -92,42 +81,21 @@ namespace Agilent.ObtPhysics
 
         public override void Open()
         {
-            IsOpen = true;
+            base.Open();
             InitStatus = true;
             SetupStatus = true;
         }
 
         public override void Initialize()
         {
+            base.Initialize();
             ReferenceStatusChange?.Invoke(this, EventArgs.Empty);
-        }
-
-        public override void Shutdown()
-        {
-            IsOpen = false;
-        }
-
-        public override bool FpgaVersionMismatch
-        {
-            get { return false; }
-        }
-
-        public override bool OFCalDataMissingFromEE
-        {
-            get { return false; }
-        }
-
-        public System.Diagnostics.SourceLevels TraceLevel { get; private set; }
-
-        public override void SetTraceLevel(System.Diagnostics.SourceLevels debugLevelSource)
-        {
-            TraceLevel = debugLevelSource;
         }
     }
 
-    public partial class PimChassis : PimObject
+    public partial class PimChassis : SimulatedModule
     {
-        public PimChassis(bool controlsChassis, bool isSimulated)
+        public PimChassis(bool controlsChassis, bool isSimulated) : base("MY0001C")
         {
             Address = "PXI0::CHASSIS1";
         }
@@ -136,8 +104,6 @@ namespace Agilent.ObtPhysics
         public string InitStatus { get; private set; } = "";
 
         public double MaxRPMTemperature { get; private set; }
-
-        public bool IsOpen { get; private set; }
 
         public bool SetMaxRPMTemperature(double temperature)
         {
@@ -150,45 +116,9 @@ namespace Agilent.ObtPhysics
             get { return "M9018B"; }
         }
 
-        public override string SerialNumber
-        {
-            get { return "MY0001C"; }
-        }
-
         public override HwDeploymentType Type
         {
             get { return HwDeploymentType.Chassis; }
-        }
-
-        public override void Open()
-        {
-            IsOpen = true;
-        }
-
-        public override void Initialize()
-        {
-        }
-
-        public override void Shutdown()
-        {
-            IsOpen = false;
-        }
-
-        public override bool FpgaVersionMismatch
-        {
-            get { return false; }
-        }
-
-        public override bool OFCalDataMissingFromEE
-        {
-            get { return false; }
-        }
-
-        public System.Diagnostics.SourceLevels TraceLevel { get; private set; }
-
-        public override void SetTraceLevel(System.Diagnostics.SourceLevels debugLevelSource)
-        {
-            TraceLevel = debugLevelSource;
         }
     }
 }

@@ -4,9 +4,6 @@ namespace Agilent.Physics
 {
     public abstract partial class PhysicsAlgorithm
     {
-        /// <summary>The result of the last acquisition.</summary>
-        protected object m_returnData;
-
         /// <summary>Sets the hardware up for the request; 0 when it failed.</summary>
         public virtual int Setup(IPhysicsParameters parameters)
         {

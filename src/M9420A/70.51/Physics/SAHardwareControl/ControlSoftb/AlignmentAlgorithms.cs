@@ -72,7 +72,7 @@ namespace Agilent.SAPhysics.Alignment
       int groupPriority;
 
       Dictionary<string, PimObject> alignmentNames = new Dictionary<string, PimObject>();
-      foreach (PimObject pimObject in HardwareFactory.Instance.HardwareManager.GetAllHardware().Where(hardware => hardware is IPimDiagAccess))
+      foreach (PimObject pimObject in HardwareFactory.Instance.HardwareManager.GetAllHardware())
       {
           foreach (KeyValuePair<int, string> alignments in (pimObject as IPimDiagAccess).GetAlignments(false))
           {
