@@ -1,6 +1,7 @@
 // Stand-in for the USB bus of the instrument's controller: the devices plugged in, which the Windows WMI
 // stand-in (System.Management) reports and the MPA driver stand-in opens. It starts with one E6618A
-// multiport adapter plugged in; Plug and Unplug connect and disconnect devices and raise the WMI events.
+// multiport adapter and one smart noise source plugged in; Plug and Unplug connect and disconnect devices
+// and raise the WMI events.
 using System;
 using System.Collections.Generic;
 
@@ -33,7 +34,10 @@ namespace Agilent.ObtPhysics.Simulation
 
         public static readonly SimulatedUsbDevice E6618A = new SimulatedUsbDevice(E6618AVendorProduct, "MY56180001");
 
-        private static readonly List<SimulatedUsbDevice> sm_Devices = new List<SimulatedUsbDevice> { E6618A };
+        /// <summary>The smart noise source (USB id 0x09571F18), simulated by the WinUSB stand-in.</summary>
+        public static readonly SimulatedUsbDevice NoiseSource = new SimulatedUsbDevice("VID_0957&PID_1F18", "MY57180002");
+
+        private static readonly List<SimulatedUsbDevice> sm_Devices = new List<SimulatedUsbDevice> { E6618A, NoiseSource };
 
         /// <summary>Raised with true when a device is plugged in, false when it is unplugged.</summary>
         public static event Action<SimulatedUsbDevice, bool> DeviceChanged;

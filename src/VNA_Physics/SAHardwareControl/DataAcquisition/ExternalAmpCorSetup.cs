@@ -68,6 +68,7 @@ namespace Agilent.SAPhysics.ExternalAmpCorSetup
 						break;
 
 					case ExtAmpCorRequestMode.Reset:
+						m_AmpCorMgr.ResetAmpCorData(m_Inputs.GUID);
 						break;
 				}
 			}
