@@ -5,7 +5,6 @@
  * SYST:FULLWR, SYST:RANGEWR, SYST:ADMINSTAT, the power on/off bytes), every transfer completes at once, and its
  * EEPROM holds the source's ENR table. Errors are reported the Win32 way: FALSE, with the code in errno, which
  * Mono hands to Marshal.GetLastWin32Error. The SimulatedSns_ calls let the stand-ins look into the device. */
-#define _GNU_SOURCE
 #include <errno.h>
 #include <stdint.h>
 #include <stdio.h>
