@@ -41,7 +41,7 @@ namespace SAHardwareControl.Tests
             Assert.Equal("ObtPhysics does not support the model number E6630A", e.Message);
         }
 
-        private static string ConfigFile(bool usePse)
+        internal static string ConfigFile(bool usePse)
         {
             string shipped = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "M9430AModule.config"));
             string file = Path.Combine(Path.GetTempPath(), "M9430AModule_" + usePse + ".config");

@@ -710,13 +710,23 @@ namespace Agilent.ObtPhysics.HotPlug
 
         public bool SetCalFileRangeValue(int fileN, int startindex, int endindex, double[] value)
         {
-            return false;
+            bool success = true;
+            for (int index = startindex; index < endindex; index++)
+            {
+                success &= SetCalFileValue(fileN, index, value[index - startindex]);
+            }
+            return success;
         }
 
         public bool GetCalFileRangeValue(int fileN, int startindex, int endindex, out double[] value)
         {
-            value = new double[0];
-            return false;
+            value = new double[endindex - startindex];
+            bool success = true;
+            for (int index = startindex; index < endindex; index++)
+            {
+                success &= GetCalFileValue(fileN, index, out value[index - startindex]);
+            }
+            return success;
         }
 
         public IDictionary<string, double> GetAllTestPoints()

@@ -45,7 +45,7 @@ namespace Agilent.Physics
         /// <summary>The algorithm that serves client requests of this name.</summary>
         public IPhysicsAlgorithm GetAlgorithm(string requestName)
         {
-            return GetBuilder(requestName).ConstructAlgorithm(this);
+            return RememberRequestName(GetBuilder(requestName).ConstructAlgorithm(this), requestName);
         }
 
         public IPhysicsAlgorithm InitializeAlgorithmForInternalUse(string requestName)
@@ -82,6 +82,7 @@ namespace Agilent.Physics
                     {
                         physicsAlgorithm.m_currentAbortHandler = abortHandler;
                     }
+                    parameters.Algorithm = algorithm;
                     NewRequest?.Invoke(this, new NewRequestEventArgs(parameters));
                     algorithm.Execute(parameters);
                     algorithm.FireComplete();

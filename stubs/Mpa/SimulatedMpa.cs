@@ -374,7 +374,7 @@ namespace Agilent.ObtPhysics.Mpa
     }
 
     /// <summary>A latch of the simulated adapter: its elements as written, and its lock state.</summary>
-    public class SimulatedLatch : IDiagLatchAccess
+    public class SimulatedLatch : IDiagLatchAccess, IPimLatchAccess
     {
         private readonly ulong[] m_Elements;
 

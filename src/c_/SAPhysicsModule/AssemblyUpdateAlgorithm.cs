@@ -119,7 +119,7 @@ namespace Agilent.SAPhysics.AssemblyUpdate
             string[] assemblyHeader;
 
             m_PotentialTargets.Clear();
-            PimObject[] hwObjects = HardwareFactory.Instance.HardwareManager.GetAllHardware();
+            PimObject[] hwObjects = System.Linq.Enumerable.ToArray(HardwareFactory.Instance.HardwareManager.GetAllHardware());
             foreach (Agilent.ObtPhysics.PimObject pim in hwObjects)
             {
                 // exclude the RTOS HW and chassis

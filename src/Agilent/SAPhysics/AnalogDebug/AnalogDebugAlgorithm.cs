@@ -99,8 +99,8 @@ namespace Agilent.SAPhysics.AnalogDebug
         /// </summary>
         private void FindAllTestpoints()
         {
-            IHardwareManager manager = HADS.HardwareFactory.Instance.HardwareManager;
-            List<PimObject> hardwareList = manager.GetAllHardware();
+            HardwareManager manager = HADS.HardwareFactory.Instance.HardwareManager;
+            List<PimObject> hardwareList = manager.GetAllHardware().ToList();
 
             foreach (PimObject module in hardwareList)
             {

@@ -7,7 +7,6 @@ using Agilent.Physics.Logging;
 using Agilent.ObtPhysics;
 using System.Collections.Generic;
 using System.Linq;
-using Agilent.SAPhysics.Common;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting;
 using System.Net.Sockets;
@@ -178,7 +177,7 @@ namespace Agilent.SAPhysics.LatchAccess
                         continue;
                     }
                     IPimLatchAccess intfc = GetSupportModule(key);
-                    uint numberOfElements = intfc.NumberOfElements;
+                    int numberOfElements = intfc.NumberOfElements;
                     if (numberOfElements <= 1)
                     {
                         m_LatchValues.Add(key, intfc.Value);

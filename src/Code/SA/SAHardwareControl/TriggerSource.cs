@@ -3,6 +3,8 @@ namespace Agilent.Physics
 	/// <summary>Trigger sources of the receiver's acquisitions.</summary>
 	public enum TriggerSource
 	{
-		RFCPB
+		RFCPB,
+		Immediate,
+		HWTriggerIn
 	}
 }

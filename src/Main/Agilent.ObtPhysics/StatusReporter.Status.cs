@@ -1,0 +1,69 @@
+namespace Agilent.ObtPhysics
+{
+    /// <summary>
+    /// The status flags PhysicsStatus reports. The frequency reference, trigger and USB flags follow what the
+    /// modules report; these models have no SNS, probe, BBIQ, preselector or external mixer hardware and
+    /// report no LO, ADC or source faults, so those flags stay clear.
+    /// </summary>
+    public sealed partial class StatusReporter
+    {
+        public bool GetExtFreqRefValid()
+        {
+            lock (m_Lock) { return m_FreqRefExternal && m_FreqRefValid; }
+        }
+
+        public bool GetExternalFrequencyRefereceSourceDetection()
+        {
+            lock (m_Lock) { return m_FreqRefExternal; }
+        }
+
+        /// <summary>"External" when the instrument runs on an external frequency reference, else "Internal".</summary>
+        public string GetSelectedTimebaseState()
+        {
+            return GetExternalFrequencyRefereceSourceDetection() ? "External" : "Internal";
+        }
+
+        public bool GetFreqRefLockStatus()
+        {
+            lock (m_Lock) { return m_FreqRefLocked; }
+        }
+
+        public bool Get100MHzFreqRefLockStatus()
+        {
+            return GetFreqRefLockStatus();
+        }
+
+        public bool Get4800MHzSecondLOLockStatus()
+        {
+            return !GetLOUnlock();
+        }
+
+        /// <summary>A USB device (an MPA) is connected.</summary>
+        public bool GetUSBDeviceConnected()
+        {
+            return UsbDevicesContainer.Instance.GetUsbDevicesInfo().Count > 0;
+        }
+
+        public bool GetSourceWaitingForTrigger() { return false; }
+        public bool GetSourceInControlStream() { return false; }
+        public bool GetLOUnlock() { return false; }
+        public bool GetAdcOverload() { return false; }
+        public bool GetCRFSourceFreqUnlock() { return false; }
+        public bool GetCRFSourceALCUnlevelled() { return false; }
+        public bool GetCRFSourceDACOverload() { return false; }
+        public bool GetTemperatureOverDetected() { return false; }
+        public int GetTimebaseDacValue() { return 0; }
+        public bool GetSNSConnected() { return false; }
+        public bool GetProbeConnected() { return false; }
+        public bool GetProbeConnectionChange() { return false; }
+        public bool GetExternalMixerUSBConnected() { return false; }
+        public bool GetExtMixLostLOPower() { return false; }
+        public bool GetBBIQInputOverload() { return false; }
+        public bool GetBBIQ100MHzDcmPllUnlock() { return false; }
+        public bool GetBBIQFeldsparLvdsPllUnlock() { return false; }
+        public bool GetBBIQFpgaPllUnlock() { return false; }
+        public bool GetRFPreselOverload() { return false; }
+        public bool GetRFPreselRF2SwitchError() { return false; }
+        public bool GetRFPreselBypassSwitchError() { return false; }
+    }
+}
