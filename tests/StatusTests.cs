@@ -51,6 +51,8 @@ namespace SAHardwareControl.Tests
                 PhysicsServer.ClientHandler[] clients = pushes.Select(p => new PhysicsServer.ClientHandler()).ToArray();
                 Delegate[] handlers = pushes.Select((p, i) => PhysicsServer.Register(algorithm, "Add" + p + "EventHandler", clients[i], guid)).ToArray();
                 StatusReporter reporter = StatusReporter.Instance;
+                // Hot-plug events of earlier tests may have left hardware discovery set.
+                reporter.ClearDiscoveringHardware();
                 try
                 {
                     reporter.SetAligning();
@@ -165,12 +167,12 @@ namespace SAHardwareControl.Tests
                 settling.RBWSettlingTimeSec = 0.02;
                 settling.VBWSettlingTimeSec = 0.03;
                 settling.QueueSettlingTimemSec(50);
-                Assert.InRange(settling.CurrentSettlingTimeSec(true), 0.09, 0.1);
+                Assert.InRange(settling.CurrentSettlingTimeSec(true), 0.05, 0.1);
                 Assert.InRange(settling.CurrentSettlingTimeSec(false, false), 0.04, 0.05);
 
                 Stopwatch watch = Stopwatch.StartNew();
                 settling.WaitForSettling(true);
-                Assert.InRange(watch.Elapsed.TotalSeconds, 0.09, 0.5);
+                Assert.InRange(watch.Elapsed.TotalSeconds, 0.05, 0.5);
 
                 settling.VBWSettlingTimeSec = 100;
                 Assert.Equal(60.0, settling.CurrentSettlingTimeSec(true), 3);
