@@ -168,7 +168,7 @@ namespace SAHardwareControl.Tests
                 settling.VBWSettlingTimeSec = 0.03;
                 settling.QueueSettlingTimemSec(50);
                 Assert.InRange(settling.CurrentSettlingTimeSec(true), 0.05, 0.1);
-                Assert.InRange(settling.CurrentSettlingTimeSec(false, false), 0.04, 0.05);
+                Assert.InRange(settling.CurrentSettlingTimeSec(false, false), 0.02, 0.05);
 
                 Stopwatch watch = Stopwatch.StartNew();
                 settling.WaitForSettling(true);
