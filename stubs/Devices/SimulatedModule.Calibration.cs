@@ -1,7 +1,7 @@
-// Stand-in for a module driver's calibration: named calibration values kept in cal files (tables of
-// values), a working copy in memory and a copy in flash. A value set from outside overrides the cal
-// data until the overrides are cleared or the cal file is loaded from flash; writing a cal file to
-// flash stores its values with their overrides.
+// Stand-in for a module driver's named calibration values: the values the service commands set and read
+// by name, held in the module's cal files (see SimulatedModule.Diag.cs for the working copy and flash).
+// A value set from outside overrides the cal data until the overrides are cleared or its cal file is
+// loaded from flash; writing a cal file to flash stores its values with their overrides.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,26 +11,11 @@ namespace Agilent.ObtPhysics
     public abstract partial class SimulatedModule
     {
         private readonly Dictionary<string, double> m_CalOverrides = new Dictionary<string, double>();
-        private double[][] m_CalFiles;
-        private double[][] m_StoredCalFiles;
 
         /// <summary>Per cal file: its description, then the names of the values it holds.</summary>
         protected virtual string[][] CalFileLayout
         {
             get { return new string[0][]; }
-        }
-
-        private double[][] CalFiles
-        {
-            get
-            {
-                if (m_CalFiles == null)
-                {
-                    m_StoredCalFiles = Array.ConvertAll(CalFileLayout, names => new double[names.Length - 1]);
-                    m_CalFiles = Array.ConvertAll(m_StoredCalFiles, file => (double[])file.Clone());
-                }
-                return m_CalFiles;
-            }
         }
 
         /// <summary>Cal file and index of a named value; false when no cal file holds it.</summary>
@@ -67,7 +52,7 @@ namespace Agilent.ObtPhysics
                 {
                     return value;
                 }
-                return FindCalValue(cmd, out file, out index) ? CalFiles[file][index] : 0.0;
+                return FindCalValue(cmd, out file, out index) && GetCalFileValue(file, index, out value) ? value : 0.0;
             }
         }
 
@@ -79,12 +64,33 @@ namespace Agilent.ObtPhysics
             }
         }
 
-        public int GetCalFileSize(int calFileNumber)
+        /// <summary>Folds the overrides of a cal file's named values into its working copy.</summary>
+        private void ApplyCalOverrides(int fileN)
         {
             lock (m_CalOverrides)
             {
-                return calFileNumber >= 0 && calFileNumber < CalFiles.Length ? CalFiles[calFileNumber].Length : 0;
+                for (int i = 1; fileN >= 0 && fileN < CalFileLayout.Length && i < CalFileLayout[fileN].Length; i++)
+                {
+                    SetCalFileValue(fileN, i - 1, GetValueInCalibration(CalFileLayout[fileN][i]));
+                }
             }
+        }
+
+        /// <summary>Drops the overrides of a cal file's named values.</summary>
+        private void DropCalOverrides(int fileN)
+        {
+            lock (m_CalOverrides)
+            {
+                for (int i = 1; fileN >= 0 && fileN < CalFileLayout.Length && i < CalFileLayout[fileN].Length; i++)
+                {
+                    m_CalOverrides.Remove(CalFileLayout[fileN][i]);
+                }
+            }
+        }
+
+        public int GetCalFileSize(int calFileNumber)
+        {
+            return calFileNumber >= 0 && calFileNumber < CalFileLayout.Length ? CalFileLayout[calFileNumber].Length - 1 : 0;
         }
 
         public Hashtable GetCalFileMap(int pimCalFileOffsetMinimum, string prefix)
@@ -106,40 +112,6 @@ namespace Agilent.ObtPhysics
                 ids.Add(pimCalFileOffsetMinimum + file);
             }
             return ids;
-        }
-
-        /// <summary>Loads the cal file from flash; the overrides of its values go.</summary>
-        public void ReadCalFile(int fileN)
-        {
-            lock (m_CalOverrides)
-            {
-                CalFiles[fileN] = (double[])m_StoredCalFiles[fileN].Clone();
-                for (int i = 1; i < CalFileLayout[fileN].Length; i++)
-                {
-                    m_CalOverrides.Remove(CalFileLayout[fileN][i]);
-                }
-            }
-        }
-
-        /// <summary>Stores the cal file's values, overrides included, in flash.</summary>
-        public void WriteCalFile(int fileN)
-        {
-            lock (m_CalOverrides)
-            {
-                for (int i = 0; i < CalFiles[fileN].Length; i++)
-                {
-                    CalFiles[fileN][i] = GetValueInCalibration(CalFileLayout[fileN][i + 1]);
-                }
-                m_StoredCalFiles[fileN] = (double[])CalFiles[fileN].Clone();
-            }
-        }
-
-        public void ReloadCalData()
-        {
-            for (int file = 0; file < CalFileLayout.Length; file++)
-            {
-                ReadCalFile(file);
-            }
         }
     }
 }

@@ -22,14 +22,5 @@ namespace Agilent.ObtPhysics
 
         /// <summary>Cal file numbers plus the offset.</summary>
         List<int> GetCalFileIds(int pimCalFileOffsetMinimum, string prefix);
-
-        /// <summary>Loads the cal file from flash.</summary>
-        void ReadCalFile(int fileN);
-
-        /// <summary>Stores the cal file in flash.</summary>
-        void WriteCalFile(int fileN);
-
-        /// <summary>Loads all cal data from flash.</summary>
-        void ReloadCalData();
     }
 }
