@@ -44,7 +44,7 @@ namespace Agilent.ObtPhysics
         }
     }
 
-    public class PimM9300aReference : PimObject, IPimReference
+    public partial class PimM9300aReference : PimObject, IPimReference
     {
         private readonly bool m_ControlsReference;
         private readonly bool m_IsSimulated;
@@ -117,7 +117,7 @@ namespace Agilent.ObtPhysics
         }
     }
 
-    public class PimChassis : PimObject
+    public partial class PimChassis : PimObject
     {
         public PimChassis(bool controlsChassis, bool isSimulated)
         {

@@ -81,6 +81,7 @@ namespace Agilent.Physics
                     if (physicsAlgorithm != null)
                     {
                         physicsAlgorithm.m_currentAbortHandler = abortHandler;
+                        physicsAlgorithm.SyncWithHWRequired = true;
                     }
                     NewRequest?.Invoke(this, new NewRequestEventArgs(parameters));
                     algorithm.Execute(parameters);

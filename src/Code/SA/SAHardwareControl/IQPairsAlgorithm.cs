@@ -1,7 +1,6 @@
 namespace Agilent.SAPhysics.IQPairs
 {
     using Agilent.Physics;
-    using Agilent.PhysicsServices;
     using Agilent.SAPhysics;
     #region Using directives
     using System.Collections;

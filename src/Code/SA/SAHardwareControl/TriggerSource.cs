@@ -3,6 +3,12 @@ namespace Agilent.Physics
 	/// <summary>Trigger sources of the receiver's acquisitions.</summary>
 	public enum TriggerSource
 	{
-		RFCPB
+		None,
+		FreeRun = None,
+		RFCPB,
+		SweepFrame,
+		SyncTriggerControlSweep,
+		HWTriggerIn,
+		OpSiteHWTriggerIn
 	}
 }

@@ -15,7 +15,6 @@ namespace Agilent.SAPhysics.ListSequence
 	using Agilent.SAPhysics.CapturePlayback;
 	using Agilent.SAPhysics.DataMarshalling;
     using Agilent.ObtPhysics;
-    using HADS = Agilent.ModularInstruments.TRxModule;
 
 	public class ListSequenceAlgorithm : PhysicsBaseMeasurementAlgorithm, IListSequenceEventsAlgorithm3
 	{
