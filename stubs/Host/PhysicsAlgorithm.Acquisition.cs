@@ -101,6 +101,7 @@ namespace Agilent.Physics
         {
             m_currentAbortHandler = abortHandler;
             SyncWithHWRequired = syncWithHWRequired;
+            ClearErrorInfo();
             Execute(parameters);
             return GetReturnData();
         }

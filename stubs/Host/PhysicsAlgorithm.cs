@@ -114,6 +114,7 @@ namespace Agilent.Physics
         {
             using (Lock())
             {
+                ClearErrorInfo();
                 return LockedPreviewSettings(parameters);
             }
         }
@@ -149,14 +150,21 @@ namespace Agilent.Physics
             }
         }
 
-        /// <summary>Returns the information collected since the last call and clears it.</summary>
+        /// <summary>Returns the information collected since the current request began.</summary>
         public PhysicsInformation[] RetrieveErrorInfo()
         {
             lock (m_Information)
             {
-                PhysicsInformation[] information = m_Information.ToArray();
+                return m_Information.ToArray();
+            }
+        }
+
+        /// <summary>Clears the information; the server calls it as each request begins.</summary>
+        public void ClearErrorInfo()
+        {
+            lock (m_Information)
+            {
                 m_Information.Clear();
-                return information;
             }
         }
 

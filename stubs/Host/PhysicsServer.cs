@@ -82,6 +82,7 @@ namespace Agilent.Physics
                     {
                         physicsAlgorithm.m_currentAbortHandler = abortHandler;
                         physicsAlgorithm.SyncWithHWRequired = true;
+                        physicsAlgorithm.ClearErrorInfo();
                     }
                     NewRequest?.Invoke(this, new NewRequestEventArgs(parameters));
                     algorithm.Execute(parameters);

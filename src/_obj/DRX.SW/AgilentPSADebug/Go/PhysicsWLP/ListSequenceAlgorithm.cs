@@ -1394,7 +1394,7 @@ namespace Agilent.SAPhysics.ListSequence
 		public void RemoveWaitForTriggerEventHandler(WaitForTriggerEventHandler handler, Guid guid)
 		{
 			Monitor.Enter(this);
-			m_WaitForTriggerEventsHashtable.Remove(handler);
+			if (m_WaitForTriggerEventsHashtable != null) m_WaitForTriggerEventsHashtable.Remove(handler);
 			Monitor.Exit(this);
 		}
 
