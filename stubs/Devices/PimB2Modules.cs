@@ -42,6 +42,14 @@ namespace Agilent.ObtPhysics
         public void ReferenceStatusChangedHandler(object sender, EventArgs args)
         {
         }
+
+        /// <summary>When a request last accessed the module; the front panel access LED lights briefly after it.</summary>
+        public DateTime LastPhysicsAccess { get; private set; }
+
+        public void SetPhysicsAccessLed()
+        {
+            LastPhysicsAccess = DateTime.Now;
+        }
     }
 
     public partial class PimM9300aReference : PimObject, IPimReference

@@ -82,7 +82,7 @@ namespace Agilent.Physics
         /// <summary>Waits for the acquisition and makes its results; false when it failed.</summary>
         public virtual bool CompleteAcquisition(IPhysicsParameters parameters, int acquisitionID)
         {
-            return false;
+            return true;
         }
 
         /// <summary>The elements of the result data from index on that go to a remote client in one call.</summary>

@@ -86,7 +86,7 @@ namespace Agilent.SAPhysics.FixedTunedAcquisition
             m_Contained.setActualPreFilterBW(actualPreFilterBW);
         }
 
-        public void SetRequestID(int requestID)
+        public void SetRequestID(Guid requestID)
         {
             m_Contained.SetRequestID(requestID);
         }

@@ -70,7 +70,7 @@ namespace Agilent.SAPhysics.IQPairs
 
         public LocationType DataSourceLocationType { get; set; }
 
-        public int RequestID { get; set; }
+        public Guid RequestID { get; set; }
 
         public TriggerSource TriggerSource { get; set; }
 
@@ -126,7 +126,7 @@ namespace Agilent.SAPhysics.IQPairs
         private double m_SampleInterval;
         private IFTypes m_ActualIFType;
         private double m_ActualPreFilterBW;
-        private int m_RequestID;
+        private Guid m_RequestID;
         private bool m_RealNumbers;
         private bool m_InvertedSpectrum;
         private bool m_ADCOverRange;
@@ -197,7 +197,7 @@ namespace Agilent.SAPhysics.IQPairs
             get { return m_ActualPreFilterBW; }
         }
 
-        public int RequestID
+        public Guid RequestID
         {
             get { return m_RequestID; }
         }
@@ -313,7 +313,7 @@ namespace Agilent.SAPhysics.IQPairs
             m_ActualPreFilterBW = actualPreFilterBW;
         }
 
-        public void SetRequestID(int requestID)
+        public void SetRequestID(Guid requestID)
         {
             m_RequestID = requestID;
         }
