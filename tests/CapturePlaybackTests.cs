@@ -11,11 +11,11 @@ namespace SAHardwareControl.Tests
 {
     public class CapturePlaybackTests
     {
-        /// <summary>Runs the list sequence under a HadsHW lock; returns the lock's handle and the steps' capture ids.</summary>
+        /// <summary>Runs the list sequence under a ListSequence lock; returns the lock's handle and the steps' capture ids.</summary>
         private static Guid[] Captures(Instrument instrument, out Guid handle)
         {
             Acquisition.SourceOn(instrument);
-            handle = Acquisition.Lock(instrument, Guid.NewGuid(), ResourcesToAcquireEnum.HadsHW);
+            handle = Acquisition.Lock(instrument, Guid.NewGuid(), ResourcesToAcquireEnum.ListSequence);
             ListSequence.ListSequenceParameters sequence = ListSequenceTests.Sequence(handle);
             instrument.Serve<ListSequence.CompleteEventArgs>("ListSequence", sequence);
             return sequence.ListSequenceAcquisitionInfo.Select(a => a.AcquisitionId).ToArray();
