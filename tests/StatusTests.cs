@@ -146,7 +146,7 @@ namespace SAHardwareControl.Tests
                     Assert.Equal(PimVirtualRx.MaxSampleRate, capability.MaxSampleRate);
                     Assert.Equal(PimVirtualRx.MaxFrequency, capability.Query["MaxFreq"]);
                     Assert.Equal(new[] { "B40" }, capability.Query["Options"]);
-                    Assert.Equal(PimVirtualRx.MaxCaptureSamples, capability.Query["MaxCaptureSamples"]);
+                    Assert.Equal((long)SAHardwareControlFactory.Instance.HardwareManager.GetReceiver().MaxCaptureSamples(), capability.Query["MaxCaptureSamples"]);
                     Assert.Contains("NarrowBandIF", ((Hashtable)capability.Query["DifCapability"]).Keys.Cast<string>());
                     Assert.Equal(PimVirtualSource.MinFrequency, ((Hashtable)capability.Query["InternalSourceCapability"])["MinFreq"]);
                     Assert.Equal(new[] { TriggerSource.Immediate, TriggerSource.HWTriggerIn, TriggerSource.RFCPB }, capability.TriggerSourceList);

@@ -52,7 +52,7 @@ namespace Agilent.ObtPhysics
         }
     }
 
-    public class PimM9300aReference : SimulatedModule, IPimReference
+    public partial class PimM9300aReference : SimulatedModule, IPimReference
     {
         /// <param name="name">Address of the M9300A.</param>
         /// <param name="controlsReference">This group controls the reference.</param>

@@ -12,7 +12,6 @@ namespace Agilent.ObtPhysics
         public const double MaxFrequency = 6e9;
         public const double MaxSampleRate = 200e6;
         public const int MaxIQPoints = 1 << 26;
-        public const long MaxCaptureSamples = 1L << 29;
         public const double MaxRFInputLevel = 30.0;
 
         private static readonly TriggerSource[] sm_Triggers = { TriggerSource.Immediate, TriggerSource.HWTriggerIn };
@@ -40,7 +39,7 @@ namespace Agilent.ObtPhysics
             container.AddDifCapabilitiesContainer(new DifCapabilitiesContainer
             {
                 Name = "NarrowBandIF", MaxSampleRate = MaxSampleRate, SampleRateEnabled = true, MaxIQPoints = MaxIQPoints,
-                MaxCaptureSamples = int.MaxValue, MaxCaptureSamples64 = MaxCaptureSamples, MinCaptureSamples = 1, CapturePlaybackSupported = true
+                MaxCaptureSamples = int.MaxValue, MaxCaptureSamples64 = (long)CaptureMemorySamples, MinCaptureSamples = 1, CapturePlaybackSupported = true
             });
             TriggerCapabilitiesContainer triggers = new TriggerCapabilitiesContainer { Name = "B2IQTriggerCapabilities", SupportedTriggers = sm_Triggers };
             foreach (TriggerSource source in sm_Triggers)
@@ -56,7 +55,7 @@ namespace Agilent.ObtPhysics
             args.Query["MaxFreq"] = MaxFrequency;
             args.Query["MaxSampleRate"] = MaxSampleRate;
             args.Query["MaxIQPoints"] = MaxIQPoints;
-            args.Query["MaxCaptureSamples"] = MaxCaptureSamples;
+            args.Query["MaxCaptureSamples"] = (long)CaptureMemorySamples;
             args.Query["MaxRFInputLevel"] = MaxRFInputLevel;
             args.SetTriggerSourceList((TriggerSource[])sm_Triggers.Clone());
             foreach (TriggerSource source in sm_Triggers)

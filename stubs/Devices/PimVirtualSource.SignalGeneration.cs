@@ -142,6 +142,15 @@ namespace Agilent.ObtPhysics
             return slot.Success ? int.Parse(slot.Groups[1].Value) - 1 : 0;
         }
 
+        /// <summary>Gives up the shared ports the source holds.</summary>
+        public void ReleaseResources()
+        {
+            lock (m_ListLock)
+            {
+                m_WdifTrigger1User = "";
+            }
+        }
+
         public string GetWdifTrigger1User()
         {
             lock (m_ListLock)

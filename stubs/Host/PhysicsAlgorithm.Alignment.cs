@@ -84,9 +84,6 @@ namespace Agilent.Physics
         /// <summary>The builder the host constructed the algorithm with.</summary>
         protected internal PhysicsAlgorithmBuilder m_myBuilder;
 
-        /// <summary>The result of the last Execute.</summary>
-        protected object m_returnData;
-
         public ExecutionStatus ExecutionStatus { get; set; }
 
         public virtual bool IsAlignAllNow()

@@ -81,6 +81,8 @@ namespace Agilent.Physics
                     if (physicsAlgorithm != null)
                     {
                         physicsAlgorithm.m_currentAbortHandler = abortHandler;
+                        physicsAlgorithm.SyncWithHWRequired = true;
+                        physicsAlgorithm.ClearErrorInfo();
                     }
                     parameters.Algorithm = algorithm;
                     NewRequest?.Invoke(this, new NewRequestEventArgs(parameters));

@@ -3,8 +3,13 @@ namespace Agilent.Physics
 	/// <summary>Trigger sources of the receiver's acquisitions.</summary>
 	public enum TriggerSource
 	{
+		None,
+		FreeRun = None,
+		Immediate = None,
 		RFCPB,
-		Immediate,
-		HWTriggerIn
+		SweepFrame,
+		SyncTriggerControlSweep,
+		HWTriggerIn,
+		OpSiteHWTriggerIn
 	}
 }

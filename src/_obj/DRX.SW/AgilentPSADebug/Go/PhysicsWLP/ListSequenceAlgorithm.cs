@@ -15,7 +15,6 @@ namespace Agilent.SAPhysics.ListSequence
 	using Agilent.SAPhysics.CapturePlayback;
 	using Agilent.SAPhysics.DataMarshalling;
     using Agilent.ObtPhysics;
-    using HADS = Agilent.ModularInstruments.TRxModule;
 
 	public class ListSequenceAlgorithm : PhysicsBaseMeasurementAlgorithm, IListSequenceEventsAlgorithm3
 	{
@@ -1395,7 +1394,7 @@ namespace Agilent.SAPhysics.ListSequence
 		public void RemoveWaitForTriggerEventHandler(WaitForTriggerEventHandler handler, Guid guid)
 		{
 			Monitor.Enter(this);
-			m_WaitForTriggerEventsHashtable.Remove(handler);
+			if (m_WaitForTriggerEventsHashtable != null) m_WaitForTriggerEventsHashtable.Remove(handler);
 			Monitor.Exit(this);
 		}
 
