@@ -6,31 +6,19 @@ using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting;
 using System.Net.Sockets;
 
-using Agilent.Common.MemoryManager;
 
 using Agilent.ObtPhysics;
 using Agilent.Physics.Logging;
 using Agilent.Physics;
-using Agilent.Physics.PhysicsServices;
-using Agilent.Physics.PhysicsServices.Common;
-using Agilent.Physics.M9383A.AlgExec;
 
-using Agilent.ObtPhysics.IMpa;
 using Agilent.SAPhysics;
-using Agilent.SAPhysics.Improvements;
 using Agilent.SAPhysics.Alignment;
-using Agilent.SAPhysics.MixerManagement;
 using Agilent.SAPhysics.NoiseSource;
 using Agilent.SAPhysics.DataMarshalling;
 using Agilent.SAPhysics.PowerServo;
-using Agilent.SAPhysics.Interfaces5;
-using Agilent.SAPhysics.Interfaces10;
 using Agilent.SAPhysics.DSPSignal;
 
-using HADS = Agilent.SAPhysics.Interfaces;
 using Agilent.SAPhysics.PowerRanging;
-using Agilent.SAPhysics.Tuner;
-using Agilent.SAPhysics.Interfaces24_5;
 using Agilent.SAPhysics.FixedTunedAcquisition;
 using Agilent.SAPhysics.IQPairs;
 // ReSharper disable ClassNeverInstantiated.Global
@@ -154,7 +142,7 @@ namespace Agilent.SAPhysics.PowerAcquisition
 
                 bool isOutputComplete = (returnValue == null);
 
-                IPimReceiver pimReceiver = ((m_Inputs.DataSourceLocationType == DataSource.LocationType.Real)
+                IPimReceiver pimReceiver = ((acquisitionParameters.DataSourceLocationType == DataSource.LocationType.Real)
                                                                 ? m_realReceiver : m_virtualReceiver);
                 HADS.SigAcq.PowAcqResolvedSettings resolvedPowAcqSettings;
                 bool isComputationSuccessful = ComputeResolvedParameters(acquisitionParameters,
@@ -169,7 +157,7 @@ namespace Agilent.SAPhysics.PowerAcquisition
                     {
                         returnValue.SetNumberOfBuckets(resolvedPowAcqSettings.AcquisitionPoints);
                         returnValue.SetADCOverRange(false);
-                        returnValue.SetRequestID(m_Inputs.RequestID);
+                        returnValue.SetRequestID(acquisitionParameters.RequestID);
                     }
                 }
                 else
@@ -181,7 +169,7 @@ namespace Agilent.SAPhysics.PowerAcquisition
                     {
                         returnValue.SetNumberOfBuckets(0);
                         returnValue.SetADCOverRange(false);
-                        returnValue.SetRequestID(m_Inputs.RequestID);
+                        returnValue.SetRequestID(acquisitionParameters.RequestID);
                     }
                 }
             }

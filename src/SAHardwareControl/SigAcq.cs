@@ -7,7 +7,7 @@ using Agilent.SAPhysics.PowerRanging;
 
 namespace HADS
 {
-    /// <summary>Return codes of the receiver's signal acquisition. Success and abort each have the names of two versions.</summary>
+    /// <summary>Return codes of the receiver's signal acquisition, with the names of several versions.</summary>
     public enum SacqReturnCODE
     {
         ERR_SUCCESS,
@@ -15,7 +15,9 @@ namespace HADS
         ERR_SACQ_FAIL,
         ERR_ACQSTEPABORTED,
         ERR_SACQ_ABORTED = ERR_ACQSTEPABORTED,
-        ERR_TRIGGER_TIMEOUT
+        Aborted = ERR_ACQSTEPABORTED,
+        ERR_TRIGGER_TIMEOUT,
+        TimedOut = ERR_TRIGGER_TIMEOUT
     }
 }
 

@@ -76,6 +76,10 @@ namespace Agilent.ObtPhysics
                         sampleRate /= 2.0;
                     }
                 }
+                else if (parameters.IFBW <= 0 && parameters.SampleTime > 0)
+                {
+                    sampleRate = Math.Min(1.0 / parameters.SampleTime, MaxIQSampleRate);
+                }
             }
             settings.SamplePeriod = 1.0 / sampleRate;
             settings.IfBandwidth = parameters.ADCDirect ? sampleRate / 2.0 : sampleRate / 1.25;

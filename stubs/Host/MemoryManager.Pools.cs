@@ -45,7 +45,7 @@ namespace Agilent.Physics
     }
 
     /// <summary>Length elements of an array from Offset on.</summary>
-    public class ArraySegmentEx<T>
+    public partial class ArraySegmentEx<T>
     {
         public ArraySegmentEx(T[] array, int offset, int length)
         {

@@ -6,7 +6,9 @@ namespace Agilent.SAPhysics.PowerRanging
     public enum PowerRangingMode
     {
         AutoMode,
-        ManualMode
+        Optimize = AutoMode,
+        ManualMode,
+        Manual = ManualMode
     }
 
     /// <summary>The front end setup an acquisition runs with.</summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using Agilent.SAPhysics;
-using Agilent.SAPhysics.Interfaces;
 using System.Runtime.Remoting;
 using Agilent.Physics;
 using Agilent.Physics.Logging;
@@ -14,11 +13,7 @@ using Agilent.ObtPhysics;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Runtime.Remoting.Messaging;
-using Agilent.Physics.Abort;
 using Agilent.ObtPhysics.Mpa;
-using Keysight.M9000.PowerSpectralEngine;
-using Keysight.M9000.SweptModeInterfaces;
-using Agilent.ModularInstruments.TRxModule.Security.SecureStorage;
 
 namespace Agilent.SAPhysics.PowerRanging
 {

@@ -1,6 +1,5 @@
 using Agilent.Physics;
 using System.Collections;
-using Agilent.Physics.Abort;
 
 namespace Agilent.SAPhysics.PowerRanging
 {

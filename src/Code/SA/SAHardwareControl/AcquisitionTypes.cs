@@ -73,18 +73,42 @@ namespace Agilent.Physics
 		Unknown
 	}
 
+	/// <summary>Shape of the receiver's channel filter.</summary>
+	public enum ChannelFilterShapeEnum
+	{
+		NoFilter,
+		USERFILTER,
+		ChannelFilterUnknown,
+		ChannelFilterGaussTop,
+		ChannelFilterIQuad,
+		ChannelFilterRootNyquist,
+		ChannelFilterRootRaisedCosine,
+		ChannelFilterRootRaisedCosineAlpha35,
+		ChannelFilterFull26MHzBandwidth,
+		ChannelFilterVariable200MHzBandwidth
+	}
+
 	/// <summary>Input port of the receiver.</summary>
 	public enum SignalInput
 	{
-		Unknown
+		Unknown,
+		RF,
+		Millimeter
 	}
-}
 
-namespace Agilent.Physics.DataSource
-{
-	/// <summary>Where an acquisition's data come from; Local is the receiver itself.</summary>
-	public enum LocationType
+	/// <summary>Where an acquisition's data come from and how simulated data are made.</summary>
+	public static class DataSource
 	{
-		Local
+		/// <summary>Where an acquisition's data come from; Local is the receiver itself.</summary>
+		public enum LocationType
+		{
+			Local,
+			Real = Local
+		}
+
+		/// <summary>How data of a simulated data source are made.</summary>
+		public enum SimulationType
+		{
+		}
 	}
 }

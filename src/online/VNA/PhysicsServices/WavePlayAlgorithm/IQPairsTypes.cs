@@ -1,7 +1,7 @@
 using System;
 using Agilent.ObtPhysics;
 using Agilent.Physics;
-using Agilent.Physics.DataSource;
+using static Agilent.Physics.DataSource;
 using Agilent.SAPhysics.DataMarshalling;
 using Agilent.SAPhysics.PowerRanging;
 
@@ -11,7 +11,9 @@ namespace Agilent.SAPhysics.IQPairs
     public enum DataFormat
     {
         Complex64,
+        Double64 = Complex64,
         Complex32,
+        Float32 = Complex32,
         ClientSideBuffers,
         ADCDirect
     }

@@ -13,12 +13,6 @@ namespace Agilent.SAPhysics.ListSequence
         PowerAccumulation
     }
 
-    public enum ChannelFilterShapeEnum
-    {
-        NoFilter,
-        USERFILTER
-    }
-
     /// <summary>Channels of a list sequence capture: Minimum holds nothing, Operational the step's I/Q.</summary>
     public enum CapFlags
     {

@@ -1,0 +1,103 @@
+using Agilent.Physics;
+
+namespace HADS.SigAcq
+{
+    /// <summary>Channel filter shapes the power acquisition resolves to.</summary>
+    public enum FilterShapeSelect
+    {
+        Unknown,
+        GaussTopEdge,
+        RootIQuad,
+        RootNyquist,
+        RootRaisedCosine,
+        RootRaisedCosineAlpha35,
+        Full26MHzBandwidth,
+        Variable200MHzBandwidth
+    }
+
+    /// <summary>How the receiver is set up for a vector signal analysis.</summary>
+    public class VsaSetup
+    {
+        public double CenterFreq { get; set; }
+
+        public double OffsetFreq { get; set; }
+
+        public SignalInput SignalInput { get; set; }
+
+        /// <summary>Power the front end is ranged for, in dBm.</summary>
+        public double InputPower { get; set; }
+
+        public double PeakToAverage { get; set; }
+
+        public double MixerLevelOffset { get; set; }
+
+        public bool IFBandWidthAutoMdoe { get; set; }
+
+        /// <summary>The noise source path is switched in.</summary>
+        public bool NoiseFigurePath { get; set; }
+    }
+
+    /// <summary>The receiver's trigger input for a vector signal analysis.</summary>
+    public class ReceiverTriggerInSetting
+    {
+        public bool VsaTrigEnable { get; set; }
+
+        public double VsaTriggerDelay { get; set; }
+
+        public TriggerSource VsaTriggerSelection { get; set; }
+
+        public double VsaTrigHoldOff { get; set; }
+
+        public double VsaTrigLevel { get; set; }
+
+        public TriggerSlope VsaTrigSlope { get; set; }
+    }
+
+    /// <summary>The receiver's channel filter.</summary>
+    public class RxChannleFilterSetting
+    {
+        public RxChannleFilterSetting(ChannelFilterShapeEnum shape, double bandwidth, double alpha)
+        {
+            Shape = shape;
+            Bandwidth = bandwidth;
+            Alpha = alpha;
+        }
+
+        public ChannelFilterShapeEnum Shape { get; private set; }
+
+        public double Bandwidth { get; private set; }
+
+        public double Alpha { get; private set; }
+    }
+
+    /// <summary>A power acquisition: the power in the channel filter, measured over AcquisitionTime.</summary>
+    public class PwrAcqSetting
+    {
+        public PwrAcqSetting(RxChannleFilterSetting channelFilter, double acquisitionBW, double acquisitionTime)
+        {
+            ChannelFilter = channelFilter;
+            AcquisitionBW = acquisitionBW;
+            AcquisitionTime = acquisitionTime;
+        }
+
+        public RxChannleFilterSetting ChannelFilter { get; private set; }
+
+        public double AcquisitionBW { get; private set; }
+
+        public double AcquisitionTime { get; private set; }
+    }
+
+    /// <summary>Settings a power acquisition resolves to: Samples I/Q pairs decimated by Decimation to AcquisitionPoints.</summary>
+    public struct PowAcqResolvedSettings
+    {
+        public double AcquisitionBW;
+        public double AcquisitionTime;
+        public int AcquisitionPoints;
+        public double SampleRate;
+        public int Samples;
+        public int Decimation;
+        public FilterShapeSelect ChanFilterShape;
+        public double ChanFilterBW;
+        public double ChanFilterAlpha;
+    }
+}
