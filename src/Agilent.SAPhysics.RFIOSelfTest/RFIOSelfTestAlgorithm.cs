@@ -9,20 +9,14 @@ using Agilent.SAPhysics.CRFSPlay;
 using Agilent.SAPhysics.ListSequence;
 using Agilent.SAPhysics.CapturePlayback;
 using Agilent.SAPhysics.IQPairs;
-using Agilent.SAPhysics.PowerMeasurement;
-using Agilent.SAPhysics.RFIOSelfTestControl;
 using Agilent.SAPhysics.ResourceLock;
-using Agilent.SAPhysics.RfioSelfTest.IfTestV3;
 using Agilent.ObtPhysics;
 using HADS;
 using System.Timers;
 using System.Threading;
 using System.Management;
-using Agilent.SAPhysics.RfioSelfTest.Dialogs;
-using Agilent.Physics.AbortHandler;
 using System.Runtime.InteropServices;
 using System.Text;
-using SA.Logging;
 using System.Runtime.Remoting.Messaging;
 
 
@@ -151,6 +145,7 @@ namespace Agilent.SAPhysics.RFIOSelfTest
                 m_RFIOSelfTestUtils.WriteCurrentTestResultString();
                 m_Outputs.SetIsTestFail(selfTestFailed);
                 m_Outputs.setInformation(RetrieveErrorInfo());
+                m_RFIOSelfTestUtils.CloseLogFile();
             }
         }
 
@@ -250,7 +245,7 @@ namespace Agilent.SAPhysics.RFIOSelfTest
                     pwrSettings.AppendFormat("Freq{0, -2} ", freqDouble);
                     pwrSettings.AppendFormat("Pwr(dBm):{0, -5:0.0}", srcPowerListCanditateArr[idx]);
 
-                    selfTestFailed |= m_RFIOSelfTestUtils.CheckLimit(pwrSettings.ToString(), measuredPowerListArr[measurementIdx] + totalPowerLoss, srcPowerListCanditateArr[idx] - 13.5, srcPowerListCanditateArr[idx] + 13.5);
+                    selfTestFailed |= m_RFIOSelfTestUtils.CheckLimit(pwrSettings.ToString(), measuredPowerListArr[measurementIdx] - totalPowerLoss, srcPowerListCanditateArr[idx] - 13.5, srcPowerListCanditateArr[idx] + 13.5);
                     measurementIdx++;
                 }
 
@@ -580,7 +575,7 @@ namespace Agilent.SAPhysics.RFIOSelfTest
                         religionStringList.AppendFormat("{0}/", srcAmp);
                         religionStringList.AppendFormat("{0}/", freqHz / 1e6);
                             
-                        selfTestFailed |= m_RFIOSelfTestUtils.CheckLimit(religionStringList.ToString(), measuredPower + totalPowerLoss, srcPowerArray[srcPwrIdx] - 13.5, srcPowerArray[srcPwrIdx] + 13.5);
+                        selfTestFailed |= m_RFIOSelfTestUtils.CheckLimit(religionStringList.ToString(), measuredPower - totalPowerLoss, srcPowerArray[srcPwrIdx] - 13.5, srcPowerArray[srcPwrIdx] + 13.5);
                     }
 
                     if (mesurementResult == false)

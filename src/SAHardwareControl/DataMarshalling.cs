@@ -70,6 +70,11 @@ namespace Agilent.SAPhysics.DataMarshalling
             m_ClientBuffers.RemoveAt(index);
         }
 
+        public void ClearBuffers()
+        {
+            m_ClientBuffers.Clear();
+        }
+
         public void FireDataConsumed(DataConsumedEventArgs args)
         {
             DataConsumedEventHandler dataConsumed = DataConsumed;

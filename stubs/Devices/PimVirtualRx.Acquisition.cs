@@ -1,8 +1,9 @@
 // Stand-in for the simulated receiver module driver (PimVirtualRx), its acquisition part: I/Q, ADC and
 // list sequence acquisitions and the capture memory they are stored in. Every sample is measured from the
 // simulated instrument's input (SimulatedInstrument). Acquisitions take their real time (points times
-// sample period, steps plus their recovery) and end early when their abort handler is raised. Triggers
-// are not simulated: every acquisition starts when it is armed.
+// sample period, steps plus their recovery) and end early when their abort handler is raised. Trigger
+// inputs are not simulated: every acquisition starts when it is armed. A list sequence step with its
+// internal trigger output on triggers the source as the step starts.
 using System;
 using System.Diagnostics;
 using System.Threading;
@@ -213,6 +214,10 @@ namespace Agilent.ObtPhysics
             {
                 SacqListSeqAcqConfig step = config.Acquisitions[i];
                 SacqListSeqAcqResult stepResult = result.Acquisitions[i];
+                if (step.InternalTriggerOutput && SimulatedInstrument.SourceTriggerIn != null)
+                {
+                    SimulatedInstrument.SourceTriggerIn();
+                }
                 if (!WaitUntil(stepStart + step.AcquisitionTime, abortHandler))
                 {
                     return SacqReturnCODE.ERR_SACQ_ABORTED;

@@ -32,11 +32,12 @@ namespace Agilent.ObtPhysics
 
         public IMpa Mpa { get; set; }
 
-        /// <summary>The source starts with its RF output off.</summary>
+        /// <summary>The source starts with its RF output off; its trigger input is connected.</summary>
         public override void Initialize()
         {
             base.Initialize();
             SetOutput(m_Frequency, m_Level, false);
+            SimulatedInstrument.SourceTriggerIn = SwTrigger;
         }
 
         public override void Shutdown()
@@ -66,7 +67,7 @@ namespace Agilent.ObtPhysics
             m_Frequency = frequency;
             m_Level = level;
             m_RfOn = rfOn;
-            SimulatedInstrument.SetSourceOutput(frequency, level, rfOn);
+            SimulatedInstrument.SetSourceOutput(frequency, level, rfOn && !RfOutputFault);
         }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the RF path of the instrument: the simulated source's output reaches the simulated
 // receiver's input through a loopback that loses 18 dB, over a noise floor of -150 dBm/Hz. The source
-// sets the output; the receiver computes what it measures from it.
+// sets the output; the receiver computes what it measures from it. The receiver's internal trigger
+// output reaches the source's trigger input.
 using System;
 
 namespace Agilent.ObtPhysics.Simulation
@@ -34,6 +35,9 @@ namespace Agilent.ObtPhysics.Simulation
         public static double SourceLevel { get { lock (sm_Lock) { return sm_SourceLevel; } } }
 
         public static bool SourceRfOn { get { lock (sm_Lock) { return sm_SourceRfOn; } } }
+
+        /// <summary>The source's trigger input, which the receiver's internal trigger output reaches.</summary>
+        public static Action SourceTriggerIn { get; set; }
 
         /// <summary>The source's output power at a frequency: its level when on and tuned there (within 1 kHz), else -200 dBm.</summary>
         public static double SourcePowerAt(double frequency)

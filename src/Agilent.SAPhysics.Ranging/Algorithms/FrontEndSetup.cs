@@ -6,6 +6,8 @@ namespace Agilent.SAPhysics.PowerRanging
     public enum PowerRangingMode
     {
         AutoMode,
+        ExpandedDynamicRange = AutoMode,
+        BestDynamicRange = AutoMode,
         ManualMode
     }
 

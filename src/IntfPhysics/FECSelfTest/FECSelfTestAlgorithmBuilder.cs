@@ -1,6 +1,5 @@
 using System.Collections;
 using Agilent.Physics;
-using Agilent.PhysicsServices;
 
 namespace Agilent.SAPhysics.FECSelfTest
 {

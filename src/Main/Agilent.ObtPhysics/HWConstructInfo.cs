@@ -16,7 +16,9 @@ namespace Agilent.ObtPhysics
     /// <summary>Kind of frequency reference a status report is about.</summary>
     public enum FrequencyReferenceType
     {
-        FrequencyReferenceDefault
+        FrequencyReferenceDefault,
+        Internal = FrequencyReferenceDefault,
+        InternalFrontPanel = FrequencyReferenceDefault
     }
 
     /// <summary>Registry settings of the physics.</summary>

@@ -9,10 +9,8 @@ using System.Runtime.Remoting.Messaging;
 using System.Net.Sockets;
 
 using Agilent.Physics;
-using Agilent.Physics.ResourceIDManagement;
 
 using Agilent.Physics.Logging;
-using Agilent.PhysicsServices;
 using Agilent.SAPhysics.ResourceLock;
 using Agilent.SAPhysics.CRFSPlay;
 using Agilent.SAPhysics.CapturePlayback;
@@ -249,7 +247,7 @@ namespace Agilent.SAPhysics.FECSelfTest
                     sb.AppendFormat("Freq{0, -10} ", curFreq);
                     sb.AppendFormat("Pwr(dBm):{0, -5:0.0}", srcPowerArray[i]);
                     
-                    testfailed |= m_FECSelfTestUtils.CheckLimit(sb.ToString(), measuredPower[index] + 
+                    testfailed |= m_FECSelfTestUtils.CheckLimit(sb.ToString(), measuredPower[index] - 
                         peakToRms, srcPowerArray[i] - 15, srcPowerArray[i] + 15);
                     index++;
                 }

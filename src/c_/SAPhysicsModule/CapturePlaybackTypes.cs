@@ -221,6 +221,30 @@ namespace Agilent.SAPhysics.CapturePlayback
             set { m_Parameters.ResourceHandle = value; }
         }
 
+        public Guid CaptureID
+        {
+            get { return m_Parameters.CaptureID; }
+            set { m_Parameters.CaptureID = value; }
+        }
+
+        public int Channel
+        {
+            get { return m_Parameters.Channel; }
+            set { m_Parameters.Channel = value; }
+        }
+
+        public long Offset
+        {
+            get { return m_Parameters.Offset; }
+            set { m_Parameters.Offset = value; }
+        }
+
+        public long Length
+        {
+            get { return m_Parameters.Length; }
+            set { m_Parameters.Length = value; }
+        }
+
         public DataMarshallingObject DataMarshallingObject
         {
             get { return m_Parameters.DataMarshallingObject; }

@@ -1,6 +1,5 @@
 using System.Collections;
 using Agilent.Physics;
-using Agilent.Physics.AcqFrontEnd;
 using Agilent.Physics.Logging;
 using Agilent.SAPhysics;
 

@@ -160,6 +160,11 @@ namespace Agilent.SAPhysics.RFIOSelfTest
 
 		public void WriteCurrentTestResultString ()
 		{
+			if (m_StreamWriter == null)
+			{
+				return;
+			}
+
 			// write to both detailed log and current result
 			m_StreamWriter.Write ( m_ResultSb.ToString() );
 			m_StreamWriter.Flush ( );

@@ -9,8 +9,8 @@ namespace Agilent.SAPhysics.ResourceLock
     {
         HadsHW,
         ListSequence,
-        RFPath,
-        AmplitudeSourceLock,
+        RFPath = ListSequence,
+        AmplitudeSourceLock = ListSequence,
         CRFSource,
         Source,
         DigitizerSegmentedMemory,
@@ -114,5 +114,10 @@ namespace Agilent.SAPhysics.ResourceLock
         void RemoveCompleteEventHandler(CompleteEventHandler handler, Guid guid);
         void AddPollingEventHandler(PollingEventHandler handler, Guid guid);
         void RemovePollingEventHandler(PollingEventHandler handler, Guid guid);
+    }
+
+    /// <summary>A client's ResourceLock request.</summary>
+    public partial class ResourceLockRequest
+    {
     }
 }

@@ -4,6 +4,8 @@ namespace Agilent.Physics
 	public enum IFTypes
 	{
 		ZIF,
+		I_Q = ZIF,
+		IQ = ZIF,
 		IF0_5p25,
 		IF1_40p8,
 		IF1_64p8,
@@ -64,19 +66,31 @@ namespace Agilent.Physics
 	public enum TriggerOutType
 	{
 		Normal,
+		PositiveTTL = Normal,
+		InternalTuning = Normal,
 		Idle,
 		Source
 	}
 
 	public enum PreAmpMode
 	{
-		Unknown
+		Unknown,
+		Auto,
+		Normal
 	}
 
 	/// <summary>Input port of the receiver.</summary>
 	public enum SignalInput
 	{
-		Unknown
+		Unknown,
+		RFIn,
+		RFIO
+	}
+
+	/// <summary>Input of the external switch box the receiver takes its signal from.</summary>
+	public enum ExternalSignalInput
+	{
+		InvalidEnumValue
 	}
 }
 
@@ -85,6 +99,7 @@ namespace Agilent.Physics.DataSource
 	/// <summary>Where an acquisition's data come from; Local is the receiver itself.</summary>
 	public enum LocationType
 	{
-		Local
+		Local,
+		Memory = Local
 	}
 }

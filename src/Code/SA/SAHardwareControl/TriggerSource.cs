@@ -6,10 +6,12 @@ namespace Agilent.Physics
 		None,
 		FreeRun = None,
 		Immediate = None,
+		ImmediateMode = None,
 		RFCPB,
 		SweepFrame,
 		SyncTriggerControlSweep,
 		HWTriggerIn,
+		External1 = HWTriggerIn,
 		OpSiteHWTriggerIn
 	}
 }

@@ -7,13 +7,21 @@ using Agilent.SAPhysics.PowerRanging;
 
 namespace Agilent.SAPhysics.IQPairs
 {
-    /// <summary>Format of the I/Q data: doubles, floats, the client's buffers, or the ADC's samples.</summary>
+    /// <summary>Format of the I/Q data: doubles (also named IQPairsDouble), floats, the client's buffers, or the ADC's samples.</summary>
     public enum DataFormat
     {
         Complex64,
+        IQPairsDouble = Complex64,
         Complex32,
         ClientSideBuffers,
         ADCDirect
+    }
+
+    /// <summary>Whether the receiver filters ahead of its digitizer.</summary>
+    public enum PreFilterEnable
+    {
+        Auto,
+        PreFilterFiltered
     }
 
     /// <summary>One element of a hardware accelerated list I/Q acquisition.</summary>
@@ -390,5 +398,51 @@ namespace Agilent.SAPhysics.IQPairs
     {
         void AddWaitingToArmTriggerEventHandler(WaitingToArmTriggerEventHandler handler, Guid guid);
         void RemoveWaitingToArmTriggerEventHandler(WaitingToArmTriggerEventHandler handler, Guid guid);
+    }
+
+    /// <summary>
+    /// A client's IQPairs request: its parameters, set through the request's properties; a new request acquires
+    /// 1 ms at an IF bandwidth of 1 MHz. The settings this version's IQPairs does not take are kept by the request only.
+    /// </summary>
+    public partial class IQPairsRequest
+    {
+        private readonly IQPairsParameters m_Parameters = new IQPairsParameters { IFBW = 1e6, AcquisitionTime = 1e-3 };
+
+        public IQPairsParameters PhysicsParameters
+        {
+            get { return m_Parameters; }
+        }
+
+        public LocationType DataSourceLocationType
+        {
+            get { return m_Parameters.DataSourceLocationType; }
+            set { m_Parameters.DataSourceLocationType = value; }
+        }
+
+        public double CenterFrequency
+        {
+            get { return m_Parameters.CenterFrequency; }
+            set { m_Parameters.CenterFrequency = value; }
+        }
+
+        public bool UseExternalSwitchBox
+        {
+            get { return m_Parameters.UseExternalSwitchBox; }
+            set { m_Parameters.UseExternalSwitchBox = value; }
+        }
+
+        public DataFormat DataFormat
+        {
+            get { return m_Parameters.DataFormat; }
+            set { m_Parameters.DataFormat = value; }
+        }
+
+        public bool IQAccuracyMode { get; set; }
+
+        public SignalInput SignalInput { get; set; }
+
+        public bool AutoFeGainMode { get; set; }
+
+        public ExternalSignalInput ExternalRxInSwitch { get; set; }
     }
 }

@@ -1,22 +1,27 @@
 using System;
 using Agilent.ObtPhysics;
 using Agilent.Physics;
+using Agilent.SAPhysics.CRFSPlay;
 using Agilent.SAPhysics.DataMarshalling;
 using Agilent.SAPhysics.PowerRanging;
 
 namespace Agilent.SAPhysics.ListSequence
 {
-    /// <summary>What a step captures.</summary>
+    /// <summary>What a step captures. Versions name the capture with power accumulations Time and Rect.</summary>
     public enum CaptureType
     {
         Normal,
-        PowerAccumulation
+        PowerAccumulation,
+        Time = PowerAccumulation,
+        Rect = PowerAccumulation
     }
 
     public enum ChannelFilterShapeEnum
     {
         NoFilter,
-        USERFILTER
+        USERFILTER,
+        Flat,
+        Gaussian
     }
 
     /// <summary>Channels of a list sequence capture: Minimum holds nothing, Operational the step's I/Q.</summary>
@@ -118,6 +123,13 @@ namespace Agilent.SAPhysics.ListSequence
         public bool ElecAttBypass { get; set; }
 
         public SignalInput SignalInput { get; set; }
+
+        public double AutoFeGain { get; set; }
+
+        public double TriggerHoldoff { get; set; }
+
+        /// <summary>The source port the step's signal comes from.</summary>
+        public CRFSourceRFIO SourceOutput { get; set; }
     }
 
     /// <summary>One power accumulation of a step: the mean power over PowerAccTime from PowerAccDelay on.</summary>
@@ -416,5 +428,73 @@ namespace Agilent.SAPhysics.ListSequence
         void RemoveWaitForTriggerEventHandler(WaitForTriggerEventHandler handler, Guid guid);
         void AddWaitingToArmTriggerEventHandler(WaitingToArmTriggerEventHandler handler, Guid guid);
         void RemoveWaitingToArmTriggerEventHandler(WaitingToArmTriggerEventHandler handler, Guid guid);
+    }
+
+    /// <summary>
+    /// A client's ListSequence request: its parameters, set through the request's properties. The settings
+    /// this version's ListSequence does not take are kept by the request only.
+    /// </summary>
+    public partial class ListSequenceRequest
+    {
+        private readonly ListSequenceParameters m_Parameters = new ListSequenceParameters { DataMarshallingObject = new DataMarshallingObject() };
+
+        public ListSequenceParameters PhysicsParameters
+        {
+            get { return m_Parameters; }
+        }
+
+        public int NumAcquisitions
+        {
+            get { return m_Parameters.NumAcquisitions; }
+            set { m_Parameters.NumAcquisitions = value; }
+        }
+
+        public ListSequenceAcquisitionInfo[] ListSequenceAcquisitionInfo
+        {
+            get { return m_Parameters.ListSequenceAcquisitionInfo; }
+            set { m_Parameters.ListSequenceAcquisitionInfo = value; }
+        }
+
+        public DataMarshallingObject DataMarshallingObject
+        {
+            get { return m_Parameters.DataMarshallingObject; }
+            set { m_Parameters.DataMarshallingObject = value; }
+        }
+
+        public Guid ResourceHandle
+        {
+            get { return m_Parameters.ResourceHandle; }
+            set { m_Parameters.ResourceHandle = value; }
+        }
+
+        public FrequencyReferenceType FrequencyReferenceSource
+        {
+            get { return m_Parameters.FrequencyReferenceSource; }
+            set { m_Parameters.FrequencyReferenceSource = value; }
+        }
+
+        public bool UseExternalSwitchBox
+        {
+            get { return m_Parameters.UseExternalSwitchBox; }
+            set { m_Parameters.UseExternalSwitchBox = value; }
+        }
+
+        public bool DCCoupled { get; set; }
+
+        public IFTypes IFType { get; set; }
+
+        public bool IFWideMax { get; set; }
+
+        public bool MechanicalAttenuatorBypass { get; set; }
+
+        public double MechAttenuation { get; set; }
+
+        public IQPairs.PreFilterEnable PreFilterEnable { get; set; }
+
+        public SignalInput SignalInput { get; set; }
+
+        public bool UsePreselector { get; set; }
+
+        public bool AutoFeGainMode { get; set; }
     }
 }
