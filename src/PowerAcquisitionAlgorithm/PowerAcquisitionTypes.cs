@@ -290,9 +290,4 @@ namespace Agilent.Physics
     public enum ExternalReferenceLockBWType
     {
     }
-
-    /// <summary>Input of an external switch box in front of the receiver.</summary>
-    public enum ExternalSignalInput
-    {
-    }
 }

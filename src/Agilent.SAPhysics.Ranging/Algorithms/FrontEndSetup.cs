@@ -7,6 +7,8 @@ namespace Agilent.SAPhysics.PowerRanging
     {
         AutoMode,
         Optimize = AutoMode,
+        ExpandedDynamicRange = AutoMode,
+        BestDynamicRange = AutoMode,
         ManualMode,
         Manual = ManualMode
     }

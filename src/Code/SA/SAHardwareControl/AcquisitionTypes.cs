@@ -4,6 +4,8 @@ namespace Agilent.Physics
 	public enum IFTypes
 	{
 		ZIF,
+		I_Q = ZIF,
+		IQ = ZIF,
 		IF0_5p25,
 		IF1_40p8,
 		IF1_64p8,
@@ -64,13 +66,17 @@ namespace Agilent.Physics
 	public enum TriggerOutType
 	{
 		Normal,
+		PositiveTTL = Normal,
+		InternalTuning = Normal,
 		Idle,
 		Source
 	}
 
 	public enum PreAmpMode
 	{
-		Unknown
+		Unknown,
+		Auto,
+		Normal
 	}
 
 	/// <summary>Shape of the receiver's channel filter.</summary>
@@ -78,6 +84,8 @@ namespace Agilent.Physics
 	{
 		NoFilter,
 		USERFILTER,
+		Flat,
+		Gaussian,
 		ChannelFilterUnknown,
 		ChannelFilterGaussTop,
 		ChannelFilterIQuad,
@@ -93,7 +101,15 @@ namespace Agilent.Physics
 	{
 		Unknown,
 		RF,
-		Millimeter
+		Millimeter,
+		RFIn,
+		RFIO
+	}
+
+	/// <summary>Input of the external switch box the receiver takes its signal from.</summary>
+	public enum ExternalSignalInput
+	{
+		InvalidEnumValue
 	}
 
 	/// <summary>Where an acquisition's data come from and how simulated data are made.</summary>
@@ -103,7 +119,8 @@ namespace Agilent.Physics
 		public enum LocationType
 		{
 			Local,
-			Real = Local
+			Real = Local,
+			Memory = Local
 		}
 
 		/// <summary>How data of a simulated data source are made.</summary>
