@@ -35,6 +35,27 @@ namespace HADS.SigAcq
 
         /// <summary>The noise source path is switched in.</summary>
         public bool NoiseFigurePath { get; set; }
+
+        public OptimizationMode OptimizationMode { get; set; }
+
+        public IFTypes IfFilter { get; set; }
+
+        /// <summary>The setup only changes what differs from the receiver's last one.</summary>
+        public bool ApplyOptimize { get; set; }
+
+        public object Clone()
+        {
+            return MemberwiseClone();
+        }
+
+        /// <summary>True when every setting equals the other's.</summary>
+        public bool EqualsAll(VsaSetup other)
+        {
+            return other != null && CenterFreq == other.CenterFreq && OffsetFreq == other.OffsetFreq && SignalInput == other.SignalInput &&
+                   InputPower == other.InputPower && PeakToAverage == other.PeakToAverage && MixerLevelOffset == other.MixerLevelOffset &&
+                   IFBandWidthAutoMdoe == other.IFBandWidthAutoMdoe && NoiseFigurePath == other.NoiseFigurePath &&
+                   OptimizationMode == other.OptimizationMode && IfFilter == other.IfFilter;
+        }
     }
 
     /// <summary>The receiver's trigger input for a vector signal analysis.</summary>
@@ -51,6 +72,38 @@ namespace HADS.SigAcq
         public double VsaTrigLevel { get; set; }
 
         public TriggerSlope VsaTrigSlope { get; set; }
+
+        public TriggerTermination VsaTrigTermination { get; set; }
+
+        public double VsaTrigTimeout { get; set; }
+
+        public TriggerTimeoutMode VsaTrigTimeoutMode { get; set; }
+
+        public TriggerInputMode VsaTrigType { get; set; }
+
+        public TriggerRoute VsaTrigRouteOutDestination { get; set; }
+
+        public TriggerRoute VsaTrigRouteInSource { get; set; }
+
+        public object Clone()
+        {
+            return MemberwiseClone();
+        }
+
+        public override bool Equals(object obj)
+        {
+            ReceiverTriggerInSetting other = obj as ReceiverTriggerInSetting;
+            return other != null && VsaTrigEnable == other.VsaTrigEnable && VsaTriggerDelay == other.VsaTriggerDelay &&
+                   VsaTriggerSelection == other.VsaTriggerSelection && VsaTrigHoldOff == other.VsaTrigHoldOff && VsaTrigLevel == other.VsaTrigLevel &&
+                   VsaTrigSlope == other.VsaTrigSlope && VsaTrigTermination == other.VsaTrigTermination && VsaTrigTimeout == other.VsaTrigTimeout &&
+                   VsaTrigTimeoutMode == other.VsaTrigTimeoutMode && VsaTrigType == other.VsaTrigType &&
+                   VsaTrigRouteOutDestination == other.VsaTrigRouteOutDestination && VsaTrigRouteInSource == other.VsaTrigRouteInSource;
+        }
+
+        public override int GetHashCode()
+        {
+            return VsaTriggerSelection.GetHashCode() ^ VsaTriggerDelay.GetHashCode();
+        }
     }
 
     /// <summary>The receiver's channel filter.</summary>

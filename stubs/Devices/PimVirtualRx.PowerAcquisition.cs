@@ -30,20 +30,24 @@ namespace Agilent.ObtPhysics
         {
         }
 
-        /// <summary>Tunes to the setup's frequency; the simulated front end is not ranged, and triggers are not simulated.</summary>
+        /// <summary>Tunes to the setup's frequency and keeps the setup; the simulated front end is not ranged, and triggers are not simulated.</summary>
         public void SetupVsa(VsaSetup setup, ReceiverTriggerInSetting triggerIn)
         {
             m_TestFrequency = setup.CenterFreq + setup.OffsetFreq;
+            m_VsaSetup = setup;
+            m_VsaTriggerIn = triggerIn;
         }
 
-        /// <summary>The simulated receiver keeps its settings in memory as they are made; there is nothing more to save.</summary>
+        /// <summary>Keeps the frequency and the acquisition settings for RecallAcquisitionStates.</summary>
         public void SaveAcquisitionStates()
         {
+            m_SavedAcquisitionStates = Tuple.Create(m_TestFrequency, m_PwrAcqSetting, m_FftSetting, m_SpecSetting, m_AcquisitionTime);
         }
 
         public void ConfigurePowerAcquisition(PwrAcqSetting setting)
         {
             m_PwrAcqSetting = setting;
+            m_AcquisitionTime = setting.AcquisitionTime;
         }
 
         public void SetTestFreq(double frequency, double offset, bool useOffset)
@@ -65,10 +69,10 @@ namespace Agilent.ObtPhysics
             return !abortHandler.abortRequested();
         }
 
-        /// <summary>The power acquisition is done its acquisition time after the arm.</summary>
+        /// <summary>The power (or FFT, I/Q, spectrum) acquisition is done its acquisition time after the arm.</summary>
         public bool WaitDone(bool wait, TriggerTimeoutMode timeoutMode, double timeout, AbortHandler abortHandler)
         {
-            double acquisitionTime = m_PwrAcqSetting.AcquisitionTime;
+            double acquisitionTime = m_AcquisitionTime;
             return WaitUntil(Math.Min(acquisitionTime, timeout), abortHandler) && acquisitionTime <= timeout;
         }
 

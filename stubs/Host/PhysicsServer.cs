@@ -87,6 +87,7 @@ namespace Agilent.Physics
                     parameters.Algorithm = algorithm;
                     NewRequest?.Invoke(this, new NewRequestEventArgs(parameters));
                     algorithm.Execute(parameters);
+                    PhysicsAlgorithm.m_PreviousAlgorithm = algorithm;
                     algorithm.FireComplete();
                 }
             }

@@ -7,6 +7,7 @@ namespace Agilent.SAPhysics.PowerRanging
     {
         AutoMode,
         Optimize = AutoMode,
+        Optimized = AutoMode,
         ExpandedDynamicRange = AutoMode,
         BestDynamicRange = AutoMode,
         ManualMode,
