@@ -17,7 +17,7 @@ namespace Agilent.ObtPhysics
         /// <summary>The baseband power ranges from 0 down to -2 * MaxBasebandPower dB.</summary>
         public const double MaxBasebandPower = 15.0;
 
-        /// <summary>Sample rate of a waveform loaded from a file.</summary>
+        /// <summary>Sample rate of a waveform loaded without one (from a file, or through CRFSArbMemoryConfigure).</summary>
         public const double DefaultArbSampleRate = 100e6;
 
         private readonly Dictionary<string, double[]> m_ArbInfo = new Dictionary<string, double[]>();
@@ -155,10 +155,11 @@ namespace Agilent.ObtPhysics
         {
             lock (m_ArbReserved)
             {
+                byte[] data = ArbData(referenceName);
                 double[] info;
                 if (!m_ArbInfo.TryGetValue(referenceName, out info))
                 {
-                    throw new Exception("no ARB waveform " + referenceName);
+                    info = new[] { DefaultArbSampleRate, ArbRms(data), 1.0 };
                 }
                 sampleRate = info[0];
                 rmsValue = info[1];
