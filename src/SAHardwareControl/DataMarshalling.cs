@@ -17,6 +17,9 @@ namespace Agilent.SAPhysics.DataMarshalling
         public long DataOffset { get; set; }
 
         public long DataLength { get; set; }
+
+        /// <summary>The detector (1 to 3) whose spectrum the buffer takes.</summary>
+        public int Detector { get; set; }
     }
 
     public delegate void DataConsumedEventHandler(object sender, object args);

@@ -1,5 +1,6 @@
 using System;
 using Agilent.Physics;
+using Agilent.SAPhysics;
 using Agilent.SAPhysics.CapturePlayback;
 using Agilent.SAPhysics.DSPSignal;
 using Agilent.SAPhysics.ListSequence;
@@ -12,9 +13,11 @@ namespace HADS
     {
         ERR_SUCCESS,
         ERR_SACQ_OK = ERR_SUCCESS,
+        NO_ERROR = ERR_SUCCESS,
         ERR_SACQ_FAIL,
         ERR_ACQSTEPABORTED,
         ERR_SACQ_ABORTED = ERR_ACQSTEPABORTED,
+        EARLY_RETURN = ERR_ACQSTEPABORTED,
         ERR_TRIGGER_TIMEOUT
     }
 }
@@ -134,6 +137,38 @@ namespace HADS.SigAcq
         public TriggerSource TriggerType { get; set; }
 
         public double TriggerLevel { get; set; }
+
+        public double TriggerHoldoff { get; set; }
+
+        public double FramePeriod { get; set; }
+
+        public double FrameGlitchMaskLow { get; set; }
+
+        public double FrameGlitchMaskHigh { get; set; }
+
+        public PeriodTrigSyncSource FrameSyncMode { get; set; }
+
+        public bool ForceFrameTrigSync { get; set; }
+
+        public TriggerOutType Trigger1Output { get; set; }
+
+        public TriggerOutPolarity Trigger1OutputPolarity { get; set; }
+
+        /// <summary>True while the acquisition waits for its trigger.</summary>
+        public bool WaitingForTrigger { get; private set; }
+
+        /// <summary>True once the acquisition has been triggered.</summary>
+        public bool Triggered { get; private set; }
+
+        public void SignalWaitForTriggerState(bool waiting)
+        {
+            WaitingForTrigger = waiting;
+        }
+
+        public void SignalTriggeredState(bool triggered)
+        {
+            Triggered = triggered;
+        }
     }
 
     /// <summary>One step of a list sequence.</summary>

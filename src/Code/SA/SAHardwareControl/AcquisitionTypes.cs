@@ -80,11 +80,15 @@ namespace Agilent.Physics
 	}
 }
 
-namespace Agilent.Physics.DataSource
+namespace Agilent.Physics
 {
-	/// <summary>Where an acquisition's data come from; Local is the receiver itself.</summary>
-	public enum LocationType
+	public static class DataSource
 	{
-		Local
+		/// <summary>Where an acquisition's data come from; Local is the receiver itself.</summary>
+		public enum LocationType
+		{
+			Local,
+			Default = Local
+		}
 	}
 }

@@ -204,17 +204,24 @@ namespace Agilent.Physics
 	{
 		Average,
 		RMS,
+		Rms = RMS,
 		MaxPeak,
+		Maximum = MaxPeak,
 		MinPeak,
+		Minimum = MinPeak,
 		RosenFell,
-		Sample
+		Normal = RosenFell,
+		Sample,
+		Align
 	}
 
 	/// <summary>Averaging scales of the video filter.</summary>
 	public enum VBWAverageType
 	{
 		Log,
+		LOG = Log,
 		RMS,
-		Voltage
+		Voltage,
+		SCALAR = Voltage
 	}
 }

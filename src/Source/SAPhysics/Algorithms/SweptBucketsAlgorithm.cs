@@ -3,13 +3,7 @@ using System.Collections;
 using System.Diagnostics;
 using System.Runtime.Remoting.Messaging;
 using Agilent.Physics;
-using Agilent.Physics.HAL;
-using Agilent.Physics.HAL.Interfaces;
-using Agilent.Physics.HAL.Interfaces.DataProcessors;
-using Agilent.Physics.HAL.Interfaces.TriggerControls;
-using Agilent.Physics.HAL.Interfaces.SensorControls;
 using Agilent.Physics.Logging;
-using Agilent.PhysicsServices;
 using Agilent.SAPhysics;
 using Agilent.SAPhysics.DSPSignal;
 

@@ -1,9 +1,5 @@
 using System.Collections;
 using Agilent.Physics;
-using Agilent.Physics.HAL;
-using Agilent.Physics.HAL.Interfaces;
-using Agilent.Physics.HAL.Interfaces.DataProcessors;
-using Agilent.Physics.HAL.Interfaces.TriggerControls;
 using Agilent.Physics.Logging;
 
 namespace Agilent.SAPhysics.SweptBuckets

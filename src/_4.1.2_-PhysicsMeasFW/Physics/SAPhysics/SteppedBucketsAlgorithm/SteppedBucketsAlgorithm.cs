@@ -646,6 +646,8 @@ namespace Agilent.SAPhysics.SteppedBuckets
 
         private void SetOutputBuffers(Agilent.Physics.PhysicsResultEventArgs outputs)
         {
+            if (m_currentAbortHandler.abortRequested())
+                return;
             //Check the marshalling Requested
             switch (m_Inputs.DataFormat)
             {
@@ -1207,6 +1209,7 @@ namespace Agilent.SAPhysics.SteppedBuckets
             //create a default return code
             SacqReturnCODE returnCode = SacqReturnCODE.NO_ERROR;
             int NumDataPerIfDitherMode = m_ActualAcquisitionPoints;
+            m_Detector1BucketsProcessed = m_Inputs.DataAmount;
 
             #region setup the data collection engine - returning out on error
 
@@ -1383,6 +1386,8 @@ namespace Agilent.SAPhysics.SteppedBuckets
             double rr_rbw = m_ActualResolutionBW;	//[M-SweptSHLiHardware]add for compute actualResolutionBW
 
             m_Detector1BucketsProcessed = m_Inputs.DataAmount;//[M-SweptSHLiHardware] add for bucket rework
+            m_Detector2BucketsProcessed = m_Inputs.DataAmount;
+            m_Detector3BucketsProcessed = m_Inputs.DataAmount;
 
             // Setup Trigger Mode
             m_TrigConfig.TriggerType = m_Inputs.TriggerSource;

@@ -1,7 +1,7 @@
 using System;
 using Agilent.ObtPhysics;
 using Agilent.Physics;
-using Agilent.Physics.DataSource;
+using static Agilent.Physics.DataSource;
 using Agilent.SAPhysics.DataMarshalling;
 using Agilent.SAPhysics.PowerRanging;
 

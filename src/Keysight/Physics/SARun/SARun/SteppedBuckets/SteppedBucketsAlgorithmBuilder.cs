@@ -3,8 +3,6 @@ using System.Resources;
 
 using Agilent.Physics;
 using Agilent.SAPhysics;
-using Agilent.SAPhysics.Interfaces1;
-using Agilent.SAPhysics.Interfaces24_5;
 
 namespace Agilent.SAPhysics.SteppedBuckets
 {

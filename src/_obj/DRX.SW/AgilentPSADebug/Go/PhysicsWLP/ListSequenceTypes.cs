@@ -4,6 +4,19 @@ using Agilent.Physics;
 using Agilent.SAPhysics.DataMarshalling;
 using Agilent.SAPhysics.PowerRanging;
 
+namespace Agilent.SAPhysics
+{
+    /// <summary>Shape of a channel filter, of the list sequence's steps and of the swept measurements' resolution filters.</summary>
+    public enum ChannelFilterShapeEnum
+    {
+        NoFilter,
+        USERFILTER,
+        RectangularGaussian,
+        RootRaisedCosine,
+        Rectangular
+    }
+}
+
 namespace Agilent.SAPhysics.ListSequence
 {
     /// <summary>What a step captures.</summary>
@@ -11,12 +24,6 @@ namespace Agilent.SAPhysics.ListSequence
     {
         Normal,
         PowerAccumulation
-    }
-
-    public enum ChannelFilterShapeEnum
-    {
-        NoFilter,
-        USERFILTER
     }
 
     /// <summary>Channels of a list sequence capture: Minimum holds nothing, Operational the step's I/Q.</summary>
