@@ -48,7 +48,7 @@ namespace SAHardwareControl.Tests
 
                     CompleteEventArgs floats = Playback(instrument, OperationEnum.Read, capture, handle, DataFormatEnum.DataFloat, 100, 500);
                     Assert.Equal(500, floats.DataLength);
-                    Assert.All(Enumerable.Range(0, 1000), k => Assert.Equal(doubles.Data[k], floats.DataFloat[k], 6));
+                    Assert.All(Enumerable.Range(0, 1000), k => Assert.Equal((float)doubles.Data[k], floats.DataFloat[k]));
 
                     float[] buffer = new float[1000];
                     DataMarshallingObject marshalling = new DataMarshallingObject();

@@ -273,14 +273,6 @@ namespace Agilent.SAPhysics.PowerAcquisition
 
 namespace Agilent.Physics
 {
-    /// <summary>Resolution bandwidth filter shapes.</summary>
-    public enum RBWType
-    {
-        GaussNoOverlap,
-        GaussOverlap,
-        CISPR
-    }
-
     /// <summary>Auxiliary IF output of the receiver.</summary>
     public enum AuxIFOutType
     {

@@ -91,9 +91,12 @@ namespace Agilent.Physics
 		ChannelFilterIQuad,
 		ChannelFilterRootNyquist,
 		ChannelFilterRootRaisedCosine,
+		RootRaisedCosine = ChannelFilterRootRaisedCosine,
 		ChannelFilterRootRaisedCosineAlpha35,
 		ChannelFilterFull26MHzBandwidth,
-		ChannelFilterVariable200MHzBandwidth
+		ChannelFilterVariable200MHzBandwidth,
+		RectangularGaussian,
+		Rectangular
 	}
 
 	/// <summary>Input port of the receiver.</summary>
@@ -120,7 +123,8 @@ namespace Agilent.Physics
 		{
 			Local,
 			Real = Local,
-			Memory = Local
+			Memory = Local,
+			Default = Local
 		}
 
 		/// <summary>How data of a simulated data source are made.</summary>
