@@ -53,8 +53,6 @@ namespace Agilent.SAPhysics.PowerAcquisition
 
         public VBWAverageType AverageDetectorType3 { get; set; }
 
-        public Guid RequestID { get; set; }
-
         public bool SetupOnly { get; set; }
 
         public SignalInput SignalInput { get; set; }

@@ -193,6 +193,7 @@ namespace Agilent.ObtPhysics
 
         public SacqReturnCODE StartSignalAcquisition(int acquisitionID, AbortHandler abortHandler)
         {
+            m_IQAbortRequested = false;
             m_AcquisitionClock.Restart();
             return SacqReturnCODE.ERR_SACQ_OK;
         }

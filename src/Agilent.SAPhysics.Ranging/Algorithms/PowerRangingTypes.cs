@@ -147,7 +147,7 @@ namespace Agilent.SAPhysics.PowerRanging
             get { return m_MinFrequency; }
         }
 
-        /// <summary>Attenuation in front of the input, with the offsets of the external amplitude corrections, in dB.</summary>
+        /// <summary>Attenuation in front of the input (ExternalLossData.ExternalAtten), in dB.</summary>
         public double ExternalAtten
         {
             get { return m_ExternalAtten; }

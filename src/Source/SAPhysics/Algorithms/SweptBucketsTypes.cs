@@ -6,7 +6,6 @@ namespace Agilent.SAPhysics.SweptBuckets
 	[Serializable]
 	public class SweptBucketsParameters : PhysicsParameters
 	{
-		public Guid RequestID { get; set; }
 	}
 
 	[Serializable]

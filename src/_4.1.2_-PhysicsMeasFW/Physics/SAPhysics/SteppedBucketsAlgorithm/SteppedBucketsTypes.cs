@@ -68,8 +68,6 @@ namespace Agilent.SAPhysics.SteppedBuckets
     [Serializable]
     public class SteppedBucketsParameters : PhysicsParameters
     {
-        public Guid RequestID { get; set; }
-
         public double CenterFrequency { get; set; }
 
         /// <summary>Frequency span; 0 measures power versus time at the center frequency.</summary>

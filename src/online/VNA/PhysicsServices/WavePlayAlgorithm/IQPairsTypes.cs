@@ -80,8 +80,6 @@ namespace Agilent.SAPhysics.IQPairs
 
         public LocationType DataSourceLocationType { get; set; }
 
-        public Guid RequestID { get; set; }
-
         public TriggerSource TriggerSource { get; set; }
 
         public TriggerOutType Trigger1Output { get; set; }
@@ -136,7 +134,6 @@ namespace Agilent.SAPhysics.IQPairs
         private double m_SampleInterval;
         private IFTypes m_ActualIFType;
         private double m_ActualPreFilterBW;
-        private Guid m_RequestID;
         private bool m_RealNumbers;
         private bool m_InvertedSpectrum;
         private bool m_ADCOverRange;
@@ -205,11 +202,6 @@ namespace Agilent.SAPhysics.IQPairs
         public double ActualPreFilterBW
         {
             get { return m_ActualPreFilterBW; }
-        }
-
-        public Guid RequestID
-        {
-            get { return m_RequestID; }
         }
 
         public bool RealNumbers
@@ -321,11 +313,6 @@ namespace Agilent.SAPhysics.IQPairs
         public void setActualPreFilterBW(double actualPreFilterBW)
         {
             m_ActualPreFilterBW = actualPreFilterBW;
-        }
-
-        public void SetRequestID(Guid requestID)
-        {
-            m_RequestID = requestID;
         }
 
         public void setRealNumbers(bool realNumbers)
