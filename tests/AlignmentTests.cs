@@ -5,7 +5,10 @@ using System.Linq;
 using Agilent.ObtPhysics;
 using Agilent.Physics;
 using Agilent.SAPhysics.Alignment;
+using Agilent.SAPhysics.PhysicsStatus;
 using Xunit;
+using CompleteEventArgs = Agilent.SAPhysics.Alignment.CompleteEventArgs;
+using Status = Agilent.SAPhysics.PhysicsStatus.CompleteEventArgs;
 
 namespace SAHardwareControl.Tests
 {
@@ -121,20 +124,23 @@ namespace SAHardwareControl.Tests
             {
                 IPhysicsAlignmentAlgorithm2 source = (IPhysicsAlignmentAlgorithm2)instrument.Server.GetAlignment("SourceLevel");
                 IPhysicsAlignmentAlgorithm2 factoryOnly = (IPhysicsAlignmentAlgorithm2)instrument.Server.GetAlignment("ReceiverFactoryFlatness");
-                double temperature = ((SimulatedModule)instrument.Hardware.GetSource()).ThermometerReading;
+                IPimDiagAccess module = (IPimDiagAccess)instrument.Hardware.GetSource();
+                double[] temperatures = module.GetListOfThermometers().Select(module.GetTemperatorSensorShadowValue).ToArray();
+                double first = temperatures[0], second = temperatures[1];
                 DateTime now = DateTime.Now;
-                Assert.True(source.AlignmentRequired(Stamp(now, temperature, temperature)));
-                Assert.False(factoryOnly.AlignmentRequired(Stamp(now.AddYears(2), temperature, temperature)));
+                Assert.True(source.AlignmentRequired(Stamp(now, temperatures)));
+                Assert.False(factoryOnly.AlignmentRequired(Stamp(now.AddYears(2), temperatures)));
 
                 Align(instrument, "SourceLevel");
-                Assert.False(source.AlignmentRequired(Stamp(now, temperature, temperature + 2.9)));
-                Assert.True(source.AlignmentRequired(Stamp(now.AddHours(25), temperature, temperature)));
-                Assert.True(source.AlignmentRequired(Stamp(now, temperature, temperature + 3.1)));
+                Assert.False(source.AlignmentRequired(instrument.Serve<Status>("PhysicsStatus", new PhysicsStatusParameters()).TimeTemperature));
+                Assert.False(source.AlignmentRequired(Stamp(now, first, second + 2.9)));
+                Assert.True(source.AlignmentRequired(Stamp(now.AddHours(25), temperatures)));
+                Assert.True(source.AlignmentRequired(Stamp(now, first, second + 3.1)));
 
                 source.ForceAutoAlignment();
-                Assert.True(source.AlignmentRequired(Stamp(now, temperature, temperature)));
+                Assert.True(source.AlignmentRequired(Stamp(now, temperatures)));
                 Align(instrument, "SourceLevel");
-                Assert.False(source.AlignmentRequired(Stamp(now, temperature, temperature)));
+                Assert.False(source.AlignmentRequired(Stamp(now, temperatures)));
             }
         }
     }

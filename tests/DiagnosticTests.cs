@@ -34,8 +34,7 @@ namespace SAHardwareControl.Tests
             using (Instrument instrument = Instrument.Simulated())
             {
                 TargetAssembly[] targets = AssemblyUpdate(instrument, Agilent.SAPhysics.AssemblyUpdate.CommandEnum.FIND).TargetAssemblies.Cast<TargetAssembly>().ToArray();
-                Assert.Equal(new[] { "60", "61", "70", "71", "98" }, targets.Select(t => t.TargetHardwareIdRev.Split('.')[0]));
-                Assert.Equal("61.A.01", targets[1].TargetHardwareIdRev);
+                Assert.Equal(new[] { "60.A.01", "61.A.01", "70.A.01", "71.A.01", "98.A.01" }, targets.Select(t => t.TargetHardwareIdRev));
                 Assert.Equal(new object[] { HwDeploymentType.Receiver, HwDeploymentType.Receiver, HwDeploymentType.Source, HwDeploymentType.Source, HwDeploymentType.MpaProxy },
                     targets.Select(t => t.TargetHw));
                 Assert.Equal("01.02.03.00", targets[1].TargetRevision);

@@ -1,6 +1,6 @@
 // Stand-in for the module drivers' alignments: a simulated module offers a few alignments (id, name, group,
 // setup number, how long and over how many degrees a run stays valid), runs them on request and keeps the
-// time and thermometer reading of each one's last successful run.
+// time and the reading of its thermometer at each one's last successful run.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,9 +13,6 @@ namespace Agilent.ObtPhysics
 
         private readonly Dictionary<int, KeyValuePair<DateTime, double>> m_LastAlignmentRuns = new Dictionary<int, KeyValuePair<DateTime, double>>();
         private AlignmentInstanceInformation[] m_Alignments;
-
-        /// <summary>The module's thermometer reading, in degC.</summary>
-        public double ThermometerReading { get; set; } = 35.0;
 
         /// <summary>A fault that makes every alignment of the module fail.</summary>
         public bool AlignmentFault { get; set; }
@@ -73,13 +70,15 @@ namespace Agilent.ObtPhysics
 
         public bool RunSingleAlignment(int calId, int setup)
         {
-            if (AlignmentFault || !GetAlignmentInfos(false).ContainsKey(calId))
+            AlignmentInstanceInformation alignment;
+            if (AlignmentFault || !GetAlignmentInfos(false).TryGetValue(calId, out alignment))
             {
                 return false;
             }
+            double temperature = GetTemperatorSensorShadowValue(GetListOfThermometers()[alignment.RefTemperatureIndex]);
             lock (m_LastAlignmentRuns)
             {
-                m_LastAlignmentRuns[calId] = new KeyValuePair<DateTime, double>(DateTime.Now, ThermometerReading);
+                m_LastAlignmentRuns[calId] = new KeyValuePair<DateTime, double>(DateTime.Now, temperature);
             }
             return true;
         }

@@ -1,9 +1,9 @@
 // Stand-in for the module drivers' diagnostic access (IPimDiagAccess): the simulated module's thermometers,
-// hardware statistics, FPGAs, cal files (working copy and flash), test points and latches, kept in memory.
+// hardware statistics, FPGAs, cal files (working copy and flash, in SimulatedCalFiles), test points and
+// latches, kept in memory.
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Agilent.ObtPhysics.Mpa;
 using Agilent.SAPhysics.PhysicsHardwareStatistics;
@@ -19,8 +19,6 @@ namespace Agilent.ObtPhysics
             { "+5V", 5.02 }, { "+3.3V", 3.31 }, { "+1.8V", 1.79 }, { "-12V", -11.96 }
         };
 
-        private readonly Dictionary<int, double[]> m_CalFiles = new Dictionary<int, double[]>();
-        private readonly Dictionary<int, double[]> m_StoredCalFiles = new Dictionary<int, double[]>();
         private Dictionary<string, SimulatedLatch> m_Latches;
         private Dictionary<string, double> m_Statistics = new Dictionary<string, double> { { "PowerOnHours", 0.0 }, { "PowerCycles", 1.0 } };
         private DateTime m_StatisticsSince = DateTime.Now;
@@ -136,10 +134,7 @@ namespace Agilent.ObtPhysics
             {
                 return false;
             }
-            if (!File.Exists(srcFile))
-            {
-                throw new FileNotFoundException("FPGA file not found", srcFile);
-            }
+            SimulatedCalFiles.CheckFpgaFile(srcFile);
             ProgrammedFpgaFiles[hardwareId] = srcFile;
             return true;
         }
@@ -161,84 +156,34 @@ namespace Agilent.ObtPhysics
             return ok;
         }
 
-        /// <summary>The file grows to hold the range.</summary>
         public bool SetCalFileRangeValue(int fileN, int startindex, int endindex, double[] value)
         {
-            if (fileN < 0 || startindex < 0 || endindex < startindex || value.Length < endindex - startindex)
-            {
-                return false;
-            }
-            double[] data;
-            if (!m_CalFiles.TryGetValue(fileN, out data) || data.Length < endindex)
-            {
-                double[] grown = new double[endindex];
-                if (data != null)
-                {
-                    Array.Copy(data, grown, data.Length);
-                }
-                m_CalFiles[fileN] = data = grown;
-            }
-            Array.Copy(value, 0, data, startindex, endindex - startindex);
-            return true;
+            return CalFiles.SetRange(fileN, startindex, endindex, value);
         }
 
-        /// <summary>Indexes never written read 0.</summary>
         public bool GetCalFileRangeValue(int fileN, int startindex, int endindex, out double[] value)
         {
-            value = new double[Math.Max(0, endindex - startindex)];
-            if (fileN < 0 || startindex < 0 || endindex < startindex)
-            {
-                return false;
-            }
-            double[] data;
-            if (m_CalFiles.TryGetValue(fileN, out data) && startindex < data.Length)
-            {
-                Array.Copy(data, startindex, value, 0, Math.Min(data.Length, endindex) - startindex);
-            }
-            return true;
+            return CalFiles.GetRange(fileN, startindex, endindex, out value);
         }
 
         public void ClearCalFile(int fileN)
         {
-            m_CalFiles.Remove(fileN);
+            CalFiles.Clear(fileN);
         }
 
-        /// <summary>Stores the cal file, overrides of its named values included, in flash.</summary>
         public void WriteCalFile(int fileN)
         {
-            ApplyCalOverrides(fileN);
-            double[] data;
-            if (m_CalFiles.TryGetValue(fileN, out data))
-            {
-                m_StoredCalFiles[fileN] = (double[])data.Clone();
-            }
-            else
-            {
-                m_StoredCalFiles.Remove(fileN);
-            }
+            CalFiles.Write(fileN);
         }
 
-        /// <summary>Loads the cal file from flash; the overrides of its named values go.</summary>
         public void ReadCalFile(int fileN)
         {
-            DropCalOverrides(fileN);
-            double[] data;
-            if (m_StoredCalFiles.TryGetValue(fileN, out data))
-            {
-                m_CalFiles[fileN] = (double[])data.Clone();
-            }
-            else
-            {
-                m_CalFiles.Remove(fileN);
-            }
+            CalFiles.Read(fileN);
         }
 
         public void ReloadCalData()
         {
-            foreach (int fileN in m_CalFiles.Keys.Union(m_StoredCalFiles.Keys).Union(Enumerable.Range(0, CalFileLayout.Length)).ToList())
-            {
-                ReadCalFile(fileN);
-            }
+            CalFiles.ReadAll();
         }
 
         #endregion

@@ -1,10 +1,9 @@
 // Stand-in for the E6618A multiport adapter driver instance (IMpaInitialize). It opens only for an
 // adapter plugged in on the simulated USB bus, and keeps the adapter's memory (EEPROM header, cal files,
-// latches, FPGA, corrections) per serial number, so a reconnected adapter shows what was written to it.
+// latches, FPGA, corrections).
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using Agilent.ObtPhysics.Simulation;
 
 namespace Agilent.ObtPhysics.Mpa
@@ -15,23 +14,13 @@ namespace Agilent.ObtPhysics.Mpa
         public const int FirstCalFile = 5500;
         public const int LastCalFile = 5999;
 
-        private class Memory
-        {
-            public string AssemblyHeader;
-            public string ChassisSerialNumber;
-            public string ChassisDescription;
-            public ushort FpgaVersion = 0x1203;
-            public readonly Dictionary<int, double[]> CalFiles = new Dictionary<int, double[]>();
-            public readonly Dictionary<int, double[]> StoredCalFiles = new Dictionary<int, double[]>();
-            public readonly Dictionary<int, int[]> Eeprom = new Dictionary<int, int[]>();
-            public readonly Dictionary<string, SimulatedLatch> Latches = new Dictionary<string, SimulatedLatch>();
-        }
-
-        private static readonly Dictionary<string, Memory> sm_Memories = new Dictionary<string, Memory>();
+        private const ushort FpgaVersion = 0x1203;
         private static readonly string[] sm_LatchNames = { "LoopbackSwitch", "RxPreamp", "TxPortSelect", "RxPortSelect" };
 
-        private Memory m_Memory;
-        private readonly Dictionary<string, double> m_CalOverrides = new Dictionary<string, double>();
+        private string m_AssemblyHeader;
+        private readonly SimulatedCalFiles m_CalFiles = new SimulatedCalFiles(new string[0][]);
+        private readonly Dictionary<int, int[]> m_Eeprom = new Dictionary<int, int[]>();
+        private readonly Dictionary<string, SimulatedLatch> m_Latches = new Dictionary<string, SimulatedLatch>();
         private Guid m_UsbDeviceInfoGUID = Guid.Empty;
         private double m_Temperature = 35.0;
 
@@ -40,14 +29,6 @@ namespace Agilent.ObtPhysics.Mpa
         public bool IsOpen { get; private set; }
         public List<ConstructionError> ConstructionErrorList { get; } = new List<ConstructionError>();
 
-        /// <summary>The last settings the physics made, as the adapter's hardware holds them.</summary>
-        public MpaTxResult[] TxSteps { get; private set; }
-        public int[] RxInputs { get; private set; }
-        public MpaPreampLevel[] RxPreampLevels { get; private set; }
-        public double[] RxTriggerLevels { get; private set; }
-        public bool TddTx { get; private set; }
-        public string LastFpgaFile { get; private set; }
-        public int DebugLevel { get; private set; }
         public double CompensationTemperature { get; private set; }
 
         public bool Open(uint usbID, string serialNumber)
@@ -56,18 +37,10 @@ namespace Agilent.ObtPhysics.Mpa
             {
                 return false;
             }
-            lock (sm_Memories)
+            m_AssemblyHeader = "98,A.01,E6618A," + serialNumber + ",0,,Multiport Adapter,-,-";
+            foreach (string name in sm_LatchNames)
             {
-                if (!sm_Memories.TryGetValue(serialNumber, out m_Memory))
-                {
-                    m_Memory = new Memory();
-                    m_Memory.AssemblyHeader = "98,A.01,E6618A," + serialNumber + ",0,,Multiport Adapter,-,-";
-                    foreach (string name in sm_LatchNames)
-                    {
-                        m_Memory.Latches["RFIO8 " + name] = new SimulatedLatch(1);
-                    }
-                    sm_Memories[serialNumber] = m_Memory;
-                }
+                m_Latches["RFIO8 " + name] = new SimulatedLatch(1);
             }
             UsbID = usbID;
             SerialNumber = serialNumber;
@@ -103,13 +76,13 @@ namespace Agilent.ObtPhysics.Mpa
 
         public bool SetAssemblyHeader(string headerString)
         {
-            m_Memory.AssemblyHeader = headerString;
+            m_AssemblyHeader = headerString;
             return true;
         }
 
         public bool GetAssemblyHeader(out string headerString)
         {
-            headerString = m_Memory.AssemblyHeader;
+            headerString = m_AssemblyHeader;
             return true;
         }
 
@@ -120,44 +93,30 @@ namespace Agilent.ObtPhysics.Mpa
 
         public bool SetChassisID(ushort usbID, string serialNumber, string description)
         {
-            m_Memory.ChassisSerialNumber = serialNumber;
-            m_Memory.ChassisDescription = description;
             return true;
         }
 
         public void WriteEECalFileDirect(int fileN, int[] newData)
         {
-            m_Memory.Eeprom[fileN] = (int[])newData.Clone();
+            m_Eeprom[fileN] = (int[])newData.Clone();
         }
 
         public void ReadEECalFileDirect(int fileN, out int[] newData)
         {
             int[] data;
-            newData = m_Memory.Eeprom.TryGetValue(fileN, out data) ? (int[])data.Clone() : new int[0];
+            newData = m_Eeprom.TryGetValue(fileN, out data) ? (int[])data.Clone() : new int[0];
         }
 
         /// <summary>Stores the cal file in the adapter's flash.</summary>
         public void WriteCalFile(int fileN)
         {
-            double[] data;
-            if (m_Memory.CalFiles.TryGetValue(fileN, out data))
-            {
-                m_Memory.StoredCalFiles[fileN] = (double[])data.Clone();
-            }
+            m_CalFiles.Write(fileN);
         }
 
         /// <summary>Reloads the cal file from the adapter's flash.</summary>
         public void ReadCalFile(int fileN)
         {
-            double[] data;
-            if (m_Memory.StoredCalFiles.TryGetValue(fileN, out data))
-            {
-                m_Memory.CalFiles[fileN] = (double[])data.Clone();
-            }
-            else
-            {
-                m_Memory.CalFiles.Remove(fileN);
-            }
+            m_CalFiles.Read(fileN);
         }
 
         public IEnumerable<int> GetSupportedCalFiles()
@@ -172,33 +131,17 @@ namespace Agilent.ObtPhysics.Mpa
 
         public bool SetCalFileValue(int fileN, int index, double value)
         {
-            if (fileN < FirstCalFile || fileN > LastCalFile || index < 0)
-            {
-                return false;
-            }
-            double[] data;
-            if (!m_Memory.CalFiles.TryGetValue(fileN, out data) || data.Length <= index)
-            {
-                double[] grown = new double[index + 1];
-                if (data != null)
-                {
-                    Array.Copy(data, grown, data.Length);
-                }
-                data = grown;
-                m_Memory.CalFiles[fileN] = data;
-            }
-            data[index] = value;
-            return true;
+            return fileN >= FirstCalFile && fileN <= LastCalFile && m_CalFiles.SetRange(fileN, index, index + 1, new[] { value });
         }
 
         public bool GetCalFileValue(int fileN, int index, ref double value)
         {
-            double[] data;
-            if (fileN < FirstCalFile || fileN > LastCalFile || index < 0)
+            double[] values;
+            if (fileN < FirstCalFile || fileN > LastCalFile || !m_CalFiles.GetRange(fileN, index, index + 1, out values))
             {
                 return false;
             }
-            value = m_Memory.CalFiles.TryGetValue(fileN, out data) && index < data.Length ? data[index] : 0.0;
+            value = values[0];
             return true;
         }
 
@@ -209,16 +152,12 @@ namespace Agilent.ObtPhysics.Mpa
 
         public void FpgaReprogram(string srcFile)
         {
-            if (!File.Exists(srcFile))
-            {
-                throw new FileNotFoundException("FPGA file not found", srcFile);
-            }
-            LastFpgaFile = srcFile;
+            SimulatedCalFiles.CheckFpgaFile(srcFile);
         }
 
         public ushort GetFPGAVersionCode()
         {
-            return m_Memory.FpgaVersion;
+            return FpgaVersion;
         }
 
         public string GetFpgaFileExtension()
@@ -229,7 +168,7 @@ namespace Agilent.ObtPhysics.Mpa
         public IDiagLatchAccess GetLatch(string latchName)
         {
             SimulatedLatch latch;
-            return m_Memory.Latches.TryGetValue(latchName, out latch) ? latch : null;
+            return m_Latches.TryGetValue(latchName, out latch) ? latch : null;
         }
 
         /// <summary>The latch names without the "RFIO8 " prefix that GetLatch expects.</summary>
@@ -244,48 +183,38 @@ namespace Agilent.ObtPhysics.Mpa
 
         public void SetupTx(MpaTxResult[] steps)
         {
-            TxSteps = steps;
         }
 
         public void SetupTx(MpaTxResult step)
         {
-            TxSteps = new[] { step };
         }
 
         /// <summary>The transmit flatness: a loss rising from 0.5 dB at 1 MHz to 2 dB at 6 GHz.</summary>
         public void GetTxCorrection(MpaTxUserSetting mpaTxUserSetting, out MpaTxResult mpaTxResult)
         {
             mpaTxResult = new MpaTxResult();
-            mpaTxResult.SetToDefaults(mpaTxUserSetting);
             mpaTxResult.RfFlatnessFreqTable = new double[] { 1e6, 6e9 };
             mpaTxResult.RfFlatnessLossTable = new double[] { 0.5, 2.0 };
         }
 
         public void SwTddTriggerState(bool tx)
         {
-            TddTx = tx;
         }
 
         public void SetupRx(int[] sigInput, MpaPreampLevel[] preampLevel)
         {
-            RxInputs = sigInput;
-            RxPreampLevels = preampLevel;
         }
 
         public void SetupRx(int sigInput, MpaPreampLevel preampLevel)
         {
-            SetupRx(new[] { sigInput }, new[] { preampLevel });
         }
 
         public void SetupRxWithTrigger(int[] sigInput, MpaPreampLevel[] preampLevel, double[] frequency, double[] triggerLevels)
         {
-            SetupRx(sigInput, preampLevel);
-            RxTriggerLevels = triggerLevels;
         }
 
         public void SetupRxWithTrigger(int sigInput, MpaPreampLevel preampLevel, double frequency, double triggerLevel)
         {
-            SetupRxWithTrigger(new[] { sigInput }, new[] { preampLevel }, new[] { frequency }, new[] { triggerLevel });
         }
 
         /// <summary>Receive path loss in dB: 1 dB plus 0.25 dB per GHz, plus 0.1 dB per port, temperature compensated when on.</summary>
@@ -346,23 +275,22 @@ namespace Agilent.ObtPhysics.Mpa
 
         public int LatchDebugLevel
         {
-            set { DebugLevel = value; }
+            set { }
         }
 
         public void SetValueInCalibration(string cmd, double input)
         {
-            m_CalOverrides[cmd] = input;
+            m_CalFiles.SetValue(cmd, input);
         }
 
         public double GetValueInCalibration(string cmd)
         {
-            double value;
-            return m_CalOverrides.TryGetValue(cmd, out value) ? value : 0.0;
+            return m_CalFiles.GetValue(cmd);
         }
 
         public void ClearCalOverrides()
         {
-            m_CalOverrides.Clear();
+            m_CalFiles.ClearOverrides();
         }
 
         public string GetAlignmentFileHistoryName()
