@@ -1,14 +1,11 @@
 // Stand-in for the M9430A module driver utilities (Agilent.ObtPhysics.ModuleDriver): creating the
 // B2 modules, the multiple-chassis configuration and the PXI addresses of the chassis' modules.
-using System.Collections.Generic;
 using System.Diagnostics;
 
 namespace Agilent.ObtPhysics.ModuleDriver
 {
     public static class PimB2ModuleUtility
     {
-        private static readonly List<PimObject> sm_Modules = new List<PimObject>();
-
         /// <summary>Creates and opens the receiver and source modules at the given addresses.</summary>
         public static void CreatePimB2Modules(string receiverAddress, string sourceAddress, string driverOptions, bool isSimulated,
             out PimB2Receiver receiver, out PimB2Source source, SourceLevels debugLevelSource)
@@ -19,26 +16,11 @@ namespace Agilent.ObtPhysics.ModuleDriver
             source.SetTraceLevel(debugLevelSource);
             receiver.Open();
             source.Open();
-            lock (sm_Modules)
-            {
-                sm_Modules.Add(receiver);
-                sm_Modules.Add(source);
-            }
         }
 
         /// <summary>Releases the driver's modules.</summary>
         public static void ClearPimB2Modules()
         {
-            lock (sm_Modules)
-            {
-                sm_Modules.Clear();
-            }
-        }
-
-        /// <summary>The modules the driver holds.</summary>
-        public static PimObject[] Modules
-        {
-            get { lock (sm_Modules) { return sm_Modules.ToArray(); } }
         }
 
         /// <summary>Multiple-chassis operation is not configured on this controller.</summary>

@@ -43,12 +43,8 @@ namespace Agilent.ObtPhysics
         {
         }
 
-        /// <summary>When a request last accessed the module; the front panel access LED lights briefly after it.</summary>
-        public DateTime LastPhysicsAccess { get; private set; }
-
         public void SetPhysicsAccessLed()
         {
-            LastPhysicsAccess = DateTime.Now;
         }
     }
 
@@ -103,11 +99,8 @@ namespace Agilent.ObtPhysics
         /// <summary>Empty when the chassis initialized, else what failed.</summary>
         public string InitStatus { get; private set; } = "";
 
-        public double MaxRPMTemperature { get; private set; }
-
         public bool SetMaxRPMTemperature(double temperature)
         {
-            MaxRPMTemperature = temperature;
             return true;
         }
 

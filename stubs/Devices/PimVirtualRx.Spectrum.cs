@@ -1,6 +1,7 @@
 // Stand-in for the simulated receiver module driver (PimVirtualRx), its part in the power spectral engine's
 // measurements: the data adapter through which the engine measures the simulated instrument's input, and
-// keeps the trigger and gate the engine set up last; the sweep setup and the Trigger 1 output.
+// keeps the trigger and gate the engine set up last; the sweep setup and the Trigger 1 output, which the
+// simulated front end does not need.
 using Agilent.ObtPhysics.Simulation;
 using Agilent.Physics;
 using Agilent.SAPhysics.SteppedBuckets;
@@ -18,10 +19,6 @@ namespace Agilent.ObtPhysics
             get { return m_DataAdapter; }
         }
 
-        public TriggerOutType Trigger1Output { get; private set; }
-
-        public TriggerOutPolarity Trigger1OutputPolarity { get; private set; }
-
         /// <summary>The simulated front end needs no setup: the engine's measurements are computed from the input.</summary>
         public void SetupSweep(SteppedBucketsParameters parameters, AbortHandler abortHandler)
         {
@@ -29,8 +26,6 @@ namespace Agilent.ObtPhysics
 
         public void SetupReceiverTrigOutput(SacqTriggerConfig trigConfig)
         {
-            Trigger1Output = trigConfig.Trigger1Output;
-            Trigger1OutputPolarity = trigConfig.Trigger1OutputPolarity;
         }
     }
 

@@ -23,17 +23,11 @@ namespace Agilent.ObtPhysics
         private readonly Dictionary<string, double[]> m_ArbInfo = new Dictionary<string, double[]>();
         private readonly Dictionary<ushort, string[]> m_Slots = new Dictionary<ushort, string[]>();
         private readonly HashSet<ushort> m_LockedSlots = new HashSet<ushort>();
-        private string m_PlayingArb;
-        private string m_StoppedArb;
-        private double m_ArbPlayDuration;
         private bool m_ArbStateEnable;
         private bool m_ModulationEnable;
         private double m_HeadRoom;
         private double m_BasebandPower;
         private double m_BasebandGainBalance;
-        private PATestVsgSetup m_PATestSetup;
-        private SigGenTriggerOutSetup[] m_PATestTriggerOut;
-        private SourceTriggerInSetting m_PATestTriggerIn;
 
         /// <summary>Writes a waveform of 16-bit I/Q bytes into ARB memory under name, replacing one of that name.</summary>
         private void StoreArb(string name, byte[] data, double sampleRate, double rmsValue, double scaleFactor)
@@ -224,14 +218,11 @@ namespace Agilent.ObtPhysics
 
         public void SetupSourcePATestTriggerIn(SourceTriggerInSetting setting)
         {
-            m_PATestTriggerIn = setting;
         }
 
         public void PlayArb(string referenceName, ArbPlayStartEvent startEvent)
         {
             ArbData(referenceName);
-            m_PlayingArb = referenceName;
-            m_ArbPlayDuration = 0.0;
             m_ArbStateEnable = true;
             m_ModulationEnable = true;
         }
@@ -240,24 +231,19 @@ namespace Agilent.ObtPhysics
         public void PlayArbSubSet(string referenceName, double duration, ArbPlayStartEvent startEvent)
         {
             PlayArb(referenceName, startEvent);
-            m_ArbPlayDuration = duration;
         }
 
         public void PlayArbStop()
         {
-            m_PlayingArb = null;
             m_ArbStateEnable = false;
         }
 
         public void StopPlayingArb()
         {
-            m_StoppedArb = m_PlayingArb;
-            m_PlayingArb = null;
         }
 
         public void ResartPlayingArb()
         {
-            m_PlayingArb = m_StoppedArb;
         }
 
         public bool GetArbStateEnable()
@@ -278,16 +264,11 @@ namespace Agilent.ObtPhysics
         /// <summary>Sets the output; plays the test waveform when the ARB is on. The baseband power is the user's, or the head room below full scale.</summary>
         public void PATestSetupVsg(PATestVsgSetup setup, SigGenTriggerOutSetup[] triggerOut, SourceTriggerInSetting triggerIn)
         {
-            m_PATestSetup = setup;
-            m_PATestTriggerOut = triggerOut;
-            m_PATestTriggerIn = triggerIn;
             m_ModulationEnable = setup.ModulationEnable;
             m_ArbStateEnable = setup.ArbStateEnable;
-            m_PlayingArb = null;
             if (setup.ArbStateEnable && setup.TestWaveform.Trim().Length != 0)
             {
                 ArbData(setup.TestWaveform);
-                m_PlayingArb = setup.TestWaveform;
             }
             m_BasebandPower = setup.BasebandPowerMode == BasebandPowerMode.UserDefined ? setup.UserDefinePower : -m_HeadRoom;
             m_BasebandGainBalance = setup.BaseGainBalance;
@@ -347,7 +328,6 @@ namespace Agilent.ObtPhysics
         /// <summary>The output plays what a peer streams to it: the ARB on, no waveform of its own.</summary>
         public void Prepareslave()
         {
-            m_PlayingArb = null;
             m_ArbStateEnable = true;
             m_ModulationEnable = true;
         }

@@ -11,9 +11,6 @@ namespace Agilent.ObtPhysics
         private readonly string[] m_PeerToPeerPorts = { "P2P0" };
         private readonly Dictionary<string, string> m_Values = new Dictionary<string, string>();
 
-        /// <summary>The stream each port started last, until stopped: VISA session, space, offset and length.</summary>
-        private readonly Dictionary<int, Tuple<int, short, ulong, long>> m_PeerToPeerStreams = new Dictionary<int, Tuple<int, short, ulong, long>>();
-
         protected string[] PeerToPeerPorts
         {
             get { return (string[])m_PeerToPeerPorts.Clone(); }
@@ -30,19 +27,11 @@ namespace Agilent.ObtPhysics
         public void StartAsync(int visaSessionID, short space, ulong offset, long length, int portIndex)
         {
             CheckPeerToPeerPort(portIndex);
-            lock (m_PeerToPeerStreams)
-            {
-                m_PeerToPeerStreams[portIndex] = Tuple.Create(visaSessionID, space, offset, length);
-            }
         }
 
         public void Stop(int portIndex)
         {
             CheckPeerToPeerPort(portIndex);
-            lock (m_PeerToPeerStreams)
-            {
-                m_PeerToPeerStreams.Remove(portIndex);
-            }
         }
 
         /// <summary>A simulated stream is done as it starts.</summary>

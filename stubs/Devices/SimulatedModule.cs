@@ -33,8 +33,6 @@ namespace Agilent.ObtPhysics
 
         public bool IsOpen { get; private set; }
 
-        public bool IsInitialized { get; private set; }
-
         /// <summary>The trace level the physics set.</summary>
         public SourceLevels TraceLevel { get; private set; }
 
@@ -45,12 +43,10 @@ namespace Agilent.ObtPhysics
 
         public override void Initialize()
         {
-            IsInitialized = true;
         }
 
         public override void Shutdown()
         {
-            IsInitialized = false;
             IsOpen = false;
         }
 
