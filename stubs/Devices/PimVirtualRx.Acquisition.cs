@@ -18,9 +18,6 @@ namespace Agilent.ObtPhysics
 {
     public partial class PimVirtualRx
     {
-        /// <summary>Highest I/Q sample rate; the others are its decimations by powers of two.</summary>
-        public const double MaxIQSampleRate = 200e6;
-
         /// <summary>Sample rate of the ADC, whose real samples carry the input at a digital IF of a quarter of it.</summary>
         public const double AdcSampleRate = 400e6;
 
@@ -55,11 +52,6 @@ namespace Agilent.ObtPhysics
             get { return Math.Sqrt(Math.Pow(10.0, FullScalePower / 10.0) / 10.0); }
         }
 
-        public int GetZeroIndexModuleNumber()
-        {
-            return 0;
-        }
-
         #region I/Q and ADC acquisition
 
         public void PreviewIQ(FixedTunedAcquisitionParameters parameters, ref SacqResolvedSettings settings)
@@ -67,11 +59,12 @@ namespace Agilent.ObtPhysics
             double sampleRate = AdcSampleRate;
             if (!parameters.ADCDirect)
             {
-                double ifbw = parameters.IFBW > 0 ? Math.Min(parameters.IFBW, MaxIQSampleRate / 1.25) : MaxIQSampleRate / 1.25;
+                double maxIfbw = MaxIFBw(RBWType.Normal);
+                double ifbw = parameters.IFBW > 0 ? Math.Min(parameters.IFBW, maxIfbw) : maxIfbw;
                 sampleRate = 1.25 * ifbw;
                 if (!parameters.ArbitrarySampleRate)
                 {
-                    sampleRate = MaxIQSampleRate;
+                    sampleRate = MaxSampleRate;
                     while (sampleRate / 2.0 >= 1.25 * ifbw)
                     {
                         sampleRate /= 2.0;
@@ -79,7 +72,7 @@ namespace Agilent.ObtPhysics
                 }
                 else if (parameters.IFBW <= 0 && parameters.SampleTime > 0)
                 {
-                    sampleRate = Math.Min(1.0 / parameters.SampleTime, MaxIQSampleRate);
+                    sampleRate = Math.Min(1.0 / parameters.SampleTime, MaxSampleRate);
                 }
             }
             settings.SamplePeriod = 1.0 / sampleRate;
@@ -143,14 +136,15 @@ namespace Agilent.ObtPhysics
             if (!setupOnly)
             {
                 double[] iq = MeasureIQ(m_IQParameters.CenterFrequency, AdcSampleRate, m_IQSettings.NumberOfPoints);
-                double[] counts = new double[m_IQSettings.NumberOfPoints];
+                double[] samples = new double[m_IQSettings.NumberOfPoints];
+                double[] counts = new double[samples.Length];
                 for (int n = 0; n < counts.Length; n++)
                 {
                     double phase = Math.PI / 2.0 * n;
-                    double sample = (iq[2 * n] * Math.Cos(phase) - iq[2 * n + 1] * Math.Sin(phase)) / ScaleFactor;
-                    result.ADCOverRange |= Math.Abs(sample) > 1.0;
-                    counts[n] = Math.Round(Math.Max(-1.0, Math.Min(1.0, sample)) * AdcFullScaleCounts);
+                    samples[n] = iq[2 * n] * Math.Cos(phase) - iq[2 * n + 1] * Math.Sin(phase);
+                    counts[n] = Math.Round(Math.Max(-1.0, Math.Min(1.0, samples[n] / ScaleFactor)) * AdcFullScaleCounts);
                 }
+                result.ADCOverRange |= IsOverRange(samples);
                 result.Signal.SetData(counts);
                 result.AcquiredPoints = counts.Length;
             }
@@ -228,7 +222,8 @@ namespace Agilent.ObtPhysics
                     return SacqReturnCODE.ERR_SACQ_ABORTED;
                 }
                 SimulatedCaptureSegment segment = (SimulatedCaptureSegment)step.CaptureSegment;
-                segment.Store(MeasureIQ(step.CenterFrequency, step.SampleRate, step.AdjustedPoints), ScaleFactor);
+                double[] captured = MeasureIQ(step.CenterFrequency, step.SampleRate, step.AdjustedPoints);
+                segment.Store(captured, ScaleFactor, IsOverRange(captured));
                 stepResult.ADCOverRange = segment.OverRange;
                 stepResult.ActualGainCompensation = ScaleFactor;
                 stepResult.CaptureSettings = new SimulatedCaptureSettings(segment, step.SampleRate);
@@ -311,7 +306,8 @@ namespace Agilent.ObtPhysics
             }
             double sampleRate = 1.0 / m_IQSettings.SamplePeriod;
             SimulatedCaptureSegment segment = new SimulatedCaptureSegment(m_IQSettings.NumberOfPoints);
-            segment.Store(MeasureIQ(m_IQParameters.CenterFrequency, sampleRate, segment.Points), ScaleFactor);
+            double[] iq = MeasureIQ(m_IQParameters.CenterFrequency, sampleRate, segment.Points);
+            segment.Store(iq, ScaleFactor, IsOverRange(iq));
             m_CaptureSettings = new SimulatedCaptureSettings(segment, sampleRate);
             return true;
         }
@@ -421,14 +417,13 @@ namespace Agilent.ObtPhysics
         /// <summary>Some of the stored samples exceeded full scale.</summary>
         public bool OverRange { get; private set; }
 
-        public void Store(double[] iq, double fullScale)
+        public void Store(double[] iq, double fullScale, bool overRange)
         {
-            OverRange = false;
             for (int k = 0; k < iq.Length; k++)
             {
                 Data[k] = (float)(iq[k] / fullScale);
-                OverRange |= Math.Abs(Data[k]) > 1.0f;
             }
+            OverRange = overRange;
         }
     }
 

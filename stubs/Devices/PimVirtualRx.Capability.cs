@@ -10,6 +10,7 @@ namespace Agilent.ObtPhysics
     {
         public const double MinFrequency = 1e6;
         public const double MaxFrequency = 6e9;
+        /// <summary>Highest I/Q sample rate; the others are its decimations by powers of two.</summary>
         public const double MaxSampleRate = 200e6;
         public const int MaxIQPoints = 1 << 26;
         public const double MaxRFInputLevel = 30.0;

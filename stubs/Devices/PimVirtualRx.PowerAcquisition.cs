@@ -22,7 +22,7 @@ namespace Agilent.ObtPhysics
         /// <summary>The simulated receiver has one IF path for every filter shape.</summary>
         public double MaxIFBw(RBWType filterShape)
         {
-            return MaxIQSampleRate / 1.25;
+            return MaxSampleRate / 1.25;
         }
 
         /// <summary>The simulated receiver's digital IF has no marks to clear.</summary>
@@ -93,7 +93,7 @@ namespace Agilent.ObtPhysics
         /// <summary>From the noise in the widest IF bandwidth up to the full scale.</summary>
         public void GetPeakPowerLimits(SignalInput signalInput, bool useMpa, out double powerLow, out double powerHigh)
         {
-            powerLow = SimulatedInstrument.NoisePower(MaxIQSampleRate / 1.25);
+            powerLow = SimulatedInstrument.NoisePower(MaxIFBw(RBWType.Normal));
             powerHigh = FullScalePower;
         }
     }

@@ -55,7 +55,7 @@ namespace Agilent.ObtPhysics
         /// <summary>I/Q sample rate of an IF bandwidth.</summary>
         private static double SampleRateOf(double ifbw)
         {
-            return Math.Min(1.25 * ifbw, MaxIQSampleRate);
+            return Math.Min(1.25 * ifbw, MaxSampleRate);
         }
 
         public void ConfigureFFTAcquisition(FFTAcqSetting setting)

@@ -23,9 +23,7 @@ namespace Agilent.ObtPhysics
             lock (m_ArbReserved)
             {
                 ulong bytes = parameters.DataType == DataType.Sequence ? 0 : parameters.NumberOfSamples * BytesPerSample;
-                ulong reserved;
-                m_ArbReserved.TryGetValue(parameters.ID, out reserved);
-                if (bytes > GetFreeBytesInArbMemory() + reserved)
+                if (!ArbFits(parameters.ID, bytes))
                 {
                     return false;
                 }
@@ -81,6 +79,17 @@ namespace Agilent.ObtPhysics
             lock (m_ArbReserved)
             {
                 return m_ArbReserved.ContainsKey(id);
+            }
+        }
+
+        /// <summary>The bytes fit in the free ARB memory plus what the waveform of that name holds already.</summary>
+        private bool ArbFits(string id, ulong bytes)
+        {
+            lock (m_ArbReserved)
+            {
+                ulong reserved;
+                m_ArbReserved.TryGetValue(id, out reserved);
+                return bytes <= GetFreeBytesInArbMemory() + reserved;
             }
         }
 

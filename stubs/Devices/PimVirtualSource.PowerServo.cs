@@ -34,9 +34,7 @@ namespace Agilent.ObtPhysics
         {
             lock (m_ArbReserved)
             {
-                ulong reserved;
-                m_ArbReserved.TryGetValue(name, out reserved);
-                if ((ulong)data.Length > GetFreeBytesInArbMemory() + reserved)
+                if (!ArbFits(name, (ulong)data.Length))
                 {
                     throw new Exception("ARB memory cannot take the " + data.Length / 4 + " samples of " + name);
                 }

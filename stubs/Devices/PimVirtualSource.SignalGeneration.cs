@@ -3,7 +3,6 @@
 // A step that waits for a trigger plays on SwTrigger; a step that is not continuous hands on to the
 // free-running step after it.
 using System.Collections.Generic;
-using System.Text.RegularExpressions;
 using Agilent.Physics;
 using Agilent.SAPhysics.CRFSPlay;
 using HADS.SigGen;
@@ -133,13 +132,6 @@ namespace Agilent.ObtPhysics
                 frequency = step.Frequency;
                 level = step.Amplitude;
             }
-        }
-
-        /// <summary>The PXI slot of the module's address, counted from 0; 0 when the address names no slot.</summary>
-        public int GetZeroIndexModuleNumber()
-        {
-            Match slot = Regex.Match(Address ?? "", @"SLOT(\d+)");
-            return slot.Success ? int.Parse(slot.Groups[1].Value) - 1 : 0;
         }
 
         /// <summary>Gives up the shared ports the source holds.</summary>

@@ -3,6 +3,7 @@
 // B2 modules derive from it.
 using System;
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 using Agilent.SAPhysics.HWCapability;
 
 namespace Agilent.ObtPhysics
@@ -32,6 +33,13 @@ namespace Agilent.ObtPhysics
         }
 
         public bool IsOpen { get; private set; }
+
+        /// <summary>The PXI slot of the module's address, counted from 0; 0 when the address names no slot.</summary>
+        public int GetZeroIndexModuleNumber()
+        {
+            Match slot = Regex.Match(Address ?? "", @"SLOT(\d+)");
+            return slot.Success ? int.Parse(slot.Groups[1].Value) - 1 : 0;
+        }
 
         /// <summary>The trace level the physics set.</summary>
         public SourceLevels TraceLevel { get; private set; }
