@@ -23,15 +23,15 @@ namespace SAHardwareControl.Tests
         {
             using (Instrument instrument = Instrument.Simulated())
             {
-                SimulatedNoiseSource.Temperature = 301.6;
                 CompleteEventArgs result = Serve(instrument, NoiseSourceType.SNS, true, true);
 
                 Assert.Empty(result.ResultInformation);
                 Assert.True(result.ValidHardware);
-                Assert.Equal(301.0, result.Temperature);
-                string enr = (string)result.EepromData["EnrFile"];
-                Assert.Contains("\n18000000000,14.32\n", enr);
-                Assert.Equal(SimulatedNoiseSource.EnrTable, enr);
+                // The device reads 296.8 K; the driver reads whole kelvin.
+                Assert.Equal(296.0, result.Temperature);
+                Assert.Equal("# Smart noise source ENR table\n# Frequency (Hz),ENR (dB)\n10000000,15.21\n100000000,15.17\n1000000000,15.06\n"
+                    + "2000000000,14.98\n4000000000,14.85\n6000000000,14.77\n8000000000,14.71\n10000000000,14.62\n12000000000,14.55\n"
+                    + "14000000000,14.49\n18000000000,14.32\n", (string)result.EepromData["EnrFile"]);
                 Assert.True(SimulatedNoiseSource.PowerOn);
 
                 Serve(instrument, NoiseSourceType.SNS, true, false);

@@ -33,11 +33,12 @@ namespace SAHardwareControl.Tests
         {
             using (Instrument instrument = Instrument.Simulated())
             {
-                IPimSource source = instrument.Hardware.GetSource();
+                PimVirtualSource source = (PimVirtualSource)instrument.Hardware.GetSource();
                 source.LoadArbDoubles("kept", new[] { 0.1, 0.1 }, 1e6, 0.1, 1.0);
                 string[] catalog = source.GetCatalogContents();
-                double frequency = SimulatedInstrument.SourceFrequency;
-                double level = SimulatedInstrument.SourceLevel;
+                double frequency = source.Frequency;
+                double level = source.Level;
+                bool noiseSourceOn = SimulatedNoiseSource.PowerOn;
 
                 foreach (OperationMode mode in Enum.GetValues(typeof(OperationMode)))
                 {
@@ -51,13 +52,13 @@ namespace SAHardwareControl.Tests
                     Assert.Null(result.GetValue);
                     Assert.Null(result.ArbCatalogContents);
                     Assert.Equal(0.0, result.ArbSampleRate);
-                    Assert.False(SimulatedInstrument.SourceRfOn);
-                    Assert.Equal(frequency, SimulatedInstrument.SourceFrequency);
-                    Assert.Equal(level, SimulatedInstrument.SourceLevel);
+                    Assert.Null(SimulatedInstrument.InputTonePower);
+                    Assert.Equal(frequency, source.Frequency);
+                    Assert.Equal(level, source.Level);
                     Assert.Equal(catalog, source.GetCatalogContents());
                     Assert.Equal("", source.GetValue("key"));
                     Assert.Equal("", source.Summary());
-                    Assert.False(SimulatedNoiseSource.PowerOn);
+                    Assert.Equal(noiseSourceOn, SimulatedNoiseSource.PowerOn);
                 }
             }
         }
@@ -75,7 +76,7 @@ namespace SAHardwareControl.Tests
                 Assert.False(preview.ServoPass);
                 Assert.Equal(new double[6], preview.AcprValue);
                 Assert.Equal(new double[5], preview.SpectrumData);
-                Assert.False(SimulatedInstrument.SourceRfOn);
+                Assert.Null(SimulatedInstrument.InputTonePower);
 
                 List<IPhysicsParameters> aborted = new List<IPhysicsParameters>();
                 instrument.Server.RequestAborted += (sender, args) => aborted.Add(args.Parameters);

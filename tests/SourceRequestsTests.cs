@@ -39,10 +39,11 @@ namespace SAHardwareControl.Tests
                 Step(3e9, -30, CRFSTriggerSource.External));
         }
 
-        private static void AssertReceiverMeasures(double frequency, double level)
+        private static void AssertReceiverMeasures(Instrument instrument, double frequency, double level)
         {
-            Assert.True(SimulatedInstrument.SourceRfOn);
-            Assert.Equal(frequency, SimulatedInstrument.SourceFrequency);
+            PimVirtualSource source = (PimVirtualSource)instrument.Hardware.GetSource();
+            Assert.True(source.RfOn);
+            Assert.Equal(frequency, source.Frequency);
             Assert.Equal(level - SimulatedInstrument.LoopbackLossDb, SimulatedInstrument.MeasuredPower(frequency, 1e6), 2);
         }
 
@@ -55,7 +56,7 @@ namespace SAHardwareControl.Tests
 
                 Assert.Empty(result.ResultInformation);
                 Assert.Equal(-3, result.ActualOutputAtten);
-                AssertReceiverMeasures(2e9, -20);
+                AssertReceiverMeasures(instrument, 2e9, -20);
             }
         }
 
@@ -67,7 +68,7 @@ namespace SAHardwareControl.Tests
                 CRFSPlayParameters normal = HoldingList();
                 normal.OperatingMode = CRFSOperatingMode.Normal;
                 Assert.Empty(instrument.Serve<CompleteEventArgs>("CRFSPlay", normal).ResultInformation);
-                AssertReceiverMeasures(1e9, -10);
+                AssertReceiverMeasures(instrument, 1e9, -10);
             }
         }
 
@@ -80,7 +81,7 @@ namespace SAHardwareControl.Tests
                 CompleteEventArgs preview = (CompleteEventArgs)instrument.Server.Preview("CRFSPlay", list);
 
                 Assert.Equal(new[] { 0f, PimVirtualSource.LevelSettleTime, PimVirtualSource.FrequencySettleTime }, preview.SourceSettleTime);
-                Assert.False(SimulatedInstrument.SourceRfOn);
+                Assert.Null(SimulatedInstrument.InputTonePower);
             }
         }
 
@@ -102,10 +103,10 @@ namespace SAHardwareControl.Tests
                     ICRFSPlayAlgorithm algorithm = (ICRFSPlayAlgorithm)instrument.Server.GetAlgorithm("CRFSPlay");
 
                     algorithm.SwTrigger(Guid.NewGuid());
-                    AssertReceiverMeasures(2e9, -20);
+                    AssertReceiverMeasures(instrument, 2e9, -20);
 
                     algorithm.SwTrigger(handle);
-                    AssertReceiverMeasures(3e9, -30);
+                    AssertReceiverMeasures(instrument, 3e9, -30);
                 }
                 finally
                 {
@@ -126,7 +127,7 @@ namespace SAHardwareControl.Tests
                 asPrevious.TimeStepData[0].WaveformType = CRFSWaveformType.AsPrevious;
                 PhysicsInformation invalid = Assert.Single(instrument.Serve<CompleteEventArgs>("CRFSPlay", asPrevious).ResultInformation);
                 Assert.EndsWith("\"AsPrevious\" cannot be the waveform type of the first step", invalid.OptionalText);
-                Assert.False(SimulatedInstrument.SourceRfOn);
+                Assert.Null(SimulatedInstrument.InputTonePower);
             }
         }
 
@@ -137,13 +138,13 @@ namespace SAHardwareControl.Tests
             {
                 CRFSPlayParameters list = HoldingList();
                 instrument.Serve<CompleteEventArgs>("CRFSPlay", list);
-                Assert.True(SimulatedInstrument.SourceRfOn);
+                Assert.NotNull(SimulatedInstrument.InputTonePower);
                 List<IPhysicsParameters> aborted = new List<IPhysicsParameters>();
                 instrument.Server.RequestAborted += (sender, args) => aborted.Add(args.Parameters);
 
                 instrument.Server.Abort("CRFSPlay", list);
 
-                Assert.False(SimulatedInstrument.SourceRfOn);
+                Assert.Null(SimulatedInstrument.InputTonePower);
                 Assert.Same(list, Assert.Single(aborted));
             }
         }

@@ -43,6 +43,7 @@ namespace Agilent.ObtPhysics
         public override void Shutdown()
         {
             SetOutput(m_Frequency, m_Level, false);
+            SimulatedInstrument.SourceTriggerIn = null;
             base.Shutdown();
         }
 

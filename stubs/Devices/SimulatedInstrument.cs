@@ -30,12 +30,6 @@ namespace Agilent.ObtPhysics.Simulation
             }
         }
 
-        public static double SourceFrequency { get { lock (sm_Lock) { return sm_SourceFrequency; } } }
-
-        public static double SourceLevel { get { lock (sm_Lock) { return sm_SourceLevel; } } }
-
-        public static bool SourceRfOn { get { lock (sm_Lock) { return sm_SourceRfOn; } } }
-
         /// <summary>The source's trigger input, which the receiver's internal trigger output reaches.</summary>
         public static Action SourceTriggerIn { get; set; }
 
@@ -67,8 +61,14 @@ namespace Agilent.ObtPhysics.Simulation
         public static double MeasuredPower(double centerFrequency, double bandwidth)
         {
             double noise = Math.Pow(10.0, NoisePower(bandwidth) / 10.0);
-            double? tone = InputTonePower;
-            if (tone.HasValue && Math.Abs(SourceFrequency - centerFrequency) <= bandwidth / 2.0)
+            double? tone;
+            double frequency;
+            lock (sm_Lock)
+            {
+                tone = InputTonePower;
+                frequency = sm_SourceFrequency;
+            }
+            if (tone.HasValue && Math.Abs(frequency - centerFrequency) <= bandwidth / 2.0)
             {
                 noise += Math.Pow(10.0, tone.Value / 10.0);
             }
@@ -85,8 +85,13 @@ namespace Agilent.ObtPhysics.Simulation
             double[] iq = new double[2 * count];
             Random random = new Random(seed);
             double noiseSigma = Math.Sqrt(Math.Pow(10.0, NoisePower(sampleRate) / 10.0) / 10.0 / 2.0);
-            double? tone = InputTonePower;
-            double offset = SourceFrequency - centerFrequency;
+            double? tone;
+            double offset;
+            lock (sm_Lock)
+            {
+                tone = InputTonePower;
+                offset = sm_SourceFrequency - centerFrequency;
+            }
             bool toneInBand = tone.HasValue && Math.Abs(offset) < sampleRate / 2.0;
             double amplitude = toneInBand ? Math.Sqrt(Math.Pow(10.0, tone.Value / 10.0) / 10.0) : 0.0;
             for (int n = 0; n < count; n++)

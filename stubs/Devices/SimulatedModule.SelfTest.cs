@@ -3,6 +3,7 @@
 // machine's temporary folder.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 
@@ -24,7 +25,7 @@ namespace Agilent.ObtPhysics
             log.AppendFormat("{0} {1}: {2}\n", ModelName, SerialNumber, IsOpen ? "open" : "not open");
             foreach (KeyValuePair<string, double> rail in sm_SupplyRails)
             {
-                double nominal = double.Parse(rail.Key.TrimEnd('V'));
+                double nominal = double.Parse(rail.Key.TrimEnd('V'), CultureInfo.InvariantCulture);
                 double measured = MeasureTestPoint(rail.Key);
                 bool railPassed = Math.Abs(measured - nominal) <= 0.05 * Math.Abs(nominal);
                 log.AppendFormat("{0} {1}: {2:0.00} V, {3}\n", ModelName, rail.Key, measured, railPassed ? "Pass" : "Fail");

@@ -4,7 +4,7 @@
  * answers the commands the WinUSB address classes send (SYST:PCATEMP?, SYST:MAXENTRY?, SYST:RD, SYST:RANGERD,
  * SYST:FULLWR, SYST:RANGEWR, SYST:ADMINSTAT, the power on/off bytes), every transfer completes at once, and its
  * EEPROM holds the source's ENR table. Errors are reported the Win32 way: FALSE, with the code in errno, which
- * Mono hands to Marshal.GetLastWin32Error. The SimulatedSns_ calls let the stand-ins look into the device. */
+ * Mono hands to Marshal.GetLastWin32Error. SimulatedSns_GetPowerOn lets the stand-ins look into the device. */
 #include <errno.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -302,20 +302,9 @@ int WinUsb_FlushPipe(void *interfaceHandle, uint8_t pipeId)
     return 1;
 }
 
-/* For the stand-ins: what the device holds. */
+/* For the stand-ins: the device's power state. */
 
 int SimulatedSns_GetPowerOn(void)
 {
     return power_on;
-}
-
-void SimulatedSns_SetTemperature(double kelvin)
-{
-    temperature = kelvin;
-}
-
-void SimulatedSns_ReadEeprom(unsigned char *buffer, int length)
-{
-    load_eeprom();
-    memcpy(buffer, eeprom, length < EEPROM_SIZE ? length : EEPROM_SIZE);
 }
