@@ -34,6 +34,7 @@ namespace SAHardwareControl.Tests
                 Assert.Equal(SAHardwareControlFactory.ConstructionTime, status.ConstructionTime);
                 Assert.False(status.Aligning);
                 Assert.True(status.USBDeviceConnected);
+                Assert.True(status.SNSConnected);
                 Assert.Empty(status.ResultInformation);
             }
         }

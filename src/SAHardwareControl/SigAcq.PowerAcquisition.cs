@@ -111,16 +111,10 @@ namespace HADS.SigAcq
     {
         public RxChannleFilterSetting(ChannelFilterShapeEnum shape, double bandwidth, double alpha)
         {
-            Shape = shape;
             Bandwidth = bandwidth;
-            Alpha = alpha;
         }
 
-        public ChannelFilterShapeEnum Shape { get; private set; }
-
         public double Bandwidth { get; private set; }
-
-        public double Alpha { get; private set; }
     }
 
     /// <summary>A power acquisition: the power in the channel filter, measured over AcquisitionTime.</summary>
@@ -129,13 +123,10 @@ namespace HADS.SigAcq
         public PwrAcqSetting(RxChannleFilterSetting channelFilter, double acquisitionBW, double acquisitionTime)
         {
             ChannelFilter = channelFilter;
-            AcquisitionBW = acquisitionBW;
             AcquisitionTime = acquisitionTime;
         }
 
         public RxChannleFilterSetting ChannelFilter { get; private set; }
-
-        public double AcquisitionBW { get; private set; }
 
         public double AcquisitionTime { get; private set; }
     }

@@ -30,16 +30,7 @@ namespace HADS.SigAcq
     {
         public SpecAcqAverageSettings(VBWAverageType averageType, double averageTime, int averageCount, double fftOverlap)
         {
-            AverageType = averageType;
-            AverageTime = averageTime;
-            AverageCount = averageCount;
-            FftOverlap = fftOverlap;
         }
-
-        public VBWAverageType AverageType { get; private set; }
-        public double AverageTime { get; private set; }
-        public int AverageCount { get; private set; }
-        public double FftOverlap { get; private set; }
     }
 
     /// <summary>A spectrum acquisition: Span around the receiver's frequency at a resolution bandwidth RBW.</summary>

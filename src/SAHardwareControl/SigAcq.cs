@@ -155,20 +155,12 @@ namespace HADS.SigAcq
 
         public TriggerOutPolarity Trigger1OutputPolarity { get; set; }
 
-        /// <summary>True while the acquisition waits for its trigger.</summary>
-        public bool WaitingForTrigger { get; private set; }
-
-        /// <summary>True once the acquisition has been triggered.</summary>
-        public bool Triggered { get; private set; }
-
         public void SignalWaitForTriggerState(bool waiting)
         {
-            WaitingForTrigger = waiting;
         }
 
         public void SignalTriggeredState(bool triggered)
         {
-            Triggered = triggered;
         }
     }
 
@@ -319,34 +311,22 @@ namespace HADS.SigAcq
         public CapturePlaybackSettings(int channel, long offset, long length, CapturePlaybackDataSourceEnum dataSource,
             double gainCompensation, object buffer, object captureSettings, AbortHandler abortHandler, DataType dataType)
         {
-            Channel = channel;
             Offset = offset;
             Length = length;
-            DataSource = dataSource;
             GainCompensation = gainCompensation;
             Buffer = buffer;
             CaptureSettings = captureSettings;
-            AbortHandler = abortHandler;
-            DataType = dataType;
         }
-
-        public int Channel { get; private set; }
 
         public long Offset { get; private set; }
 
         public long Length { get; private set; }
-
-        public CapturePlaybackDataSourceEnum DataSource { get; private set; }
 
         public double GainCompensation { get; private set; }
 
         public object Buffer { get; private set; }
 
         public object CaptureSettings { get; private set; }
-
-        public AbortHandler AbortHandler { get; private set; }
-
-        public DataType DataType { get; private set; }
     }
 
     public class CapturePlaybackResults

@@ -1,9 +1,10 @@
 namespace Agilent.ObtPhysics
 {
     /// <summary>
-    /// The status flags PhysicsStatus reports. The frequency reference, trigger and USB flags follow what the
-    /// modules report; these models have no SNS, probe, BBIQ, preselector or external mixer hardware and
-    /// report no LO, ADC or source faults, so those flags stay clear.
+    /// The status flags PhysicsStatus reports. The frequency reference, trigger, USB and SNS flags follow what the
+    /// modules and the USB bus report; these models have no probe, BBIQ, preselector or external mixer hardware
+    /// and report no LO or source faults, so those flags stay clear. No code reports an ADC overload or a source
+    /// waiting for its trigger, so those flags stay clear too.
     /// </summary>
     public sealed partial class StatusReporter
     {
@@ -44,6 +45,12 @@ namespace Agilent.ObtPhysics
             return UsbDevicesContainer.Instance.GetUsbDevicesInfo().Count > 0;
         }
 
+        /// <summary>A smart noise source is on the USB bus.</summary>
+        public bool GetSNSConnected()
+        {
+            return HADS.UsbDeviceManager.Instance.GetUsbDevice<HADS.USBNoiseSourceControl>() != null;
+        }
+
         public bool GetSourceWaitingForTrigger() { return false; }
         public bool GetSourceInControlStream() { return false; }
         public bool GetLOUnlock() { return false; }
@@ -53,7 +60,6 @@ namespace Agilent.ObtPhysics
         public bool GetCRFSourceDACOverload() { return false; }
         public bool GetTemperatureOverDetected() { return false; }
         public int GetTimebaseDacValue() { return 0; }
-        public bool GetSNSConnected() { return false; }
         public bool GetProbeConnected() { return false; }
         public bool GetProbeConnectionChange() { return false; }
         public bool GetExternalMixerUSBConnected() { return false; }
