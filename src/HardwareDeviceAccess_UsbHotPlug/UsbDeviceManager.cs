@@ -89,6 +89,7 @@ namespace HADS
             {
                 m_AbortHandles[name].Set();
                 m_Devices[name].Dismiss();
+                m_AbortHandles[name].Dispose();
                 m_Devices.Remove(name);
                 m_AbortHandles.Remove(name);
             }

@@ -104,7 +104,7 @@ namespace Agilent.Physics
         /// <summary>Hands the host a result for the client that made the request.</summary>
         protected void FireBaseComplete(Guid guid, PhysicsResultEventArgs e, Guid requestId)
         {
-            m_server.OnRequestComplete(this, new RequestCompleteEventArgs(guid, requestId, e));
+            // The host hands the result on to its own listeners; there are none here.
         }
     }
 }

@@ -8,9 +8,7 @@ namespace Agilent.Physics
     {
         ErrorInformation,
         Error = ErrorInformation,
-        WarningInformation,
-        Warning = WarningInformation,
-        Information
+        WarningInformation
     }
 
     /// <summary>One entry of a result's information: the report type as Text, the message as OptionalText.</summary>
@@ -23,14 +21,12 @@ namespace Agilent.Physics
             Severity = severity;
             Text = reportType.ToString();
             OptionalText = optionalText ?? "";
-            Time = DateTime.Now;
         }
 
         public ReportEnumType ReportType { get; private set; }
         public InformationType Severity { get; private set; }
         public string Text { get; private set; }
         public string OptionalText { get; private set; }
-        public DateTime Time { get; private set; }
 
         public override string ToString()
         {
@@ -40,7 +36,7 @@ namespace Agilent.Physics
 
     /// <summary>
     /// Which clients receive an algorithm's events. Every "no filter" name of the versions that use it
-    /// is the same value: all registered clients; ClientOnly: only the client whose Guid made the request.
+    /// is the same value: all registered clients.
     /// </summary>
     public enum EventFilterLevel
     {
@@ -56,8 +52,7 @@ namespace Agilent.Physics
         Low = None,
         Unfiltered = None,
         anyRequest = None,
-        getAll = None,
-        ClientOnly = 1
+        getAll = None
     }
 
     /// <summary>PCI address of a module handed to the 7-argument Construct.</summary>

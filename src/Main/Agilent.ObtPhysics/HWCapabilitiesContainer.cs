@@ -91,19 +91,15 @@ namespace Agilent.ObtPhysics
         public bool LODitherEnable { get; set; }
         public bool FreqConversionEnable { get; set; }
         public bool PhaseNoiseOptimizationEnable { get; set; }
-        public bool IsExtRefLockBWPathWideAvailable { get; set; }
 
         public string[] HwReportedOptions { get; set; }
         public string[] SignalInputs { get; set; }
-        public string[] RangingModes { get; set; }
-        public double[] AllowedFreqRanges { get; set; }
-        public int RefTimebaseDACBitness { get; set; }
 
-        /// <summary>Properties of each frequency reference, by reference name.</summary>
-        public Hashtable FrequencyRefCapabilities { get; } = new Hashtable();
-        public Hashtable RbwNoiseBW { get; } = new Hashtable();
+        /// <summary>No module reports ranging modes or allowed frequency ranges.</summary>
+        public string[] RangingModes { get; }
+        public double[] AllowedFreqRanges { get; }
+
         public Hashtable InternalSourceCapabilities { get; } = new Hashtable();
-        public Hashtable TrigConfigCapabilities { get; } = new Hashtable();
 
         public void AddDifCapabilitiesContainer(DifCapabilitiesContainer dif)
         {
@@ -151,21 +147,20 @@ namespace Agilent.ObtPhysics
             return tables;
         }
 
+        /// <summary>No module reports frequency reference types, RBW noise bandwidths or trigger configurations.</summary>
         public string[] GetFreqRefTypes()
         {
-            string[] names = new string[FrequencyRefCapabilities.Count];
-            FrequencyRefCapabilities.Keys.CopyTo(names, 0);
-            return names;
+            return new string[0];
         }
 
         public Hashtable GetFrequencyRefCapabilitiesHashTable()
         {
-            return new Hashtable(FrequencyRefCapabilities);
+            return new Hashtable();
         }
 
         public Hashtable GetRbwNoiseBWHashTable()
         {
-            return new Hashtable(RbwNoiseBW);
+            return new Hashtable();
         }
 
         public Hashtable GetInternalSourceCapabilitiesContainerHashTable()
@@ -175,17 +170,18 @@ namespace Agilent.ObtPhysics
 
         public Hashtable GetTrigConfigCapabilitiesContainerHashTables()
         {
-            return new Hashtable(TrigConfigCapabilities);
+            return new Hashtable();
         }
 
+        /// <summary>No module reports a timebase DAC or a wide external reference lock path.</summary>
         public int GetRefTimebaseDACBitness()
         {
-            return RefTimebaseDACBitness;
+            return 0;
         }
 
         public bool GetIsExtRefLockBWPathWideAvailable()
         {
-            return IsExtRefLockBWPathWideAvailable;
+            return false;
         }
 
         /// <summary>Information tables of the USB devices connected now, by device id.</summary>

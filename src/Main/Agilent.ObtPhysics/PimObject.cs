@@ -14,7 +14,6 @@ namespace Agilent.ObtPhysics
         FreqRef = Reference,
         Chassis,
         MpaProxy,
-        External,
         ExternalRefSource
     }
 
