@@ -44,7 +44,7 @@ namespace SAHardwareControl.Tests
         internal static string ConfigFile(bool usePse)
         {
             string shipped = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "M9430AModule.config"));
-            string file = Path.Combine(Path.GetTempPath(), "M9430AModule_" + usePse + ".config");
+            string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "M9430AModule_" + usePse + ".config");
             File.WriteAllText(file, shipped.Replace("<UsePse>false</UsePse>", "<UsePse>" + usePse.ToString().ToLower() + "</UsePse>"));
             return file;
         }
@@ -107,18 +107,25 @@ namespace SAHardwareControl.Tests
         public void ShutdownShutsEveryModuleDownAndDebugLevelReachesThem()
         {
             Instrument instrument = Instrument.Simulated();
-            SimulatedModule receiver = (SimulatedModule)instrument.Hardware.GetReceiver();
-            SimulatedModule source = (SimulatedModule)instrument.Hardware.GetSource();
-            SAHardwareControlFactory.DebugLevel = 3;
-            Assert.Equal(System.Diagnostics.SourceLevels.Information, receiver.TraceLevel);
-            Assert.Equal(System.Diagnostics.SourceLevels.Information, source.TraceLevel);
-            Assert.True(receiver.IsOpen && source.IsOpen);
+            try
+            {
+                SimulatedModule receiver = (SimulatedModule)instrument.Hardware.GetReceiver();
+                SimulatedModule source = (SimulatedModule)instrument.Hardware.GetSource();
+                SAHardwareControlFactory.DebugLevel = 3;
+                Assert.Equal(System.Diagnostics.SourceLevels.Information, receiver.TraceLevel);
+                Assert.Equal(System.Diagnostics.SourceLevels.Information, source.TraceLevel);
+                Assert.True(receiver.IsOpen && source.IsOpen);
 
-            instrument.Dispose();
+                instrument.Dispose();
 
-            Assert.False(receiver.IsOpen || source.IsOpen);
-            Assert.False(instrument.Factory.HardwareVerified);
-            SAHardwareControlFactory.DebugLevel = 0;
+                Assert.False(receiver.IsOpen || source.IsOpen);
+                Assert.False(instrument.Factory.HardwareVerified);
+            }
+            finally
+            {
+                instrument.Dispose();
+                SAHardwareControlFactory.DebugLevel = 0;
+            }
         }
     }
 }

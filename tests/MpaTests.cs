@@ -11,7 +11,7 @@ namespace SAHardwareControl.Tests
 {
     public class MpaTests
     {
-        private static bool WaitFor(Func<bool> condition)
+        internal static bool WaitFor(Func<bool> condition)
         {
             for (int i = 0; i < 20 && !condition(); i++)
             {

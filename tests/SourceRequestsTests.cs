@@ -2,16 +2,12 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using Agilent.ObtPhysics;
 using Agilent.ObtPhysics.Simulation;
 using Agilent.Physics;
-using Agilent.Physics.Logging;
 using Agilent.SAPhysics.CRFSPlay;
-using PollingEventHandler = Agilent.SAPhysics.ResourceLock.PollingEventHandler;
 using ResourcesToAcquireEnum = Agilent.SAPhysics.ResourceLock.ResourcesToAcquireEnum;
-using HADS;
 using Xunit;
 using Arb = Agilent.SAPhysics.CRFSArbMemoryConfigure;
 using Compatible = Agilent.SAPhysics.CompatibleSources;
@@ -90,9 +86,7 @@ namespace SAHardwareControl.Tests
         {
             using (Instrument instrument = Instrument.Simulated())
             {
-                Guid requestGuid = Guid.NewGuid();
-                Hashtable callbacks = new Hashtable { { (PollingEventHandler)((sender, args) => { }), requestGuid } };
-                Guid handle = ResourceManager.Instance.AcquireResource(new List<ResourcesToAcquireEnum> { ResourcesToAcquireEnum.CRFSource }, callbacks, requestGuid);
+                Guid handle = Acquisition.Lock(instrument, Guid.NewGuid(), ResourcesToAcquireEnum.CRFSource);
                 try
                 {
                     CRFSPlayParameters list = HoldingList();
@@ -110,7 +104,7 @@ namespace SAHardwareControl.Tests
                 }
                 finally
                 {
-                    ResourceManager.Instance.ReleaseResource(new List<Guid> { handle });
+                    Acquisition.Release(instrument, handle);
                 }
             }
         }
@@ -294,25 +288,12 @@ namespace SAHardwareControl.Tests
         public void CRFSSelfTestReturnsItsResultAndTracesThatItIsUnsupported()
         {
             using (Instrument instrument = Instrument.Simulated())
-            using (StringWriter trace = new StringWriter())
+            using (TraceRecorder trace = new TraceRecorder(SourceLevels.Error))
             {
-                TextWriterTraceListener listener = new TextWriterTraceListener(trace);
-                SourceLevels level = PhysicsTrace.TraceLevel;
-                Trace.Listeners.Add(listener);
-                PhysicsTrace.TraceLevel = SourceLevels.Error;
-                try
-                {
-                    SelfTest.CompleteEventArgs result = instrument.Serve<SelfTest.CompleteEventArgs>("CRFSSelfTest", new SelfTest.CRFSSelfTestParameters());
-                    Assert.False(result.IsTestFail);
-                    Assert.Empty(result.ResultInformation);
-                }
-                finally
-                {
-                    PhysicsTrace.TraceLevel = level;
-                    Trace.Listeners.Remove(listener);
-                }
-                listener.Flush();
-                Assert.Contains("Error: Agilent.SAPhysics.CRFSSelfTest.CRFSSelfTestAlgorithm.Execute - unsupported", trace.ToString());
+                SelfTest.CompleteEventArgs result = instrument.Serve<SelfTest.CompleteEventArgs>("CRFSSelfTest", new SelfTest.CRFSSelfTestParameters());
+                Assert.False(result.IsTestFail);
+                Assert.Empty(result.ResultInformation);
+                Assert.Contains("Error: Agilent.SAPhysics.CRFSSelfTest.CRFSSelfTestAlgorithm.Execute - unsupported", trace.Text);
             }
         }
     }

@@ -1,11 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
-using System.Text;
 using System.Threading.Tasks;
 using Agilent.ObtPhysics;
 using Agilent.Physics;
-using Agilent.Physics.Logging;
 using Agilent.SAPhysics.DataMarshalling;
 using Agilent.SAPhysics.SteppedBuckets;
 using Keysight.M9000.PowerSpectralEngine;
@@ -215,45 +213,19 @@ namespace SAHardwareControl.Tests
             }
         }
 
-        private sealed class Recorder : TraceListener
-        {
-            public readonly StringBuilder Text = new StringBuilder();
-
-            public override void Write(string message)
-            {
-                Text.Append(message);
-            }
-
-            public override void WriteLine(string message)
-            {
-                Text.AppendLine(message);
-            }
-        }
-
         [Fact]
         public void SweptBucketsReturnsItsResultWithTheUnsupportedTrace()
         {
             using (Instrument instrument = Instrument.Simulated())
+            using (TraceRecorder trace = new TraceRecorder(SourceLevels.Error))
             {
-                Recorder recorder = new Recorder();
-                SourceLevels level = PhysicsTrace.TraceLevel;
-                Trace.Listeners.Add(recorder);
-                PhysicsTrace.TraceLevel = SourceLevels.Error;
-                try
-                {
-                    SweptBuckets.SweptBucketsParameters parameters = new SweptBuckets.SweptBucketsParameters { RequestID = Guid.NewGuid() };
+                SweptBuckets.SweptBucketsParameters parameters = new SweptBuckets.SweptBucketsParameters { RequestID = Guid.NewGuid() };
 
-                    SweptBuckets.CompleteEventArgs result = instrument.Serve<SweptBuckets.CompleteEventArgs>("SweptBuckets", parameters);
+                SweptBuckets.CompleteEventArgs result = instrument.Serve<SweptBuckets.CompleteEventArgs>("SweptBuckets", parameters);
 
-                    Assert.Empty(result.ResultInformation);
-                    Assert.Equal(parameters.RequestID, result.RequestID);
-                    Assert.Contains("Error: SweptBucketsAlgorithm Unsupported request", recorder.Text.ToString());
-                }
-                finally
-                {
-                    PhysicsTrace.TraceLevel = level;
-                    Trace.Listeners.Remove(recorder);
-                }
+                Assert.Empty(result.ResultInformation);
+                Assert.Equal(parameters.RequestID, result.RequestID);
+                Assert.Contains("Error: SweptBucketsAlgorithm Unsupported request", trace.Text);
             }
         }
     }

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Diagnostics;
 using System.Linq;
 using Agilent.ObtPhysics;
+using Agilent.ObtPhysics.Simulation;
 using Agilent.Physics;
 using Agilent.Physics.Timing;
 using Agilent.SAPhysics.HWCapability;
@@ -128,6 +129,19 @@ namespace SAHardwareControl.Tests
                 Assert.Equal(new[] { TriggerSource.Immediate, TriggerSource.HWTriggerIn, TriggerSource.RFCPB }, capability.TriggerSourceList);
                 Assert.Equal(24, ((Hashtable)capability.TriggerProperties[TriggerSource.RFCPB])["LevelMax"]);
                 Assert.Contains(capability.USBDevicesInfo.Values.Cast<Hashtable>(), d => (string)d["DeviceModel"] == "E6618A");
+
+                try
+                {
+                    SimulatedUsbBus.Unplug(SimulatedUsbBus.E6618A);
+                    Assert.True(MpaTests.WaitFor(() => !instrument.Hardware.Mpa.IsOpen));
+                    Capability unplugged = instrument.Serve<Capability>("HWCapability", new HWCapabilityParameters());
+                    Assert.Equal(new[] { TriggerSource.Immediate, TriggerSource.HWTriggerIn }, unplugged.TriggerSourceList);
+                }
+                finally
+                {
+                    SimulatedUsbBus.Plug(SimulatedUsbBus.E6618A);
+                }
+                Assert.True(MpaTests.WaitFor(() => instrument.Hardware.Mpa.IsOpen));
             }
         }
 
@@ -167,13 +181,13 @@ namespace SAHardwareControl.Tests
             {
                 settling.RBWSettlingTimeSec = 0.02;
                 settling.VBWSettlingTimeSec = 0.03;
-                settling.QueueSettlingTimemSec(50);
-                Assert.InRange(settling.CurrentSettlingTimeSec(true), 0.05, 0.1);
-                Assert.InRange(settling.CurrentSettlingTimeSec(false, false), 0.02, 0.05);
+                settling.QueueSettlingTimemSec(200);
+                Assert.InRange(settling.CurrentSettlingTimeSec(true), 0.15, 0.25);
+                Assert.InRange(settling.CurrentSettlingTimeSec(false, false), 0.1, 0.2);
 
                 Stopwatch watch = Stopwatch.StartNew();
                 settling.WaitForSettling(true);
-                Assert.InRange(watch.Elapsed.TotalSeconds, 0.05, 0.5);
+                Assert.InRange(watch.Elapsed.TotalSeconds, 0.15, 0.5);
 
                 settling.VBWSettlingTimeSec = 100;
                 Assert.Equal(60.0, settling.CurrentSettlingTimeSec(true), 3);
