@@ -1,11 +1,17 @@
 using System;
+using System.Collections;
 using System.Linq;
 using System.Threading;
 using Agilent.ObtPhysics;
 using Agilent.ObtPhysics.Mpa;
 using Agilent.ObtPhysics.Simulation;
+using Agilent.SAPhysics.HWCapability;
+using Agilent.SAPhysics.PhysicsStatus;
 using Agilent.SAPhysics.VersionInformation;
 using Xunit;
+using Capability = Agilent.SAPhysics.HWCapability.CompleteEventArgs;
+using CompleteEventArgs = Agilent.SAPhysics.VersionInformation.CompleteEventArgs;
+using Status = Agilent.SAPhysics.PhysicsStatus.CompleteEventArgs;
 
 namespace SAHardwareControl.Tests
 {
@@ -49,6 +55,29 @@ namespace SAHardwareControl.Tests
         }
 
         [Fact]
+        public void ShutdownTakesTheAdapterOffTheUsbDevicesConnected()
+        {
+            Instrument.Simulated().Dispose();
+            using (Instrument instrument = Instrument.Simulated())
+            {
+                Capability capability = instrument.Serve<Capability>("HWCapability", new HWCapabilityParameters());
+                Assert.Single(capability.USBDevicesInfo.Values.Cast<Hashtable>(), d => (string)d["DeviceModel"] == "E6618A");
+                try
+                {
+                    SimulatedUsbBus.Unplug(SimulatedUsbBus.E6618A);
+                    Assert.True(WaitFor(() => !instrument.Hardware.Mpa.IsOpen));
+                    Assert.Empty(instrument.Serve<Capability>("HWCapability", new HWCapabilityParameters()).USBDevicesInfo);
+                    Assert.False(instrument.Serve<Status>("PhysicsStatus", new PhysicsStatusParameters()).USBDeviceConnected);
+                }
+                finally
+                {
+                    SimulatedUsbBus.Plug(SimulatedUsbBus.E6618A);
+                }
+                Assert.True(WaitFor(() => instrument.Hardware.Mpa.IsOpen));
+            }
+        }
+
+        [Fact]
         public void VersionInformationListsAndUpdatesTheAdapterHeaders()
         {
             using (Instrument instrument = Instrument.Simulated())
@@ -59,14 +88,22 @@ namespace SAHardwareControl.Tests
                 CompleteEventArgs written = instrument.Serve<CompleteEventArgs>("VersionInformation",
                     new VersionInformationParameters { Command = CommandEnum.UPDATE_ASSEMBLY, UpdatedAssembly = update });
                 Assert.Empty(written.ResultInformation);
-
-                CompleteEventArgs info = instrument.Serve<CompleteEventArgs>("VersionInformation",
-                    new VersionInformationParameters { Command = CommandEnum.GET_INFORMATION });
-                HardwareAssembly[] usb = info.HardwareAssemblies.Where(a => a.LocationInformation is UsbLocation).ToArray();
-                Assert.Equal(2, usb.Length);
-                Assert.Equal("99,,E6618A," + serial + ",,,MPA Module,-,-", usb[0].IdentificationInformation.HeaderString);
-                Assert.Equal(header, usb[1].IdentificationInformation.HeaderString);
-                Assert.Equal(1, ((UsbLocation)usb[1].LocationInformation).Instance);
+                try
+                {
+                    CompleteEventArgs info = instrument.Serve<CompleteEventArgs>("VersionInformation",
+                        new VersionInformationParameters { Command = CommandEnum.GET_INFORMATION });
+                    HardwareAssembly[] usb = info.HardwareAssemblies.Where(a => a.LocationInformation is UsbLocation).ToArray();
+                    Assert.Equal(2, usb.Length);
+                    Assert.Equal("99,,E6618A," + serial + ",,,MPA Module,-,-", usb[0].IdentificationInformation.HeaderString);
+                    Assert.Equal(header, usb[1].IdentificationInformation.HeaderString);
+                    Assert.Equal(1, ((UsbLocation)usb[1].LocationInformation).Instance);
+                }
+                finally
+                {
+                    // The adapter keeps its header: the one it came with goes back.
+                    update.IdentificationInformation.HeaderString = "98,A.01,E6618A," + serial + ",0,,Multiport Adapter,-,-";
+                    instrument.Serve<CompleteEventArgs>("VersionInformation", new VersionInformationParameters { Command = CommandEnum.UPDATE_ASSEMBLY, UpdatedAssembly = update });
+                }
             }
         }
 

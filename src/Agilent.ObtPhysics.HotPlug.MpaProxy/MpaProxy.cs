@@ -65,6 +65,7 @@ namespace Agilent.ObtPhysics.HotPlug
         {
             lock (m_lock)
             {
+                HwCapsRemove();
                 RemoveDevice();
             }
         }

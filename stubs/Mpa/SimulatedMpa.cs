@@ -1,6 +1,7 @@
 // Stand-in for the E6618A multiport adapter driver instance (IMpaInitialize). It opens only for an
 // adapter plugged in on the simulated USB bus, and keeps the adapter's memory (EEPROM header, cal files,
-// latches, FPGA, corrections).
+// latches, FPGA, corrections). All but the latches is kept per serial number, so an adapter unplugged and
+// plugged again shows what was written to its EEPROM and flash.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -17,9 +18,17 @@ namespace Agilent.ObtPhysics.Mpa
         private const ushort FpgaVersion = 0x1203;
         private static readonly string[] sm_LatchNames = { "LoopbackSwitch", "RxPreamp", "TxPortSelect", "RxPortSelect" };
 
-        private string m_AssemblyHeader;
-        private readonly SimulatedCalFiles m_CalFiles = new SimulatedCalFiles(new string[0][]);
-        private readonly Dictionary<int, int[]> m_Eeprom = new Dictionary<int, int[]>();
+        /// <summary>What the adapter keeps when it is unplugged.</summary>
+        private class Memory
+        {
+            public string AssemblyHeader;
+            public readonly SimulatedCalFiles CalFiles = new SimulatedCalFiles(new string[0][]);
+            public readonly Dictionary<int, int[]> Eeprom = new Dictionary<int, int[]>();
+        }
+
+        private static readonly Dictionary<string, Memory> sm_Memories = new Dictionary<string, Memory>();
+
+        private Memory m_Memory;
         private readonly Dictionary<string, SimulatedLatch> m_Latches = new Dictionary<string, SimulatedLatch>();
         private Guid m_UsbDeviceInfoGUID = Guid.Empty;
         private double m_Temperature = 35.0;
@@ -37,7 +46,14 @@ namespace Agilent.ObtPhysics.Mpa
             {
                 return false;
             }
-            m_AssemblyHeader = "98,A.01,E6618A," + serialNumber + ",0,,Multiport Adapter,-,-";
+            lock (sm_Memories)
+            {
+                if (!sm_Memories.TryGetValue(serialNumber, out m_Memory))
+                {
+                    sm_Memories[serialNumber] = m_Memory = new Memory();
+                    m_Memory.AssemblyHeader = "98,A.01,E6618A," + serialNumber + ",0,,Multiport Adapter,-,-";
+                }
+            }
             foreach (string name in sm_LatchNames)
             {
                 m_Latches["RFIO8 " + name] = new SimulatedLatch(1);
@@ -76,13 +92,13 @@ namespace Agilent.ObtPhysics.Mpa
 
         public bool SetAssemblyHeader(string headerString)
         {
-            m_AssemblyHeader = headerString;
+            m_Memory.AssemblyHeader = headerString;
             return true;
         }
 
         public bool GetAssemblyHeader(out string headerString)
         {
-            headerString = m_AssemblyHeader;
+            headerString = m_Memory.AssemblyHeader;
             return true;
         }
 
@@ -98,25 +114,25 @@ namespace Agilent.ObtPhysics.Mpa
 
         public void WriteEECalFileDirect(int fileN, int[] newData)
         {
-            m_Eeprom[fileN] = (int[])newData.Clone();
+            m_Memory.Eeprom[fileN] = (int[])newData.Clone();
         }
 
         public void ReadEECalFileDirect(int fileN, out int[] newData)
         {
             int[] data;
-            newData = m_Eeprom.TryGetValue(fileN, out data) ? (int[])data.Clone() : new int[0];
+            newData = m_Memory.Eeprom.TryGetValue(fileN, out data) ? (int[])data.Clone() : new int[0];
         }
 
         /// <summary>Stores the cal file in the adapter's flash.</summary>
         public void WriteCalFile(int fileN)
         {
-            m_CalFiles.Write(fileN);
+            m_Memory.CalFiles.Write(fileN);
         }
 
         /// <summary>Reloads the cal file from the adapter's flash.</summary>
         public void ReadCalFile(int fileN)
         {
-            m_CalFiles.Read(fileN);
+            m_Memory.CalFiles.Read(fileN);
         }
 
         public IEnumerable<int> GetSupportedCalFiles()
@@ -131,13 +147,13 @@ namespace Agilent.ObtPhysics.Mpa
 
         public bool SetCalFileValue(int fileN, int index, double value)
         {
-            return fileN >= FirstCalFile && fileN <= LastCalFile && m_CalFiles.SetRange(fileN, index, index + 1, new[] { value });
+            return fileN >= FirstCalFile && fileN <= LastCalFile && m_Memory.CalFiles.SetRange(fileN, index, index + 1, new[] { value });
         }
 
         public bool GetCalFileValue(int fileN, int index, ref double value)
         {
             double[] values;
-            if (fileN < FirstCalFile || fileN > LastCalFile || !m_CalFiles.GetRange(fileN, index, index + 1, out values))
+            if (fileN < FirstCalFile || fileN > LastCalFile || !m_Memory.CalFiles.GetRange(fileN, index, index + 1, out values))
             {
                 return false;
             }
@@ -280,17 +296,17 @@ namespace Agilent.ObtPhysics.Mpa
 
         public void SetValueInCalibration(string cmd, double input)
         {
-            m_CalFiles.SetValue(cmd, input);
+            m_Memory.CalFiles.SetValue(cmd, input);
         }
 
         public double GetValueInCalibration(string cmd)
         {
-            return m_CalFiles.GetValue(cmd);
+            return m_Memory.CalFiles.GetValue(cmd);
         }
 
         public void ClearCalOverrides()
         {
-            m_CalFiles.ClearOverrides();
+            m_Memory.CalFiles.ClearOverrides();
         }
 
         public string GetAlignmentFileHistoryName()
