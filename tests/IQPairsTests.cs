@@ -39,16 +39,18 @@ namespace SAHardwareControl.Tests
         }
 
         [Fact]
-        public void ClientSideBuffersFillsTheClientsBuffer()
+        public void ClientSideBuffersFillsEveryClientBuffer()
         {
             using (Instrument instrument = Instrument.Simulated())
             {
                 Acquisition.SourceOn(instrument);
                 double[] buffer = new double[2000];
+                float[] floats = new float[2000];
                 IQPairsParameters parameters = Acquisition.IQ(1000);
                 parameters.DataFormat = DataFormat.ClientSideBuffers;
                 parameters.DataMarshallingObject = new DataMarshallingObject();
                 parameters.DataMarshallingObject.ClientBuffers.Add(new ClientSideBuffer { ClientBuffer = buffer });
+                parameters.DataMarshallingObject.ClientBuffers.Add(new ClientSideBuffer { ClientBuffer = floats });
 
                 CompleteEventArgs result = instrument.Serve<CompleteEventArgs>("IQPairs", parameters);
 
@@ -56,6 +58,7 @@ namespace SAHardwareControl.Tests
                 Assert.Equal(1000, result.AcquisitionPoints);
                 Assert.Null(result.Data);
                 Assert.Equal(Acquisition.TonePower, Acquisition.PowerDbm(buffer, 1000), 1);
+                Assert.Equal(buffer.Select(d => (float)d), floats);
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Agilent.Physics;
+using Agilent.SAPhysics.DataMarshalling;
 using Agilent.SAPhysics.ListSequence;
 using Agilent.SAPhysics.ResourceLock;
 using Xunit;
@@ -70,6 +71,43 @@ namespace SAHardwareControl.Tests
                     });
                     Assert.Equal(1251, read.DataLength);
                     Assert.Equal(Acquisition.TonePower, Acquisition.PowerDbm(read.Data, 1251), 1);
+                }
+                finally
+                {
+                    Acquisition.Release(instrument, handle);
+                }
+            }
+        }
+
+        [Fact]
+        public void ASequenceStreamsItsStepsIntoTheClientBuffers()
+        {
+            using (Instrument instrument = Instrument.Simulated())
+            {
+                Acquisition.SourceOn(instrument);
+                Guid handle = Acquisition.Lock(instrument, Guid.NewGuid(), ResourcesToAcquireEnum.HadsHW);
+                try
+                {
+                    PhysicsServer.ClientHandler prepared = new PhysicsServer.ClientHandler();
+                    PhysicsServer.Register(instrument.Server.GetAlgorithm("ListSequence"), "AddSequencePreparedEventHandler", prepared, Guid.NewGuid());
+                    PhysicsServer.ClientHandler consumed = new PhysicsServer.ClientHandler();
+                    ListSequenceParameters parameters = Sequence(handle);
+                    parameters.DataMarshallingObject = new DataMarshallingObject();
+                    parameters.DataMarshallingObject.DataConsumed += consumed.Receive;
+                    double[][] buffers = { new double[2000], new double[2000] };
+                    for (int i = 0; i < buffers.Length; i++)
+                    {
+                        parameters.DataMarshallingObject.ClientBuffers.Add(new ClientSideBuffer
+                        {
+                            ClientBuffer = buffers[i], CaptureID = parameters.ListSequenceAcquisitionInfo[i].AcquisitionId, Channel = (int)CapFlags.Operational, DataLength = 1000
+                        });
+                    }
+
+                    Assert.Empty(instrument.Serve<CompleteEventArgs>("ListSequence", parameters).ResultInformation);
+
+                    Assert.All(buffers, buffer => Assert.Equal(Acquisition.TonePower, Acquisition.PowerDbm(buffer, 1000), 1));
+                    Assert.Equal(1, ((DataConsumedEventArgs)Assert.Single(consumed.AllReceived)).LatestAcqAvailable);
+                    Assert.Single(prepared.AllReceived);
                 }
                 finally
                 {

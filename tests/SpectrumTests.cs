@@ -102,6 +102,28 @@ namespace SAHardwareControl.Tests
         }
 
         [Fact]
+        public void ANarrowSpanFillsARightSizedClientBuffer()
+        {
+            using (Instrument instrument = Instrument.Simulated())
+            {
+                Acquisition.SourceOn(instrument);
+                SteppedBucketsParameters parameters = Sweep(1);
+                parameters.Span = 1e6;
+                parameters.DataAmount = 101;
+                float[] buffer = new float[101];
+                parameters.DataFormat = DataFormat.ClientSideBuffers;
+                parameters.DataMarshallingObject = new DataMarshallingObject();
+                parameters.DataMarshallingObject.ClientBuffers.Add(new ClientSideBuffer { ClientBuffer = buffer, Detector = 1 });
+
+                CompleteEventArgs result = instrument.Serve<CompleteEventArgs>("SteppedBuckets", parameters);
+
+                Assert.Empty(result.ResultInformation);
+                Assert.Equal(Acquisition.TonePower, buffer[50], 1);
+                Assert.Equal(NoiseFloor, buffer[0], 1);
+            }
+        }
+
+        [Fact]
         public void FloatAndClientSideBuffersFormatsCarryTheSpectra()
         {
             using (Instrument instrument = Instrument.Simulated())

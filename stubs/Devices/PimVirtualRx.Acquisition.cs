@@ -3,7 +3,8 @@
 // simulated instrument's input (SimulatedInstrument). Acquisitions take their real time (points times
 // sample period, steps plus their recovery) and end early when their abort handler is raised. Trigger
 // inputs are not simulated: every acquisition starts when it is armed. A list sequence step with its
-// internal trigger output on triggers the source as the step starts.
+// internal trigger output on triggers the source as the step starts. A list sequence reports itself prepared
+// once it is set up, and each step complete, then its data available, as the step's capture is stored.
 using System;
 using System.Diagnostics;
 using System.Threading;
@@ -182,6 +183,10 @@ namespace Agilent.ObtPhysics
 
         public SacqReturnCODE SetupSignalAcquisition(int acquisitionID, AbortHandler abortHandler)
         {
+            if (m_ListSeqConfig.SequencePreparedMethod != null)
+            {
+                m_ListSeqConfig.SequencePreparedMethod(this, EventArgs.Empty);
+            }
             return SacqReturnCODE.ERR_SACQ_OK;
         }
 
@@ -239,6 +244,10 @@ namespace Agilent.ObtPhysics
                 if (config.AcquisitionCompleteMethod != null)
                 {
                     config.AcquisitionCompleteMethod(i);
+                }
+                if (config.DataAvailableMethod != null)
+                {
+                    config.DataAvailableMethod(i, i, result);
                 }
                 stepStart += step.AcquisitionTime + step.AcquisitionRecovery;
             }

@@ -1009,7 +1009,7 @@ namespace Agilent.SAPhysics.SteppedBuckets
                             0,
                             CurrentClientSideBuffer.ClientBuffer,
                             ClientBufferPtr,
-                            sourceBuffer.Length);
+                            m_Inputs.DataAmount);
                     }
                 }
             }

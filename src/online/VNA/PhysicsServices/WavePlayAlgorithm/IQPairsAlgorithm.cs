@@ -794,6 +794,9 @@ namespace Agilent.SAPhysics.IQPairs
                     m_ActualIfBandwidth = m_SacqIQResult.ActualIFBW;
                     m_ActualNumberOfPoints = m_SacqIQResult.AcquiredPoints;
                     m_ActualAcquisitionTime = (m_ActualNumberOfPoints - 1) * m_ActualSamplePeriod;
+
+                    if (m_Inputs.DataFormat == DataFormat.ClientSideBuffers)
+                        FillInClientSideBuffers(IQSignal);
                 }
             }
 
