@@ -117,6 +117,28 @@ namespace SAHardwareControl.Tests
         }
 
         [Fact]
+        public void AStepWithoutAccumulationsAndANormalStepFasterThanItsAccumulationsPreviewAgainWithoutError()
+        {
+            using (Instrument instrument = Instrument.Simulated())
+            {
+                ListSequenceParameters parameters = Sequence(Guid.Empty);
+                parameters.ListSequenceAcquisitionInfo[0].PowerAccumulationInfo = new PowerAccumulationInfo[0];
+                // 150 MHz and 20 MHz pass the 160 MHz limit: every accumulation takes the step's rate
+                ListSequenceAcquisitionInfo fast = parameters.ListSequenceAcquisitionInfo[1];
+                fast.CaptureType = CaptureType.Normal;
+                fast.IFBW = 150e6;
+                fast.AcquisitionTime = 1e-4;
+                Array.ForEach(fast.PowerAccumulationInfo, p => p.IFBW = 20e6);
+
+                instrument.Server.Preview("ListSequence", parameters);
+                CompleteEventArgs again = (CompleteEventArgs)instrument.Server.Preview("ListSequence", parameters);
+
+                Assert.Empty(again.ResultInformation);
+                Assert.Equal(new[] { 150e6, 150e6 }, again.Acquisitions[1].ActualPwrAccIFBW);
+            }
+        }
+
+        [Fact]
         public void APreviewPredictsTheStepsAndASequenceWithoutLockIsRefused()
         {
             using (Instrument instrument = Instrument.Simulated())

@@ -120,6 +120,21 @@ namespace SAHardwareControl.Tests
         }
 
         [Fact]
+        public void ABandwidthTheReceiverCannotMeetIsAnError()
+        {
+            using (Instrument instrument = Instrument.Simulated())
+            {
+                PowerAcquisitionParameters parameters = Parameters(DetectorMode.Sample);
+                parameters.AcquisitionBW = 1e9;
+
+                CompleteEventArgs result = instrument.Serve<CompleteEventArgs>("PowerAcquisition", parameters);
+
+                Assert.Contains("cannot be met", Assert.Single(result.ResultInformation).OptionalText);
+                Assert.Null(result.Data1);
+            }
+        }
+
+        [Fact]
         public void WithoutTemperatureCompensationData1HoldsTheReceiversPowerReading()
         {
             using (Instrument instrument = Instrument.Simulated())

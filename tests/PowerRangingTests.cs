@@ -76,6 +76,38 @@ namespace SAHardwareControl.Tests
         }
 
         [Fact]
+        public void AMillimeterAcquisitionAfterAnRFOneTakesTheNoiseFloorOfTheOpenMpa()
+        {
+            using (Instrument instrument = Instrument.Simulated())
+            {
+                Assert.True(instrument.Hardware.Mpa.IsOpen);
+                PowerRangingParameters parameters = Parameters(PowerRangingMode.Optimize, PowerRangingMode.Optimize);
+                parameters.SignalInput = new[] { SignalInput.RF, SignalInput.Millimeter };
+
+                CompleteEventArgs result = instrument.Serve<CompleteEventArgs>("PowerRanging", parameters);
+
+                // the E6618A's noise level at 2 GHz, 10 dB worse at 0 dBm input
+                Assert.Equal(new[] { SimulatedInstrument.NoiseFloorDbmPerHz, -163.0 + 2.0 + 10.0 }, result.NoiseFloor);
+            }
+        }
+
+        [Fact]
+        public void AFirstRequestThatFailsReturnsTheErrorWithNoCrashData()
+        {
+            using (Instrument instrument = Instrument.Simulated())
+            {
+                PowerRangingParameters parameters = Parameters(PowerRangingMode.Optimize);
+                parameters.NumAcquisitions = 3;
+
+                CompleteEventArgs result = (CompleteEventArgs)instrument.Server.Serve(instrument.Server.InitializeAlgorithmForInternalUse("PowerRanging"), parameters);
+
+                Assert.Single(result.ResultInformation);
+                Assert.Equal(new[] { false }, result.Success);
+                Assert.Equal(new[] { -100.0 }, result.NoiseFloor);
+            }
+        }
+
+        [Fact]
         public void AnUnsupportedModeIsAnError()
         {
             using (Instrument instrument = Instrument.Simulated())

@@ -63,6 +63,23 @@ namespace SAHardwareControl.Tests
         }
 
         [Fact]
+        public void ASweepWithAnUnreachableResolutionBandwidthIsAnErrorWithoutTheLastSweepsValues()
+        {
+            using (Instrument instrument = Instrument.Simulated())
+            {
+                instrument.Serve<CompleteEventArgs>("SteppedBuckets", Sweep(1));
+                SteppedBucketsParameters unreachable = Sweep(1);
+                unreachable.ResolutionBW = 200e6;
+
+                CompleteEventArgs result = instrument.Serve<CompleteEventArgs>("SteppedBuckets", unreachable);
+
+                Assert.Contains("cannot be set up", Assert.Single(result.ResultInformation).OptionalText);
+                Assert.Equal(0, result.NumberOfBuckets);
+                Assert.Equal(0, result.ActualResolutionBW);
+            }
+        }
+
+        [Fact]
         public void SweepShowsTheToneInItsBucketAndTheNoiseFloorElsewhere()
         {
             using (Instrument instrument = Instrument.Simulated())

@@ -293,6 +293,7 @@ namespace Agilent.SAPhysics.PowerAcquisition
                 {
                     if (SyncWithInputs() == false)
                     {
+                        ErrorUtil.InsertAndTraceError(this, ReportEnumType.MSG_TYPE_ERROR, null, "Requested acquisition bandwidth cannot be met with the requested acquisition time and points");
                         SyncWithHWRequired = true;					// need sync hw on next entry
                         return;
                     }
@@ -735,10 +736,18 @@ namespace Agilent.SAPhysics.PowerAcquisition
             {
                 DoDecimationDetector(sampleData, ref m_Detector2DecimatedData, m_Inputs.DetectorMode2, m_Inputs.AverageDetectorType2);
             }
+            else
+            {
+                m_Detector2DecimatedData = null;
+            }
 
             if (m_Inputs.NumDetectors > 2)
             {
                 DoDecimationDetector(sampleData, ref m_Detector3DecimatedData, m_Inputs.DetectorMode3, m_Inputs.AverageDetectorType3);
+            }
+            else
+            {
+                m_Detector3DecimatedData = null;
             }
         }
 
@@ -1146,7 +1155,7 @@ namespace Agilent.SAPhysics.PowerAcquisition
                         else
                         {
                             if (m_Detector1OutputDataFloat == null ||
-                                m_Detector1OutputDataFloat.Length < m_Detector1DecimatedData.Length)
+                                m_Detector1OutputDataFloat.Length != m_Detector1DecimatedData.Length)
                             {
                                 m_Detector1OutputDataFloat = new float[m_Detector1DecimatedData.Length];
                             }
@@ -1195,7 +1204,7 @@ namespace Agilent.SAPhysics.PowerAcquisition
                         else
                         {
                             if (m_Detector2OutputDataFloat == null ||
-                                m_Detector2OutputDataFloat.Length < m_Detector2DecimatedData.Length)
+                                m_Detector2OutputDataFloat.Length != m_Detector2DecimatedData.Length)
                             {
                                 m_Detector2OutputDataFloat = new float[m_Detector2DecimatedData.Length];
                             }
@@ -1244,7 +1253,7 @@ namespace Agilent.SAPhysics.PowerAcquisition
                         else
                         {
                             if (m_Detector3OutputDataFloat == null ||
-                                m_Detector3OutputDataFloat.Length < m_Detector3DecimatedData.Length)
+                                m_Detector3OutputDataFloat.Length != m_Detector3DecimatedData.Length)
                             {
                                 m_Detector3OutputDataFloat = new float[m_Detector3DecimatedData.Length];
                             }
@@ -1572,7 +1581,10 @@ namespace Agilent.SAPhysics.PowerAcquisition
         public void RemoveCompleteEventHandler(CompleteEventHandler handler, Guid guid)
         {
             Monitor.Enter(this);
-            m_CompleteEventsHashtable.Remove(handler);
+            if (m_CompleteEventsHashtable != null)
+            {
+                m_CompleteEventsHashtable.Remove(handler);
+            }
             Monitor.Exit(this);
         }
 
@@ -1646,7 +1658,10 @@ namespace Agilent.SAPhysics.PowerAcquisition
                 if ((handlerDelegate == null) || (exception is SocketException))
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical, "PowerAcquisitionAlgorithm.CompleteCallback() - Client disconnected, removing from hashtable");
-                    m_CompleteEventsHashtable.Remove(handlerDelegate);
+                    lock (this)
+                    {
+                        m_CompleteEventsHashtable.Remove(handlerDelegate);
+                    }
                 }
             }
         }
@@ -1672,7 +1687,10 @@ namespace Agilent.SAPhysics.PowerAcquisition
         public void RemoveNewDataEventHandler(NewDataEventHandler handler, Guid guid)
         {
             Monitor.Enter(this);
-            m_NewDataEventsHashtable.Remove(handler);
+            if (m_NewDataEventsHashtable != null)
+            {
+                m_NewDataEventsHashtable.Remove(handler);
+            }
             Monitor.Exit(this);
         }
 
@@ -1749,7 +1767,10 @@ namespace Agilent.SAPhysics.PowerAcquisition
                 if ((handlerDelegate == null) || (exception is SocketException))
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical, "PowerAcquisitionAlgorithm.NewDataCallback() - Client disconnected, removing from hashtable");
-                    m_NewDataEventsHashtable.Remove(handlerDelegate);
+                    lock (this)
+                    {
+                        m_NewDataEventsHashtable.Remove(handlerDelegate);
+                    }
                 }
             }
         }
@@ -1775,7 +1796,10 @@ namespace Agilent.SAPhysics.PowerAcquisition
         public void RemoveTriggerEventHandler(System.EventHandler handler, Guid guid)
         {
             Monitor.Enter(this);
-            m_TriggerEventsHashtable.Remove(handler);
+            if (m_TriggerEventsHashtable != null)
+            {
+                m_TriggerEventsHashtable.Remove(handler);
+            }
             Monitor.Exit(this);
         }
 
@@ -1849,7 +1873,10 @@ namespace Agilent.SAPhysics.PowerAcquisition
                 if ((handlerDelegate == null) || (exception is SocketException))
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical, "PowerAcquisitionAlgorithm.TriggerCallback() - Client disconnected, removing from hashtable");
-                    m_TriggerEventsHashtable.Remove(handlerDelegate);
+                    lock (this)
+                    {
+                        m_TriggerEventsHashtable.Remove(handlerDelegate);
+                    }
                 }
             }
         }
@@ -1875,7 +1902,10 @@ namespace Agilent.SAPhysics.PowerAcquisition
         public void RemoveWaitForTriggerEventHandler(WaitForTriggerEventHandler handler, Guid guid)
         {
             Monitor.Enter(this);
-            m_WaitForTriggerEventsHashtable.Remove(handler);
+            if (m_WaitForTriggerEventsHashtable != null)
+            {
+                m_WaitForTriggerEventsHashtable.Remove(handler);
+            }
             Monitor.Exit(this);
         }
 
@@ -1949,7 +1979,10 @@ namespace Agilent.SAPhysics.PowerAcquisition
                 if ((handlerDelegate == null) || (exception is SocketException))
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical, "PowerAcquisitionAlgorithm.WaitForTriggerCallback() - Client disconnected, removing from hashtable");
-                    m_WaitForTriggerEventsHashtable.Remove(handlerDelegate);
+                    lock (this)
+                    {
+                        m_WaitForTriggerEventsHashtable.Remove(handlerDelegate);
+                    }
                 }
             }
         }

@@ -53,6 +53,7 @@ namespace Agilent.SAPhysics.PowerRanging
             catch (Exception crashException)
             {
                 ErrorUtil.InsertAndTraceException(this, ReportEnumType.Critical, null, crashException);
+                m_Outputs = GenerateNoCrashData(1);
             }
             finally
             {
@@ -94,7 +95,8 @@ namespace Agilent.SAPhysics.PowerRanging
             IPimReceiver hwReceiver = HADS.HardwareFactory.Instance.HardwareManager.GetReceiver();
             double[] danlVals = new double[numAcquisitions];
             bool[] success = new bool[numAcquisitions];
-            bool usingMpa = (m_Mpa != null) && (m_Mpa.IsOpen);
+            bool mpaOpen = (m_Mpa != null) && (m_Mpa.IsOpen);
+            bool usingMpa = false;
             int numLossData = parameters.ExternalLossData != null ? parameters.ExternalLossData.Length : 0;
 
             for (int acqLoop = 0; acqLoop < numAcquisitions; acqLoop++)
@@ -108,7 +110,7 @@ namespace Agilent.SAPhysics.PowerRanging
 
                 // check if input is millimeter and MPA is present
                 // for these paths, we will also get data points with MPA present
-                usingMpa = usingMpa && sigInput == SignalInput.Millimeter;                
+                usingMpa = mpaOpen && sigInput == SignalInput.Millimeter;                
                 double extLoss;
 
                 switch (parameters.RangingMode[acqLoop])
@@ -300,7 +302,7 @@ namespace Agilent.SAPhysics.PowerRanging
 
                 obtHardwareSetup.SetNominalMixerLevelOffset(0);
                 obtHardwareSetup.SetNominalPower(-10);
-                frontEndResults[acqLoop] = new ManualFrontEndSetup();
+                frontEndResults[acqLoop] = obtHardwareSetup;
 
                 //Fixed DANL value for no crash data
                 danlVals[acqLoop] = -100;
@@ -363,7 +365,10 @@ namespace Agilent.SAPhysics.PowerRanging
             CompleteEventHandler handler, System.Guid guid)
         {
             Monitor.Enter(this);
-            m_CompleteEventsHashtable.Remove(handler);
+            if (m_CompleteEventsHashtable != null)
+            {
+                m_CompleteEventsHashtable.Remove(handler);
+            }
             Monitor.Exit(this);
             return;
         }
@@ -488,7 +493,10 @@ namespace Agilent.SAPhysics.PowerRanging
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical,
                         "PowerRangingAlgorithm.CompleteCallback() - Client disconnected, removing from hashtable");
-                    m_CompleteEventsHashtable.Remove(completeEventHandler);
+                    lock (this)
+                    {
+                        m_CompleteEventsHashtable.Remove(completeEventHandler);
+                    }
                 }
             }
         }

@@ -495,7 +495,10 @@ namespace Agilent.SAPhysics.SteppedBuckets
                 // no simulation mode only need to adjust inputs
                 if (!m_Receiver.IsSimulation)
                 {
-                    ConfigureHardware();
+                    if (!ConfigureHardware())
+                    {
+                        throw new Exception("Resolution bandwidth, sweep time and number of buckets cannot be set up together");
+                    }
                 }
 
                 //add algorithm for setting output properly when simulated
@@ -1277,6 +1280,7 @@ namespace Agilent.SAPhysics.SteppedBuckets
                     //HWPhysics_1.9.6-.9.7 Modification for proper abort handling  
                     //pseCalculate() will block until .5 second expires or until measurement data is available.
                     WaitForDataResult waitResult = m_PSEZero.WaitForData(timeoutMax); // calculate to the time specified.
+                    timeoutCount++;
 
                     dataAvailable = (waitResult == WaitForDataResult.Ok);
                     //        - the PSE measurement object has a method that allows you to query if a particular measurement is completed
@@ -1568,13 +1572,13 @@ namespace Agilent.SAPhysics.SteppedBuckets
                 switch (m_Inputs.VBWAverageType1)
                 {
                     case VBWAverageType.LOG:
-                        m_PSE.AverageDataType = AverageDataType.Voltage;
-                        break;
-                    case VBWAverageType.RMS:
                         m_PSE.AverageDataType = AverageDataType.Log;
                         break;
-                    case VBWAverageType.SCALAR:
+                    case VBWAverageType.RMS:
                         m_PSE.AverageDataType = AverageDataType.RootMeanScalar;
+                        break;
+                    case VBWAverageType.SCALAR:
+                        m_PSE.AverageDataType = AverageDataType.Voltage;
                         break;
                 }
 
@@ -1737,6 +1741,7 @@ namespace Agilent.SAPhysics.SteppedBuckets
                     //HWPhysics_1.9.6-.9.7 Modification for proper abort handling  
                     //pseCalculate() will block until .5 second expires or until measurement data is available.
                     WaitForDataResult waitResult = m_PSE.WaitForData(timeoutMax); // calculate to the time specified.
+                    timeoutCount++;
 
                     dataAvailable = (waitResult == WaitForDataResult.Ok);
                     //        - the PSE measurement object has a method that allows you to query if a particular measurement is completed
@@ -2117,7 +2122,10 @@ namespace Agilent.SAPhysics.SteppedBuckets
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical,
                         "SteppedBucketsAlgorithm.CompleteCallback() - Client disconnected, removing from hashtable");
-                    m_CompleteEventsHashtable.Remove(handler);
+                    lock (this)
+                    {
+                        m_CompleteEventsHashtable.Remove(handler);
+                    }
                 }
             }
         }
@@ -2218,7 +2226,10 @@ namespace Agilent.SAPhysics.SteppedBuckets
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical,
                         "SteppedBucketsAlgorithm.NewDataCallback() - Client disconnected, removing from hashtable");
-                    m_NewDataEventsHashtable.Remove(handler);
+                    lock (this)
+                    {
+                        m_NewDataEventsHashtable.Remove(handler);
+                    }
                 }
             }
         }
@@ -2319,7 +2330,10 @@ namespace Agilent.SAPhysics.SteppedBuckets
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical,
                         "SteppedBucketsAlgorithm.TriggerCallback() - Client disconnected, removing from hashtable");
-                    m_TriggerEventsHashtable.Remove(handler);
+                    lock (this)
+                    {
+                        m_TriggerEventsHashtable.Remove(handler);
+                    }
                 }
             }
         }
@@ -2420,7 +2434,10 @@ namespace Agilent.SAPhysics.SteppedBuckets
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical,
                         "SteppedBucketsAlgorithm.WaitForTriggerCallback() - Client disconnected, removing from hashtable");
-                    m_WaitForTriggerEventsHashtable.Remove(handler);
+                    lock (this)
+                    {
+                        m_WaitForTriggerEventsHashtable.Remove(handler);
+                    }
                 }
             }
         }

@@ -216,9 +216,9 @@ namespace Agilent.SAPhysics.IQPairs
             if (HardwareFactory.Instance.HardwareManager.PimLedControl != null)
                 HardwareFactory.Instance.HardwareManager.PimLedControl.SetPhysicsAccessLed();
 
-            int acquisitionID = 0;
+            int acquisitionID = Setup(parameters);
 
-            if (Setup(parameters) == 0)
+            if (acquisitionID == 0)
             {
                 m_IQOutputs.setAcquisitionPoints(0);
                 m_IQOutputs.setActualAcqTime(0);
@@ -1190,7 +1190,10 @@ namespace Agilent.SAPhysics.IQPairs
         public void RemoveWaitingToArmTriggerEventHandler(WaitingToArmTriggerEventHandler handler, Guid guid)
         {
             Monitor.Enter(this);
-            m_WaitingToArmTriggerEventsHashtable.Remove(handler);
+            if (m_WaitingToArmTriggerEventsHashtable != null)
+            {
+                m_WaitingToArmTriggerEventsHashtable.Remove(handler);
+            }
             Monitor.Exit(this);
         }
 
@@ -1262,7 +1265,7 @@ namespace Agilent.SAPhysics.IQPairs
                 if (waitingToArmTriggerEventHandler == null || ex is SocketException)
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical, "IQPairsAlgorithm.WaitingToArmTriggerCallback() - Client disconnected, removing from hashtable");
-                    m_WaitingToArmTriggerEventsHashtable.Remove(waitingToArmTriggerEventHandler);
+                    lock (this) m_WaitingToArmTriggerEventsHashtable.Remove(waitingToArmTriggerEventHandler);
                 }
             }
         }
@@ -1291,7 +1294,10 @@ namespace Agilent.SAPhysics.IQPairs
         public void RemoveWaitForTriggerEventHandler(WaitForTriggerEventHandler handler, Guid guid)
         {
             Monitor.Enter(this);
-            m_WaitForTriggerEventsHashtable.Remove(handler);
+            if (m_WaitForTriggerEventsHashtable != null)
+            {
+                m_WaitForTriggerEventsHashtable.Remove(handler);
+            }
             Monitor.Exit(this);
         }
 
@@ -1363,7 +1369,7 @@ namespace Agilent.SAPhysics.IQPairs
                 if (waitForTriggerEventHandler == null || ex is SocketException)
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical, "IQPairsAlgorithm.WaitForTriggerCallback() - Client disconnected, removing from hashtable");
-                    m_WaitForTriggerEventsHashtable.Remove(waitForTriggerEventHandler);
+                    lock (this) m_WaitForTriggerEventsHashtable.Remove(waitForTriggerEventHandler);
                 }
             }
         }
@@ -1392,7 +1398,10 @@ namespace Agilent.SAPhysics.IQPairs
         public void RemoveTriggeredEventHandler(EventHandler handler, Guid guid)
         {
             Monitor.Enter(this);
-            m_TriggeredEventsHashtable.Remove(handler);
+            if (m_TriggeredEventsHashtable != null)
+            {
+                m_TriggeredEventsHashtable.Remove(handler);
+            }
             Monitor.Exit(this);
         }
 
@@ -1464,7 +1473,7 @@ namespace Agilent.SAPhysics.IQPairs
                 if (triggeredEventHandler == null || ex is SocketException)
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical, "IQPairsAlgorithm.TriggeredCallback() - Client disconnected, removing from hashtable");
-                    m_TriggeredEventsHashtable.Remove(triggeredEventHandler);
+                    lock (this) m_TriggeredEventsHashtable.Remove(triggeredEventHandler);
                 }
             }
         }
@@ -1500,7 +1509,10 @@ namespace Agilent.SAPhysics.IQPairs
         public void RemoveCompleteEventHandler(CompleteEventHandler handler, Guid guid)
         {
             Monitor.Enter(this);
-            m_CompleteEventsHashtable.Remove(handler);
+            if (m_CompleteEventsHashtable != null)
+            {
+                m_CompleteEventsHashtable.Remove(handler);
+            }
             Monitor.Exit(this);
         }
 

@@ -752,7 +752,7 @@ namespace Agilent.SAPhysics.ListSequence
             {
                 ListSequenceAcquisitionInfo acquisition = parameters.ListSequenceAcquisitionInfo[i];
 
-                acquisition.NumPowerAccumulations = Math.Min(acquisition.NumPowerAccumulations, acquisition.PowerAccumulationInfo.Length);
+                acquisition.NumPowerAccumulations = Math.Min(acquisition.NumPowerAccumulations, acquisition.PowerAccumulationInfo != null ? acquisition.PowerAccumulationInfo.Length : acquisition.NumPowerAccumulations);
 
                 if (acquisition.NumPowerAccumulations > 0)
                 {
@@ -777,7 +777,7 @@ namespace Agilent.SAPhysics.ListSequence
                     }
                 }
 
-                var powerAcc0 = acquisition.PowerAccumulationInfo[0];
+                var powerAcc0 = acquisition.NumPowerAccumulations > 0 ? acquisition.PowerAccumulationInfo[0] : null;
                 var powerAccPrev = powerAcc0;
 
                 for (int j = 1; j < acquisition.NumPowerAccumulations; ++j)
@@ -813,7 +813,7 @@ namespace Agilent.SAPhysics.ListSequence
                     {
                         // Decimation does not work due to sample rate change on fly. Turn other to no filter.
                         acquisition.ChannelFilterShape = ChannelFilterShapeEnum.NoFilter;
-                        powerAcc.ChannelFilterShape = ChannelFilterShapeEnum.NoFilter;
+                        foreach (PowerAccumulationInfo p in acquisition.PowerAccumulationInfo) p.ChannelFilterShape = ChannelFilterShapeEnum.NoFilter;
                         
                         if (waveformSampleRate != powerAccSampleRate)
                         {
@@ -828,8 +828,8 @@ namespace Agilent.SAPhysics.ListSequence
                                 // Use waveform setup for power accumulation.
                                 foreach (PowerAccumulationInfo p in acquisition.PowerAccumulationInfo)
                                 {
-                                    powerAcc.IFBW = acquisition.IFBW;
-                                    powerAcc.SampleTime = acquisition.SampleTime;
+                                    p.IFBW = acquisition.IFBW;
+                                    p.SampleTime = acquisition.SampleTime;
                                 }
                             }
                         }
@@ -971,7 +971,7 @@ namespace Agilent.SAPhysics.ListSequence
 				{
 					if(!m_oneRefError)
 					{
-						string errorMessage = ex.ToString() + " : " + ex.InnerException.ToString();
+						string errorMessage = ex.ToString() + " : " + ex.InnerException;
 
 						ErrorUtil.InsertAndTraceError(this, ReportEnumType.UnbufferedErrorReportType, null, errorMessage);
 						m_oneRefError = true;
@@ -1148,7 +1148,7 @@ namespace Agilent.SAPhysics.ListSequence
                 var args = new DataConsumedEventArgs();
 
                 args.SetLatestAcqAvailable(latestAcqAvailable);
-				args.SetAdcOverrange(returnData.ADCOverRange);
+				args.SetAdcOverrange(returnData != null && returnData.ADCOverRange);
                 m_Inputs.DataMarshallingObject.FireDataConsumed(args);
             }
 
@@ -1294,7 +1294,10 @@ namespace Agilent.SAPhysics.ListSequence
 		public void RemoveWaitingToArmTriggerEventHandler(WaitingToArmTriggerEventHandler handler, System.Guid guid)
 		{
 			Monitor.Enter(this);
-			m_WaitingToArmTriggerEventsHashtable.Remove(handler);
+			if (m_WaitingToArmTriggerEventsHashtable != null)
+			{
+				m_WaitingToArmTriggerEventsHashtable.Remove(handler);
+			}
 			Monitor.Exit(this);
 		}
 
@@ -1366,7 +1369,7 @@ namespace Agilent.SAPhysics.ListSequence
                 if (handler == null || t is System.Net.Sockets.SocketException)
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical, "ListSequenceAlgorithm.WaitingToArmTriggerCallback() - Client disconnected, removing from hashtable");
-                    m_WaitingToArmTriggerEventsHashtable.Remove(handler);
+                    lock (this) m_WaitingToArmTriggerEventsHashtable.Remove(handler);
                 }
             }
         }
@@ -1466,7 +1469,7 @@ namespace Agilent.SAPhysics.ListSequence
                 if (handler == null || t is System.Net.Sockets.SocketException)
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical, "ListSequenceAlgorithm.WaitForTriggerCallback() - Client disconnected, removing from hashtable");
-                    m_WaitForTriggerEventsHashtable.Remove(handler);
+                    lock (this) m_WaitForTriggerEventsHashtable.Remove(handler);
                 }
             }
         }
@@ -1494,7 +1497,10 @@ namespace Agilent.SAPhysics.ListSequence
 		public void RemoveTriggeredEventHandler (System.EventHandler handler, System.Guid guid)
 		{
 			Monitor.Enter(this);
-			m_TriggeredEventsHashtable.Remove(handler);
+			if (m_TriggeredEventsHashtable != null)
+			{
+				m_TriggeredEventsHashtable.Remove(handler);
+			}
 			Monitor.Exit(this);
 		}
 
@@ -1566,7 +1572,7 @@ namespace Agilent.SAPhysics.ListSequence
                 if (handler == null || t is System.Net.Sockets.SocketException)
                 {
                     PhysicsTrace.Trace(System.Diagnostics.TraceEventType.Critical, "ListSequenceAlgorithm.TriggeredCallback() - Client disconnected, removing from hashtable");
-                    m_TriggeredEventsHashtable.Remove(handler);
+                    lock (this) m_TriggeredEventsHashtable.Remove(handler);
                 }
             }
         }
@@ -1594,7 +1600,10 @@ namespace Agilent.SAPhysics.ListSequence
 		public void RemoveCompleteEventHandler (CompleteEventHandler handler, Guid guid)
 		{
 			Monitor.Enter(this);
-			m_CompleteEventsHashtable.Remove(handler);
+			if (m_CompleteEventsHashtable != null)
+			{
+				m_CompleteEventsHashtable.Remove(handler);
+			}
 			Monitor.Exit(this);
 		}
 
@@ -1666,7 +1675,7 @@ namespace Agilent.SAPhysics.ListSequence
                 if (handler == null || t is System.Net.Sockets.SocketException)
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical, "ListSequenceAlgorithm.CompleteCallback() - Client disconnected, removing from hashtable");
-                    m_CompleteEventsHashtable.Remove(handler);
+                    lock (this) m_CompleteEventsHashtable.Remove(handler);
                 }
             }
         }
@@ -1694,7 +1703,10 @@ namespace Agilent.SAPhysics.ListSequence
 		public void RemoveSequencePreparedEventHandler(System.EventHandler handler, System.Guid guid)
 		{
 			Monitor.Enter(this);
-            m_SequencePreparedEventsHashtable.Remove(handler);
+			if (m_SequencePreparedEventsHashtable != null)
+			{
+				m_SequencePreparedEventsHashtable.Remove(handler);
+			}
 			Monitor.Exit(this);
 		}
 
@@ -1766,7 +1778,7 @@ namespace Agilent.SAPhysics.ListSequence
                 if (handler == null || t is System.Net.Sockets.SocketException)
                 {
                     PhysicsTrace.Trace(System.Diagnostics.TraceEventType.Critical, "ListSequenceAlgorithm.SequencePreparedCallback() - Client disconnected, removing from hashtable");
-                    m_SequencePreparedEventsHashtable.Remove(handler);
+                    lock (this) m_SequencePreparedEventsHashtable.Remove(handler);
                 }
             }
         }
@@ -1794,7 +1806,10 @@ namespace Agilent.SAPhysics.ListSequence
 		public void RemoveAcquisitionCompleteEventHandler(AcquisitionCompleteEventHandler handler, Guid guid)
 		{
 			Monitor.Enter(this);
-			m_AcquisitionCompleteEventsHashtable.Remove(handler);
+			if (m_AcquisitionCompleteEventsHashtable != null)
+			{
+				m_AcquisitionCompleteEventsHashtable.Remove(handler);
+			}
 			Monitor.Exit(this);
 		}
 
@@ -1867,7 +1882,7 @@ namespace Agilent.SAPhysics.ListSequence
                 if (handler == null || t is System.Net.Sockets.SocketException)
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical, "ListSequenceAlgorithm.AcquisitionCompleteCallback() - Client disconnected, removing from hashtable");
-                    m_AcquisitionCompleteEventsHashtable.Remove(handler);
+                    lock (this) m_AcquisitionCompleteEventsHashtable.Remove(handler);
                 }
             }
         }
