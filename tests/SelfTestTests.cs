@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Agilent.ObtPhysics;
+using Agilent.ObtPhysics.Simulation;
 using Agilent.SAPhysics.FECSelfTest;
 using Agilent.SAPhysics.RFIOSelfTest;
 using Xunit;
@@ -91,6 +92,30 @@ namespace SAHardwareControl.Tests
                 Assert.True(result.IsTestFail);
                 Assert.Equal(3, checks.Length);
                 Assert.All(checks, c => Assert.Equal("Fail", c[3]));
+            }
+        }
+
+        [Fact]
+        public void ASelfTestAbortedInItsListSequenceReleasesItsResourceLockForTheNextRun()
+        {
+            using (Instrument instrument = Instrument.Simulated())
+            {
+                Action trigger = SimulatedInstrument.SourceTriggerIn;
+                string log;
+                string[][] checks;
+                try
+                {
+                    SimulatedInstrument.SourceTriggerIn = () => { instrument.Server.AbortParameter(null); trigger(); };
+                    Assert.True(RunRFIO(instrument, RFIOSelfTestType.ListSequence, out log).IsTestFail);
+                    Assert.True(RunFEC(instrument, out checks).IsTestFail);
+                }
+                finally
+                {
+                    SimulatedInstrument.SourceTriggerIn = trigger;
+                }
+
+                Assert.False(RunRFIO(instrument, RFIOSelfTestType.ListSequence, out log).IsTestFail);
+                Assert.False(RunFEC(instrument, out checks).IsTestFail);
             }
         }
 

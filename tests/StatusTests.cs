@@ -89,6 +89,28 @@ namespace SAHardwareControl.Tests
             }
         }
 
+        [Fact]
+        public void AStatusChangeReachesAClientRegisteredBeforeAnyRequest()
+        {
+            using (Instrument instrument = Instrument.Simulated())
+            {
+                IPhysicsAlgorithm algorithm = instrument.Server.GetAlgorithm("PhysicsStatus");
+                PhysicsServer.ClientHandler client = new PhysicsServer.ClientHandler();
+                Guid guid = Guid.NewGuid();
+                Delegate handler = PhysicsServer.Register(algorithm, "AddCompleteEventHandler", client, guid);
+                try
+                {
+                    StatusReporter.Instance.SetAligning();
+                    Assert.True(((Status)client.Received).Aligning);
+                }
+                finally
+                {
+                    StatusReporter.Instance.ClearAligning();
+                    PhysicsServer.Unregister(algorithm, "RemoveCompleteEventHandler", handler, guid);
+                }
+            }
+        }
+
         private static Statistics Statistics(Instrument instrument, HardwareStatsAction mode, ResetHardwareStats defaults = null)
         {
             return instrument.Serve<Statistics>("PhysicsHardwareStatistics", new PhysicsHardwareStatisticsParameters { Mode = mode, Defaults = defaults });

@@ -112,7 +112,7 @@ namespace Agilent.SAPhysics.RFIOSelfTest
                 {
                     case RFIOSelfTestType.All:
                         selfTestFailed = FpgaVersionTest();
-                        selfTestFailed = PowerLevelTest();
+                        selfTestFailed |= PowerLevelTest();
                         selfTestFailed |= LoopbackTest();
                         selfTestFailed |= ListSequenceTest();
                         break;
@@ -234,6 +234,7 @@ namespace Agilent.SAPhysics.RFIOSelfTest
                 if (result == false)
                 {
                     m_RFIOSelfTestUtils.WriteLine("ExecuteListSequenceRequestAndAverageData failed");
+                    AcquireResourceLock(aResourceLockRequest, false);
                     break;
                 }
 
@@ -734,7 +735,10 @@ namespace Agilent.SAPhysics.RFIOSelfTest
         public void RemoveCompleteEventHandler(CompleteEventHandler handler, Guid guid)
         {
             System.Threading.Monitor.Enter(this);
-            m_CompleteEventsHashtable.Remove(handler);
+            if (m_CompleteEventsHashtable != null)
+            {
+                m_CompleteEventsHashtable.Remove(handler);
+            }
             System.Threading.Monitor.Exit(this);
         }
 
@@ -824,7 +828,10 @@ namespace Agilent.SAPhysics.RFIOSelfTest
                     // handler is removed from the hashtable.  There is no way of letting the
                     // client know.
                     PhysicsTrace.Trace(TraceEventType.Critical, "RFIOSelfTestAlgorithm.CompleteCallback() - Client disconnected, removing from hashtable");
-                    m_CompleteEventsHashtable.Remove(delegateInstance);
+                    lock (this)
+                    {
+                        m_CompleteEventsHashtable.Remove(delegateInstance);
+                    }
                 }
             }
         }

@@ -234,6 +234,7 @@ namespace Agilent.SAPhysics.FECSelfTest
                 if (result == false)
                 {
                     m_FECSelfTestUtils.WriteLine("ExecuteListSequenceRequestAndAverageData failed");
+                    AcquireResourceLock(resourceLockRequest, false);
                     break;
                 }
 
@@ -664,7 +665,10 @@ namespace Agilent.SAPhysics.FECSelfTest
 
             try
             {
-                m_CompleteEventsHashtable.Remove(handler);
+                if (m_CompleteEventsHashtable != null)
+                {
+                    m_CompleteEventsHashtable.Remove(handler);
+                }
             }
             finally
             {
@@ -745,7 +749,7 @@ namespace Agilent.SAPhysics.FECSelfTest
                 if ((_event == null) || (e is SocketException))
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical, "FECSelfTestAlgorithm.CompleteCallback() - Client disconnected, removing from hashtable");
-                    m_CompleteEventsHashtable.Remove(_event);
+                    lock (this) m_CompleteEventsHashtable.Remove(_event);
                 }
             }
         }

@@ -213,7 +213,10 @@ namespace Agilent.SAPhysics.AssemblyUpdate
         {
             System.Threading.Monitor.Enter(this);
 
-            m_CompleteEventsHashtable.Remove(handler);
+            if (m_CompleteEventsHashtable != null)
+            {
+                m_CompleteEventsHashtable.Remove(handler);
+            }
 
             System.Threading.Monitor.Exit(this);
         }
@@ -295,7 +298,7 @@ namespace Agilent.SAPhysics.AssemblyUpdate
                 if ((handler == null) || (ex is SocketException))
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical, "AssemblyUpdateAlgorithm.CompleteCallback() - Client disconnected, removing from hashtable");
-                    m_CompleteEventsHashtable.Remove(handler);
+                    lock (this) m_CompleteEventsHashtable.Remove(handler);
                 }
             }
         }

@@ -55,7 +55,17 @@ namespace Agilent.SAPhysics.RFIOSelfTest
 			string currentResultName = System.IO.Directory.GetCurrentDirectory() + @"\RFIOSelfTestCurrentResult.txt";
 			m_CurrentResultWriter = new StreamWriter(currentResultName, false);
 
-			m_StreamWriter = new StreamWriter(logFileName, true);
+			try
+			{
+				m_StreamWriter = new StreamWriter(logFileName, true);
+			}
+			catch
+			{
+				m_CurrentResultWriter.Close();
+				m_CurrentResultWriter = null;
+				throw;
+			}
+			bReturn = true;
 
 			StringBuilder sb = new StringBuilder();
 			sb.AppendLine("\n================================================================");

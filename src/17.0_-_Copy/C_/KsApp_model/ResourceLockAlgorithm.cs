@@ -282,7 +282,7 @@ namespace Agilent.SAPhysics.ResourceLock
                 {
                     Agilent.Physics.Logging.PhysicsTrace.Trace(System.Diagnostics.TraceEventType.Critical, 
                         "ResourceLockAlgorithm.CompleteCallback() - Client disconnected, removing from hashtable");
-                    m_CompleteEventsHashtable.Remove ( handler );
+                    lock (this) m_CompleteEventsHashtable.Remove ( handler );
                 }
             }
         }
@@ -391,7 +391,7 @@ namespace Agilent.SAPhysics.ResourceLock
                 {
                     Agilent.Physics.Logging.PhysicsTrace.Trace(System.Diagnostics.TraceEventType.Critical, 
                         "ResourceLockAlgorithm.PollingCallback() - Client disconnected, removing from hashtable");
-                    m_PollingEventsHashtable.Remove ( handler );
+                    lock (this) m_PollingEventsHashtable.Remove ( handler );
                 }
             }
         }

@@ -308,7 +308,10 @@ namespace Agilent.SAPhysics.AlignmentData
         {
             lock (this)
             {
-                m_CompleteEventsHashtable.Remove(handler);
+                if (m_CompleteEventsHashtable != null)
+                {
+                    m_CompleteEventsHashtable.Remove(handler);
+                }
             }
         }
 
@@ -393,7 +396,10 @@ namespace Agilent.SAPhysics.AlignmentData
                     PhysicsTrace.Trace(TraceEventType.Critical, "AlignmentDataAlgorithm.CompleteCallback() - Client disconnected, removing from hashtable");
 
                     // disconnection was detected, remove this sink
-                    m_CompleteEventsHashtable.Remove(complete);
+                    lock (this)
+                    {
+                        m_CompleteEventsHashtable.Remove(complete);
+                    }
                 }
             }
         }

@@ -154,7 +154,10 @@ namespace Agilent.SAPhysics.AnalogDebug
 		{
 			lock(this)
 			{              
-				m_CompleteEventsHashtable.Remove(handler);
+				if (m_CompleteEventsHashtable != null)
+				{
+					m_CompleteEventsHashtable.Remove(handler);
+				}
 			}
 		}
 
@@ -239,7 +242,10 @@ namespace Agilent.SAPhysics.AnalogDebug
 					PhysicsTrace.Trace(TraceEventType.Critical, "AnalogDebugAlgorithm.CompleteCallback() - Client disconnected, removing from hashtable");
 
 					// disconnection was detected, remove this sink
-					m_CompleteEventsHashtable.Remove(complete);
+					lock (this)
+					{
+						m_CompleteEventsHashtable.Remove(complete);
+					}
 				}
 			}
 		}

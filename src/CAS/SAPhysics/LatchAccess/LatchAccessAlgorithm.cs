@@ -300,7 +300,10 @@ namespace Agilent.SAPhysics.LatchAccess
         public void RemoveCompleteEventHandler(CompleteEventHandler handler, Guid guid)
         {
             Monitor.Enter(this);
-            m_CompleteEventsHashtable.Remove(handler);
+            if (m_CompleteEventsHashtable != null)
+            {
+                m_CompleteEventsHashtable.Remove(handler);
+            }
             Monitor.Exit(this);
         }
 
@@ -368,7 +371,7 @@ namespace Agilent.SAPhysics.LatchAccess
                 if (handler == null || ex is SocketException)
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical, "LatchAccessAlgorithm.CompleteCallback() - Client disconnected, removing from hashtable");
-                    m_CompleteEventsHashtable.Remove(handler);
+                    lock (this) m_CompleteEventsHashtable.Remove(handler);
                 }
             }
         }

@@ -375,7 +375,10 @@ namespace Agilent.SAPhysics.HWCapability
 		public void RemoveCompleteEventHandler(CompleteEventHandler handler, Guid guid)
 		{
 			Monitor.Enter(this);
-			m_CompleteEventsHashtable.Remove(handler);
+			if (m_CompleteEventsHashtable != null)
+			{
+				m_CompleteEventsHashtable.Remove(handler);
+			}
 			Monitor.Exit(this);
 		}
 
@@ -440,7 +443,7 @@ namespace Agilent.SAPhysics.HWCapability
 				{
 					PhysicsTrace.Trace(System.Diagnostics.TraceEventType.Critical, "HWCapabilityAlgorithm.CompleteCallback() - Client disconnected, " +
 						"removing from hashtable");
-					m_CompleteEventsHashtable.Remove(handlerRef);
+					lock (this) m_CompleteEventsHashtable.Remove(handlerRef);
 				}
 			}
 		}

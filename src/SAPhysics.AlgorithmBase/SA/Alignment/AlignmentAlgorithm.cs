@@ -802,7 +802,6 @@ public abstract class AlignmentAlgorithm : PhysicsAlgorithm, IPhysicsAlignmentAl
 	protected void PublishAlignmentInfo(string message) 
 	{
 		ReportEnumType alignResult = ReportEnumType.Calibrated;
-		m_errorInAlignmentAlgorithm = false;
 
 		StringBuilder errorR = new StringBuilder(this.AlignmentName());
 		errorR.Append(": ");
@@ -1086,7 +1085,10 @@ public abstract class AlignmentAlgorithm : PhysicsAlgorithm, IPhysicsAlignmentAl
     public void RemoveBeginEventHandler(EventHandler handler, Guid guid)
     {
         Monitor.Enter(this);
-        m_BeginEventsHashtable.Remove(handler);
+        if (m_BeginEventsHashtable != null)
+        {
+            m_BeginEventsHashtable.Remove(handler);
+        }
         Monitor.Exit(this);
     }
 
@@ -1151,7 +1153,7 @@ public abstract class AlignmentAlgorithm : PhysicsAlgorithm, IPhysicsAlignmentAl
             if ((null == handler) || (e is System.Net.Sockets.SocketException))
             {
                 PhysicsTrace.Trace(System.Diagnostics.TraceEventType.Critical, "AlignmentAlgorithm.BeginCallback() - Client disconnected, removing from hashtable");
-                m_BeginEventsHashtable.Remove(handler);
+                lock (this) m_BeginEventsHashtable.Remove(handler);
             }
         }
     }
@@ -1177,7 +1179,10 @@ public abstract class AlignmentAlgorithm : PhysicsAlgorithm, IPhysicsAlignmentAl
     public void RemoveEndEventHandler(EventHandler handler, Guid guid)
     {
         Monitor.Enter(this);
-        m_EndEventsHashtable.Remove(handler);
+        if (m_EndEventsHashtable != null)
+        {
+            m_EndEventsHashtable.Remove(handler);
+        }
         Monitor.Exit(this);
     }
 
@@ -1242,7 +1247,7 @@ public abstract class AlignmentAlgorithm : PhysicsAlgorithm, IPhysicsAlignmentAl
             if ((null == handler) || (e is System.Net.Sockets.SocketException))
             {
                 PhysicsTrace.Trace(System.Diagnostics.TraceEventType.Critical, "AlignmentAlgorithm.EndCallback() - Client disconnected, removing from hashtable");
-                m_EndEventsHashtable.Remove(handler);
+                lock (this) m_EndEventsHashtable.Remove(handler);
             }
         }
     }
@@ -1268,7 +1273,10 @@ public abstract class AlignmentAlgorithm : PhysicsAlgorithm, IPhysicsAlignmentAl
     public void RemoveCompleteEventHandler(CompleteEventHandler handler, Guid guid)
     {
         Monitor.Enter(this);
-        m_CompleteEventsHashtable.Remove(handler);
+        if (m_CompleteEventsHashtable != null)
+        {
+            m_CompleteEventsHashtable.Remove(handler);
+        }
         Monitor.Exit(this);
     }
 
@@ -1333,7 +1341,7 @@ public abstract class AlignmentAlgorithm : PhysicsAlgorithm, IPhysicsAlignmentAl
             if ((null == handler) || (e is System.Net.Sockets.SocketException))
             {
                 PhysicsTrace.Trace(System.Diagnostics.TraceEventType.Critical, "AlignmentAlgorithm.CompleteCallback() - Client disconnected, removing from hashtable");
-                m_CompleteEventsHashtable.Remove(handler);
+                lock (this) m_CompleteEventsHashtable.Remove(handler);
             }
         }
     }

@@ -121,7 +121,10 @@ namespace Agilent.SAPhysics.PhysicsHardwareStatistics
 
             System.Threading.Monitor.Enter(this);
 
-            m_CompleteEventsHashtable.Remove(handler);
+            if (m_CompleteEventsHashtable != null)
+            {
+                m_CompleteEventsHashtable.Remove(handler);
+            }
 
             System.Threading.Monitor.Exit(this);
         }
@@ -217,7 +220,10 @@ namespace Agilent.SAPhysics.PhysicsHardwareStatistics
                                         TraceEventType.Critical,
                                         "PhysicsHardwareStatisticsAlgorithm.CompleteCallback() - Client disconnected, removing from hashtable");
 
-                    m_CompleteEventsHashtable.Remove(temp);
+                    lock (this)
+                    {
+                        m_CompleteEventsHashtable.Remove(temp);
+                    }
                 }
             }
         }

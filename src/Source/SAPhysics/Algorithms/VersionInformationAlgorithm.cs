@@ -286,7 +286,10 @@ namespace Agilent.SAPhysics.VersionInformation
 		public void RemoveCompleteEventHandler(CompleteHandler handler, Guid guid)
 		{
 			System.Threading.Monitor.Enter(this);
-			m_CompleteEventsHashtable.Remove(handler);
+			if (m_CompleteEventsHashtable != null)
+			{
+				m_CompleteEventsHashtable.Remove(handler);
+			}
 			System.Threading.Monitor.Exit(this);
 
 		}
@@ -374,7 +377,10 @@ namespace Agilent.SAPhysics.VersionInformation
 				if ((h == null) || (e is System.Net.Sockets.SocketException ) )
 				{					
 					PhysicsTrace.Trace(TraceEventType.Critical, "VersionInformationAlgorithm.CompleteCallback() - Client disconnected, removing from hashtable");
-					m_CompleteEventsHashtable.Remove(h);
+					lock (this)
+					{
+						m_CompleteEventsHashtable.Remove(h);
+					}
 				}
 			}
 		}

@@ -118,7 +118,17 @@ namespace Agilent.SAPhysics.FECSelfTest
 
             // OPen File to be used by FEC self test for logging internal FEC self test measurement performance. 
             m_CurrentResultWriter = new StreamWriter(currentResultFileName, true); // Will get rid of the file as soon as GUI reads. 
-            m_StreamWriter = new StreamWriter(fileName, true);
+            try
+            {
+                m_StreamWriter = new StreamWriter(fileName, true);
+            }
+            catch
+            {
+                m_CurrentResultWriter.Close();
+                m_CurrentResultWriter = null;
+                throw;
+            }
+            retVal = true;
             // Write to current result
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("================================================================");

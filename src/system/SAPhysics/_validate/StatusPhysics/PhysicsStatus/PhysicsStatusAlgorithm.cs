@@ -73,6 +73,7 @@ namespace Agilent.SAPhysics.PhysicsStatus
             try
             {
                 m_Inputs = parameters as PhysicsStatusParameters;
+                m_Outputs = new CompleteEventArgs();
 
                 m_Outputs = GetOutputs();
             }
@@ -437,7 +438,10 @@ namespace Agilent.SAPhysics.PhysicsStatus
         {
             Monitor.Enter(this);
 
-            m_CompleteEventsHashtable.Remove(handler);
+            if (m_CompleteEventsHashtable != null)
+            {
+                m_CompleteEventsHashtable.Remove(handler);
+            }
 
             Monitor.Exit(this);
         }
@@ -473,7 +477,7 @@ namespace Agilent.SAPhysics.PhysicsStatus
                     Guid guid = (Guid)m_CompleteEventsHashtable[handler];
                     bool fireIt = false;
                     if (EventFilterLevel == EventFilterLevel.getAll) fireIt = true;
-                    if (guid == m_Inputs.Guid) fireIt = true;
+                    else if (guid == m_Inputs.Guid) fireIt = true;
 
                     if (fireIt)
                     {
@@ -520,7 +524,7 @@ namespace Agilent.SAPhysics.PhysicsStatus
                 if ((handler == null) || ((ex is System.Net.Sockets.SocketException)))
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical, "PhysicsStatusAlgorithm.CompleteCallback() - Client disconnected, removing from hashtable");
-                    m_CompleteEventsHashtable.Remove(handler);
+                    lock (this) m_CompleteEventsHashtable.Remove(handler);
                 }
             }
         }
@@ -565,7 +569,10 @@ namespace Agilent.SAPhysics.PhysicsStatus
         {
             Monitor.Enter(this);
 
-            m_ConnectionEventsHashtable.Remove(handler);
+            if (m_ConnectionEventsHashtable != null)
+            {
+                m_ConnectionEventsHashtable.Remove(handler);
+            }
 
             Monitor.Exit(this);
         }
@@ -644,7 +651,7 @@ namespace Agilent.SAPhysics.PhysicsStatus
                 if ((handler == null) || (ex is System.Net.Sockets.SocketException))
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical, "PhysicsStatusAlgorithm.ConnectionCallback() - Client disconnected, removing from hashtable");
-                    m_ConnectionEventsHashtable.Remove(handler);
+                    lock (this) m_ConnectionEventsHashtable.Remove(handler);
                 }
             }
         }
@@ -689,7 +696,10 @@ namespace Agilent.SAPhysics.PhysicsStatus
         {
             Monitor.Enter(this);
 
-            m_HardwareStatusEventsHashtable.Remove(handler);
+            if (m_HardwareStatusEventsHashtable != null)
+            {
+                m_HardwareStatusEventsHashtable.Remove(handler);
+            }
 
             Monitor.Exit(this);
         }
@@ -769,7 +779,7 @@ namespace Agilent.SAPhysics.PhysicsStatus
                 if ((handler == null) || (ex is System.Net.Sockets.SocketException))
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical, "PhysicsStatusAlgorithm.HardwareStatusCallback() - Client disconnected, removing from hashtable");
-                    m_HardwareStatusEventsHashtable.Remove(handler);
+                    lock (this) m_HardwareStatusEventsHashtable.Remove(handler);
                 }
             }
         }
@@ -814,7 +824,10 @@ namespace Agilent.SAPhysics.PhysicsStatus
         {
             Monitor.Enter(this);
 
-            m_MeasurementEventsHashtable.Remove(handler);
+            if (m_MeasurementEventsHashtable != null)
+            {
+                m_MeasurementEventsHashtable.Remove(handler);
+            }
 
             Monitor.Exit(this);
         }
@@ -892,7 +905,7 @@ namespace Agilent.SAPhysics.PhysicsStatus
                 if ((handler == null) || (ex is System.Net.Sockets.SocketException))
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical, "PhysicsStatusAlgorithm.MeasurementCallback() - Client disconnected, removing from hashtable");
-                    m_MeasurementEventsHashtable.Remove(handler);
+                    lock (this) m_MeasurementEventsHashtable.Remove(handler);
                 }
             }
         }
@@ -937,7 +950,10 @@ namespace Agilent.SAPhysics.PhysicsStatus
         {
             Monitor.Enter(this);
 
-            m_PhysicsDebugEventsHashtable.Remove(handler);
+            if (m_PhysicsDebugEventsHashtable != null)
+            {
+                m_PhysicsDebugEventsHashtable.Remove(handler);
+            }
 
             Monitor.Exit(this);
         }
@@ -1017,7 +1033,7 @@ namespace Agilent.SAPhysics.PhysicsStatus
                 if ((handler == null) || (ex is System.Net.Sockets.SocketException))
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical, "PhysicsStatusAlgorithm.PhysicsDebugCallback() - Client disconnected, removing from hashtable");
-                    m_PhysicsDebugEventsHashtable.Remove(handler);
+                    lock (this) m_PhysicsDebugEventsHashtable.Remove(handler);
                 }
             }
         }
