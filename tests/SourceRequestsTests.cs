@@ -121,6 +121,10 @@ namespace SAHardwareControl.Tests
                 asPrevious.TimeStepData[0].WaveformType = CRFSWaveformType.AsPrevious;
                 PhysicsInformation invalid = Assert.Single(instrument.Serve<CompleteEventArgs>("CRFSPlay", asPrevious).ResultInformation);
                 Assert.EndsWith("\"AsPrevious\" cannot be the waveform type of the first step", invalid.OptionalText);
+
+                CRFSPlayParameters freeAfterContinuous = List(Step(1e9, -10, CRFSTriggerSource.Free, CRFSPlaybackMode.Continuous), Step(2e9, -20, CRFSTriggerSource.Free));
+                PhysicsInformation unreachable = Assert.Single(instrument.Serve<CompleteEventArgs>("CRFSPlay", freeAfterContinuous).ResultInformation);
+                Assert.EndsWith("cannot be \"Free\" if playback mode of previous step is \"Continuous\"", unreachable.OptionalText);
                 Assert.Null(SimulatedInstrument.InputTonePower);
             }
         }

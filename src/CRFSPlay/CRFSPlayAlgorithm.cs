@@ -175,6 +175,7 @@ namespace Agilent.SAPhysics.CRFSPlay
 			if (!m_Chassis.SetupMimoConfiguration(inputs.SyncRouteConnectedModules, isMaster, zeroIndexModuleNumber, true))
 			{
 				ErrorUtil.InsertAndTraceError(this, ReportEnumType.ExecutionError, null, "Error in SetupMimoConfiguration()");
+				m_CurrentSyncRouteConnectedModules = null;
 			}
 		}
 
@@ -328,6 +329,7 @@ namespace Agilent.SAPhysics.CRFSPlay
 							if (nextTriggerSource == CRFSTriggerSource.Free)
 							{
 								ErrorUtil.InsertAndTraceError(this, ReportEnumType.InvalidParameter, null, "TriggerSource parameter of step " + nextStep.ToString() + "cannot be \"Free\" if playback mode of previous step is \"Continuous\"");
+								valid = false;
 							}
 						}
 					}
@@ -487,7 +489,10 @@ namespace Agilent.SAPhysics.CRFSPlay
 				if (handler == null || ex is SocketException)
 				{
 					PhysicsTrace.Trace(TraceEventType.Critical, "CRFSPlayAlgorithm.CompleteCallback() - Client disconnected, removing from hashtable");
-					m_CompleteEventsHashtable.Remove(handler);
+					lock (this)
+					{
+						m_CompleteEventsHashtable.Remove(handler);
+					}
 				}
 			}
 		}

@@ -149,7 +149,10 @@ namespace Agilent.SAPhysics.CRFSSelfTest
 				if (handler == null || ex is SocketException)
 				{
 					PhysicsTrace.Trace(TraceEventType.Critical, "CRFSSelfTestAlgorithm.CompleteCallback() - Client disconnected, removing from hashtable");
-					m_CompleteEventsHashtable.Remove(handler);
+					lock (this)
+					{
+						m_CompleteEventsHashtable.Remove(handler);
+					}
 				}
 			}
 		}

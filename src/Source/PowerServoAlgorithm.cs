@@ -1218,7 +1218,7 @@ namespace Agilent.SAPhysics.PowerServo
                      (servoCount < 10) && ((vsgBasebandPower < 0) && !SimulatedHardware));
 
             // Check if the power servo has been successful and if not ensure the failure is logged
-            if ((vsgBasebandPower > 0) || (servoCount == 10) || ((Math.Abs(readPwr - targetPout) > m_Inputs.PoutMargin)))
+            if ((vsgBasebandPower > 0) || ((Math.Abs(readPwr - targetPout) > m_Inputs.PoutMargin)))
             {
                 tempServo = false;
             }
@@ -1992,7 +1992,10 @@ namespace Agilent.SAPhysics.PowerServo
         public void RemoveCompleteEventHandler(CompleteEventHandler handler, Guid guid)
         {
             Monitor.Enter(this);
-            m_CompleteEventsHashtable.Remove(handler);
+            if (m_CompleteEventsHashtable != null)
+            {
+                m_CompleteEventsHashtable.Remove(handler);
+            }
             Monitor.Exit(this);
         }
 
@@ -2087,7 +2090,7 @@ namespace Agilent.SAPhysics.PowerServo
                 if (caller == null || e is System.Net.Sockets.SocketException)
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical, "PowerServoAlgorithm.CompleteCallback() - Client disconnected, removing from hashtable");
-                    m_CompleteEventsHashtable.Remove(caller);
+                    lock (this) m_CompleteEventsHashtable.Remove(caller);
                 }
             }
         }
@@ -2135,7 +2138,10 @@ namespace Agilent.SAPhysics.PowerServo
         public void RemoveWaitForTriggerEventHandler(Agilent.Physics.WaitForTriggerEventHandler handler, Guid guid)
         {
             Monitor.Enter(this);
-            m_WaitForTriggerEventsHashtable.Remove(handler);
+            if (m_WaitForTriggerEventsHashtable != null)
+            {
+                m_WaitForTriggerEventsHashtable.Remove(handler);
+            }
             Monitor.Exit(this);
         }
 
@@ -2225,7 +2231,7 @@ namespace Agilent.SAPhysics.PowerServo
                 if (caller == null || e is System.Net.Sockets.SocketException)
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical, "PowerServoAlgorithm.WaitForTriggerCallback() - Client disconnected, removing from hashtable");
-                    m_WaitForTriggerEventsHashtable.Remove(caller);
+                    lock (this) m_WaitForTriggerEventsHashtable.Remove(caller);
                 }
             }
         }
@@ -2273,7 +2279,10 @@ namespace Agilent.SAPhysics.PowerServo
         public void RemoveTriggeredEventHandler(EventHandler handler, Guid guid)
         {
             Monitor.Enter(this);
-            m_TriggeredEventsHashtable.Remove(handler);
+            if (m_TriggeredEventsHashtable != null)
+            {
+                m_TriggeredEventsHashtable.Remove(handler);
+            }
             Monitor.Exit(this);
         }
 
@@ -2365,7 +2374,7 @@ namespace Agilent.SAPhysics.PowerServo
                 if (caller == null || e is System.Net.Sockets.SocketException)
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical, "PowerServoAlgorithm.TriggeredCallback() - Client disconnected, removing from hashtable");
-                    m_TriggeredEventsHashtable.Remove(caller);
+                    lock (this) m_TriggeredEventsHashtable.Remove(caller);
                 }
             }
         }
@@ -2413,7 +2422,10 @@ namespace Agilent.SAPhysics.PowerServo
         public void RemoveWaitingToArmTriggerEventHandler(Agilent.Physics.WaitingToArmTriggerEventHandler handler, Guid guid)
         {
             Monitor.Enter(this);
-            m_WaitingToArmTriggerEventsHashtable.Remove(handler);
+            if (m_WaitingToArmTriggerEventsHashtable != null)
+            {
+                m_WaitingToArmTriggerEventsHashtable.Remove(handler);
+            }
             Monitor.Exit(this);
         }
 
@@ -2504,7 +2516,7 @@ namespace Agilent.SAPhysics.PowerServo
                 if (caller == null || e is System.Net.Sockets.SocketException)
 				{
 					PhysicsTrace.Trace(TraceEventType.Critical,"PowerServoAlgorithm.WaitingToArmTriggerCallback() - Client disconnected, removing from hashtable");
-                    m_WaitingToArmTriggerEventsHashtable.Remove(caller);
+                    lock (this) m_WaitingToArmTriggerEventsHashtable.Remove(caller);
 				}
 			}
         }

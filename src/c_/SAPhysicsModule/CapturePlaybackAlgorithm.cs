@@ -127,6 +127,13 @@ namespace Agilent.SAPhysics.CapturePlayback
             string errors = "";
             bool success = true;
 
+            m_CaptureList = null;
+            m_Data = null;
+            m_DataFloat = null;
+            m_DataLength = 0;
+            m_DataFormat = DataFormatEnum.DataDouble;
+            m_AdcOverRange = false;
+
             switch (m_Inputs.DataFormat)
             {
                 case DataFormatEnum.DataDouble:
@@ -451,7 +458,10 @@ namespace Agilent.SAPhysics.CapturePlayback
             
             Monitor.Enter(this);
 
-            m_CompleteEventsHashtable.Remove(handler);
+            if (m_CompleteEventsHashtable != null)
+            {
+                m_CompleteEventsHashtable.Remove(handler);
+            }
 
             Monitor.Exit(this);
         }
@@ -534,7 +544,7 @@ namespace Agilent.SAPhysics.CapturePlayback
                 if ((handler == null) || (ex is SocketException))
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical, "CapturePlaybackAlgorithm.CompleteCallback() - Client disconnected, removing from hashtable");
-                    m_CompleteEventsHashtable.Remove(handler);
+                    lock (this) m_CompleteEventsHashtable.Remove(handler);
                 }
             }
         }

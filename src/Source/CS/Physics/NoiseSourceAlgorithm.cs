@@ -141,7 +141,10 @@ namespace Agilent.SAPhysics.NoiseSource
 
             System.Threading.Monitor.Enter(this);
 
-            m_CompleteEventsHashtable.Remove(handler);
+            if (m_CompleteEventsHashtable != null)
+            {
+                m_CompleteEventsHashtable.Remove(handler);
+            }
 
             System.Threading.Monitor.Exit(this);
         }
@@ -241,7 +244,10 @@ namespace Agilent.SAPhysics.NoiseSource
                                         TraceEventType.Critical,
                                         "NoiseSourceAlgorithm.CompleteCallback() - Client disconnected, removing from hashtable");
 
-                    m_CompleteEventsHashtable.Remove(temp);
+                    lock (this)
+                    {
+                        m_CompleteEventsHashtable.Remove(temp);
+                    }
                 }
             }
         }

@@ -245,7 +245,10 @@ namespace Agilent.SAPhysics.CRFSServiceCommand
 			Monitor.Enter(this);
 			
 			//	m_CompleteEventsHashtable should contain the handler
-			m_CompleteEventsHashtable.Remove(handler);
+			if (m_CompleteEventsHashtable != null)
+			{
+				m_CompleteEventsHashtable.Remove(handler);
+			}
 
 			// Release the mutex that we acquired on this object
 			Monitor.Exit(this);
@@ -341,7 +344,7 @@ namespace Agilent.SAPhysics.CRFSServiceCommand
 				{
 					PhysicsTrace.Trace(TraceEventType.Critical, "CRFSServiceCommandAlgorithm.CompleteCallback() - Client disconnected, removing from hashtable");
 					// Client on the other end has diconnected. Remove CompleteEvent from egisterd event list
-					m_CompleteEventsHashtable.Remove(eventHandler);
+					lock (this) m_CompleteEventsHashtable.Remove(eventHandler);
 				}
 			}
 		}

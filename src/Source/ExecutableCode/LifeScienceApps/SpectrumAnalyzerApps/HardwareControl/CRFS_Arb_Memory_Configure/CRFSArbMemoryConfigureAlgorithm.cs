@@ -318,7 +318,10 @@ namespace Agilent.SAPhysics.CRFSArbMemoryConfigure
         public void RemoveCompleteEventHandler(CompleteEventHandler handler, System.Guid guid)
         {
             Monitor.Enter(this);
-            m_CompleteEventsHashtable.Remove(handler);
+            if (m_CompleteEventsHashtable != null)
+            {
+                m_CompleteEventsHashtable.Remove(handler);
+            }
             Monitor.Exit(this);
         }
 
@@ -384,7 +387,10 @@ namespace Agilent.SAPhysics.CRFSArbMemoryConfigure
                 if (null == dlg || ex is System.Net.Sockets.SocketException)
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical, "CRFSArbMemoryConfigureAlgorithm.CompleteCallback() - Client disconnected, removing from hashtable");
-                    m_CompleteEventsHashtable.Remove(dlg);
+                    lock (this)
+                    {
+                        m_CompleteEventsHashtable.Remove(dlg);
+                    }
                 }
             }
         }

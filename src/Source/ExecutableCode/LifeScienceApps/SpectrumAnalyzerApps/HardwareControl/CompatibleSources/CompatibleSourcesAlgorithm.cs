@@ -91,7 +91,10 @@ namespace Agilent.SAPhysics.CompatibleSources
         public void RemoveCompleteEventHandler(CompleteEventHandler handler, System.Guid guid)
         {
             System.Threading.Monitor.Enter(this);
-            m_CompleteEventsHashtable.Remove(handler);
+            if (m_CompleteEventsHashtable != null)
+            {
+                m_CompleteEventsHashtable.Remove(handler);
+            }
             System.Threading.Monitor.Exit(this);
         }
 
@@ -157,7 +160,10 @@ namespace Agilent.SAPhysics.CompatibleSources
                 if (null == dlg || ex is System.Net.Sockets.SocketException)
                 {
                     PhysicsTrace.Trace(TraceEventType.Critical, "CompatibleSourcesAlgorithm.CompleteCallback() - Client disconnected, removing from hashtable");
-                    m_CompleteEventsHashtable.Remove(dlg);
+                    lock (this)
+                    {
+                        m_CompleteEventsHashtable.Remove(dlg);
+                    }
                 }
             }
         }
