@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Text;
 using Agilent.ObtPhysics.Simulation;
 using Agilent.SAPhysics.NoiseSource;
 using Xunit;
@@ -88,6 +89,28 @@ namespace SAHardwareControl.Tests
                     SimulatedUsbBus.Plug(SimulatedUsbBus.NoiseSource);
                 }
                 Assert.True(Serve(instrument, NoiseSourceType.SNS, false, false).ValidHardware);
+            }
+        }
+
+        [Fact]
+        public void TheSourcesAddressesReadWithOnlyTheWritePipeSetAndIntoBuffersShorterThanABanner()
+        {
+            using (HADS.WinUsbDevice device = new HADS.WinUsbDevice())
+            {
+                device.ConnectToUsbDevice(new HADS.DeviceString(SimulatedUsbBus.NoiseSource.DeviceId));
+
+                // the read pipe follows the write pipe, as an IN pipe
+                HADS.UsbSnsTempAddress temperature = new HADS.UsbSnsTempAddress(device, null) { WritePipe = 1 };
+                temperature.Init();
+                ulong kelvin;
+                temperature.read(out kelvin);
+                Assert.Equal(296UL, kelvin);
+
+                HADS.WinUsbEepromBlockAddressEx eeprom = new HADS.WinUsbEepromBlockAddressEx(device, null) { WritePipe = 1, ReadPipe = 1 };
+                eeprom.Init();
+                byte[] start = new byte[10];
+                eeprom.read(start.Length, start, 0);
+                Assert.Equal("# Smart no", Encoding.ASCII.GetString(start));
             }
         }
     }

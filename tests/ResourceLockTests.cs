@@ -1,5 +1,7 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using Agilent.Physics;
 using Agilent.SAPhysics.ResourceLock;
 using Xunit;
@@ -63,6 +65,32 @@ namespace SAHardwareControl.Tests
                 Assert.EndsWith("You must setup the request to either acquire or release a resource.", Assert.Single(both.ResultInformation).OptionalText);
                 Assert.False(both.SuccessfulAcquire);
             }
+        }
+
+        [Fact]
+        public void TwoClientsTakingTheResourceOfAnOwnerThatGoesAwayDoNotBothGetIt()
+        {
+            HADS.ResourceManager manager = HADS.ResourceManager.Instance;
+            List<ResourcesToAcquireEnum> resource = new List<ResourcesToAcquireEnum> { ResourcesToAcquireEnum.DigitizerWidebandIF };
+            Guid owner = Guid.NewGuid(), first = Guid.NewGuid(), second = Guid.NewGuid();
+            Hashtable clients = new Hashtable { { new PollingEventHandler((sender, args) => { }), first }, { new PollingEventHandler((sender, args) => { }), second } };
+            Task<Guid> secondAcquire = null;
+            PollingEventHandler ownerPolling = null;
+            ownerPolling = (sender, args) =>
+            {
+                // the owner goes away while it is polled, and the second client asks for the resource meanwhile
+                clients.Remove(ownerPolling);
+                secondAcquire = Task.Run(() => manager.AcquireResource(resource, clients, second));
+                secondAcquire.Wait(500);
+            };
+            clients.Add(ownerPolling, owner);
+            Assert.NotEqual(Guid.Empty, manager.AcquireResource(resource, clients, owner));
+
+            Guid firstHandle = manager.AcquireResource(resource, clients, first);
+            Assert.True(secondAcquire.Wait(5000));
+            Assert.NotEqual(Guid.Empty, firstHandle);
+            Assert.Equal(Guid.Empty, secondAcquire.Result);
+            Assert.True(manager.ReleaseResource(new List<Guid> { firstHandle }));
         }
     }
 }

@@ -169,9 +169,10 @@ namespace Agilent.ObtPhysics.HotPlug
             PhysicsTrace.Trace(m_TraceLevelHotplug, "MpaProxy.HotPlugRemove: " + foundSerialNumber);
 
             //is this the device being proxied?
-            if (m_Mpa != null && 
-                m_Mpa.UsbID == foundUsbID &&
-                m_Mpa.SerialNumber == foundSerialNumber)
+            IMpaInitialize mpa = m_Mpa;
+            if (mpa != null && 
+                mpa.UsbID == foundUsbID &&
+                mpa.SerialNumber == foundSerialNumber)
             {
                 using (new PhysicsHotplugLock())
                 {

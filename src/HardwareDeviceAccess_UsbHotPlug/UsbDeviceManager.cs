@@ -100,10 +100,18 @@ namespace HADS
                 if (m_Factories.TryGetValue(new DeviceString(name).Device.ToUpperInvariant(), out factory))
                 {
                     EventWaitHandle abortHandle = new ManualResetEvent(false);
-                    IRemovableDevice device = factory.Create(name, abortHandle);
-                    device.Init();
-                    m_Devices.Add(name, device);
-                    m_AbortHandles.Add(name, abortHandle);
+                    try
+                    {
+                        IRemovableDevice device = factory.Create(name, abortHandle);
+                        device.Init();
+                        m_Devices.Add(name, device);
+                        m_AbortHandles.Add(name, abortHandle);
+                    }
+                    catch
+                    {
+                        abortHandle.Dispose();
+                        throw;
+                    }
                 }
             }
         }

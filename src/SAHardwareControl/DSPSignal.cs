@@ -13,15 +13,16 @@ namespace Agilent.SAPhysics.DSPSignal
         INT
     }
 
-    /// <summary>The samples of a signal: Length elements of Buffer from Offset on.</summary>
+    /// <summary>The samples of a signal: Length elements of Buffer from Offset on, in room for Capacity elements.</summary>
     public class SignalData
     {
-        public SignalData(Array buffer, int offset, int length, DataType dataType)
+        public SignalData(Array buffer, int offset, int length, DataType dataType, int capacity)
         {
             Buffer = buffer;
             Offset = offset;
             Length = length;
             DataType = dataType;
+            Capacity = capacity;
         }
 
         public Array Buffer { get; private set; }
@@ -31,6 +32,8 @@ namespace Agilent.SAPhysics.DSPSignal
         public int Length { get; internal set; }
 
         public DataType DataType { get; private set; }
+
+        public int Capacity { get; private set; }
     }
 
     /// <summary>A record of samples in time, held in a buffer the signal is given or allocates.</summary>
@@ -46,12 +49,12 @@ namespace Agilent.SAPhysics.DSPSignal
 
         public void AssignDataBuffer(double[] buffer, int length)
         {
-            Data = new SignalData(buffer, 0, length, DataType.DOUBLE);
+            Data = new SignalData(buffer, 0, length, DataType.DOUBLE, buffer.Length);
         }
 
         public void AssignDataBuffer(float[] buffer, int length)
         {
-            Data = new SignalData(buffer, 0, length, DataType.FLOAT);
+            Data = new SignalData(buffer, 0, length, DataType.FLOAT, buffer.Length);
         }
 
         /// <summary>
@@ -60,7 +63,7 @@ namespace Agilent.SAPhysics.DSPSignal
         /// </summary>
         public void SetData(double[] samples)
         {
-            if (Data == null || Data.Buffer.Length - Data.Offset < samples.Length)
+            if (Data == null || Data.Capacity < samples.Length)
             {
                 Data = Allocate(samples.Length);
             }
@@ -89,7 +92,7 @@ namespace Agilent.SAPhysics.DSPSignal
 
         protected virtual SignalData Allocate(int length)
         {
-            return new SignalData(new double[length], 0, length, DataType.DOUBLE);
+            return new SignalData(new double[length], 0, length, DataType.DOUBLE, length);
         }
     }
 
@@ -114,7 +117,7 @@ namespace Agilent.SAPhysics.DSPSignal
         protected override SignalData Allocate(int length)
         {
             ArraySegmentEx<double> segment = m_Pool.GetSegment(length);
-            return new SignalData(segment.Array, segment.Offset, length, DataType.DOUBLE);
+            return new SignalData(segment.Array, segment.Offset, length, DataType.DOUBLE, segment.Length);
         }
     }
 
@@ -136,7 +139,7 @@ namespace Agilent.SAPhysics.DSPSignal
         protected override SignalData Allocate(int length)
         {
             ArraySegmentEx<int> segment = m_Pool.GetSegment(length);
-            return new SignalData(segment.Array, segment.Offset, length, DataType.INT);
+            return new SignalData(segment.Array, segment.Offset, length, DataType.INT, segment.Length);
         }
     }
 }

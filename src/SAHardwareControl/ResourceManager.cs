@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Collections;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 
 using Agilent.Physics.Logging;
 using Agilent.SAPhysics;
@@ -70,6 +71,7 @@ namespace HADS
         /// <param name="callbackListing">A Hashtable that contains a key value pair for each client: PollingEventHandler, request Guid</param>
         /// <param name="requestGuid">Guid of this request</param>
         /// <returns>Returns the resource handle if successful, Guid.Empty otherwise.</returns>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public Guid AcquireResource(List<ResourcesToAcquireEnum> resources, Hashtable callbackListing, Guid requestGuid)
         {
             Guid resourceHandle = Guid.Empty;
@@ -155,6 +157,7 @@ namespace HADS
         /// </summary>
         /// <param name="resourceHandles">The resource handles whose locks are released</param>
         /// <returns>Returns true if the resources are released and false if a handle holds no lock.</returns>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool ReleaseResource(List<Guid> resourceHandles)
         {
             List<ResourcesToAcquireEnum> resources = new List<ResourcesToAcquireEnum>();
@@ -228,6 +231,7 @@ namespace HADS
         /// </summary>
         /// <param name="resources">The resources to query</param>
         /// <returns></returns>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool IsResourceAvailable(List<ResourcesToAcquireEnum> resources, Guid resourceHandle)
         {
             List<Guid> resourceHandlesToRelease = new List<Guid>();
@@ -294,6 +298,7 @@ namespace HADS
         /// </summary>
         /// <param name="resources">The resources to query</param>
         /// <returns></returns>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool IsResourceLockedByThisHandle(List<ResourcesToAcquireEnum> resources, Guid resourceHandle)
         {
             bool result = false;
@@ -336,6 +341,7 @@ namespace HADS
         /// </summary>
         /// <param name="resourceHandle">ID that is matched upon for all resources to find</param>
         /// <returns>List of resources that where matched to a given resourceHandle</returns>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public List<ResourcesToAcquireEnum> GetResourceFromHandle(Guid resourceHandle)
         {
             List<ResourcesToAcquireEnum> resources = new List<ResourcesToAcquireEnum>();
@@ -367,6 +373,7 @@ namespace HADS
         /// </summary>
         /// <param name="resource">ID that is matched upon for the single resourceHandle to find</param>
         /// <returns>resourceHandle that was matched to a given resource (if no match, returns Guid.Empty)</returns>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public Guid GetHandleFromResource(ResourcesToAcquireEnum resource)
         {
             var resourceHandle = Guid.Empty;

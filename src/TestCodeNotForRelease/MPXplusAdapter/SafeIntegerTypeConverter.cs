@@ -11,6 +11,7 @@ namespace HADS
             object intermediateResult;
             switch (((IConvertible)value).GetTypeCode())
             {
+                case TypeCode.SByte:
                 case TypeCode.Int16:
                 case TypeCode.Int32:
                 case TypeCode.Int64:
@@ -21,14 +22,16 @@ namespace HADS
                     break;
             }
 
-            //Convert to result to the actual expected type of target data type.
+            //Convert to result to the actual expected type of target data type. A signed type takes the bits as a signed value.
             
+            TypeCode target = Type.GetTypeCode(typeof(DataType));
+            bool signed = target == TypeCode.SByte || target == TypeCode.Int16 || target == TypeCode.Int32 || target == TypeCode.Int64;
             switch (Marshal.SizeOf(typeof(DataType)))
             {
-                case 1: intermediateResult = (byte)(UInt64)intermediateResult; break;
-                case 2: intermediateResult = (UInt16)(UInt64)intermediateResult; break;
-                case 4: intermediateResult = (UInt32)(UInt64)intermediateResult; break;
-                case 8: intermediateResult = (UInt64)intermediateResult; break;
+                case 1: intermediateResult = signed ? (object)(sbyte)(UInt64)intermediateResult : (byte)(UInt64)intermediateResult; break;
+                case 2: intermediateResult = signed ? (object)(Int16)(UInt64)intermediateResult : (UInt16)(UInt64)intermediateResult; break;
+                case 4: intermediateResult = signed ? (object)(Int32)(UInt64)intermediateResult : (UInt32)(UInt64)intermediateResult; break;
+                case 8: intermediateResult = signed ? (object)(Int64)(UInt64)intermediateResult : (UInt64)intermediateResult; break;
                 default: throw new ArgumentException("Invalid DataType");
             }
 

@@ -26,6 +26,8 @@ namespace Agilent.ObtPhysics.HotPlug
         }
 
         private static StatusReporter sm_StatusReporter = StatusReporter.Instance;
+        private static readonly object sm_NotificationLock = new object();
+        private static Task sm_Notification = Task.FromResult(0);
         private IDisposable m_AlgorithmLock;
         private static bool sm_Startup = true;
         private bool is_disposed = false;
@@ -51,7 +53,8 @@ namespace Agilent.ObtPhysics.HotPlug
         {
             if(sm_Startup) return;
 
-            Task.Factory.StartNew((object state) =>
+            // each notification runs after the one before, so a clear never overtakes its set
+            lock (sm_NotificationLock) sm_Notification = sm_Notification.ContinueWith((Task previous, object state) =>
             {
                 bool starting = (bool)state;
                 try

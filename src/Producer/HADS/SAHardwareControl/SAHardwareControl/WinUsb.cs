@@ -177,7 +177,7 @@ namespace HADS
 
         internal bool Send(string TxBuffer, int TxBufferLen, byte writePipe, EventWaitHandle abortHandle = null, IntPtr overlap = new IntPtr(), WaitHandle[] overlapEvents = null)
         {
-            return Send((object)System.Text.Encoding.ASCII.GetBytes(TxBuffer), TxBufferLen, writePipe, abortHandle, (IntPtr)0, null);
+            return Send((object)System.Text.Encoding.ASCII.GetBytes(TxBuffer), TxBufferLen, writePipe, abortHandle, overlap, overlapEvents);
         }
 
         internal bool Send(object TxBuffer, int TxBufferLen, byte writePipe, EventWaitHandle abortHandle=null,IntPtr overlap = new IntPtr(), WaitHandle[] overlapEvents = null)
@@ -191,7 +191,7 @@ namespace HADS
                 success = WinUsb_WritePipe(m_Handle, writePipe, pin.Ptr, (uint)TxBufferLen, out lenWritten, overlap);
                 if (!success && Marshal.GetLastWin32Error() == FileIO.ERROR_IO_PENDING)
                 {
-                    success = WaitForCompletion(out lenWritten, abortHandle, overlapEvents);
+                    success = WaitForCompletion(out lenWritten, abortHandle, overlap, overlapEvents);
                 }
             }
             return success;
@@ -219,7 +219,7 @@ namespace HADS
                 success = WinUsb_ReadPipe(m_Handle, readPipe, pin.Ptr, (uint)RxBufferLen, out lenRead, overlap);
                 if (!success && Marshal.GetLastWin32Error() == FileIO.ERROR_IO_PENDING)
                 {
-                    success = WaitForCompletion(out lenRead, abortHandle, overlapEvents);
+                    success = WaitForCompletion(out lenRead, abortHandle, overlap, overlapEvents);
                     if (!success)
                     {
                         WinUsb_FlushPipe(m_Handle, readPipe);
@@ -231,7 +231,7 @@ namespace HADS
             return success;
         }
 
-        private bool WaitForCompletion(out uint lenTransferred, EventWaitHandle abortHandle, WaitHandle[] waitHandles = null)
+        private bool WaitForCompletion(out uint lenTransferred, EventWaitHandle abortHandle, IntPtr overlap, WaitHandle[] waitHandles = null)
         {
             bool success = false;
             lenTransferred = 0;
@@ -254,10 +254,14 @@ namespace HADS
             switch (WaitHandle.WaitAny(waitHandles))
             {
                 case 0:
-                    success = WinUsb_GetOverlappedResult(m_Handle, m_OverlapPtr, out lenTransferred, true);
+                    success = WinUsb_GetOverlappedResult(m_Handle, overlap, out lenTransferred, true);
                     break;
 
                 case 1:
+                    // aborted: cancel the transfer and wait until it has ended, before its buffer is unpinned
+                    CancelIo();
+                    WinUsb_GetOverlappedResult(m_Handle, overlap, out lenTransferred, true);
+                    lenTransferred = 0;
                     success = false;
                     break;
 
@@ -281,7 +285,7 @@ namespace HADS
 
         internal bool CancelIo()
         {
-            return FileIO.CancelIo(this.m_Handle);
+            return FileIO.CancelIo(this.m_Win32Handle);
         }
 
         #endregion

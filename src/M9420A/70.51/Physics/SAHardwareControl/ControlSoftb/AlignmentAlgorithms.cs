@@ -72,7 +72,7 @@ namespace Agilent.SAPhysics.Alignment
       int groupPriority;
 
       Dictionary<string, PimObject> alignmentNames = new Dictionary<string, PimObject>();
-      foreach (PimObject pimObject in HardwareFactory.Instance.HardwareManager.GetAllHardware())
+      foreach (PimObject pimObject in HardwareFactory.Instance.HardwareManager.GetAllHardware().Where(pim => pim is IPimDiagAccess))
       {
           foreach (KeyValuePair<int, string> alignments in (pimObject as IPimDiagAccess).GetAlignments(false))
           {
@@ -98,7 +98,7 @@ namespace Agilent.SAPhysics.Alignment
             }
             else
             {
-              alignments.Value.AlignmentGroup = prefix;
+              alignments.Value.AlignmentGroup = prefix = HardwareFactory.Instance.HardwareManager.GetPrefix(pimObject);
             }
             ArrayList alignmentNameList;
             ArrayList alignmentPriorityList;

@@ -132,7 +132,7 @@ namespace Agilent.ObtPhysics.HotPlug
             Thread.CurrentThread.Name = "Hotplug Monitor Thread";
             Thread.CurrentThread.IsBackground = true;
 
-            while (true)
+            while (!m_Shutdown)
             {
                 WaitHandle.WaitAll(m_WaitHandles);
                 if (m_Shutdown)

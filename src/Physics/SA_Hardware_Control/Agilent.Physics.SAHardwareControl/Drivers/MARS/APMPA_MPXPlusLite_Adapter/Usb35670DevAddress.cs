@@ -44,7 +44,7 @@ namespace HADS
 
             if (!m_ReadPipeSet)
             {
-                m_ReadPipe = m_WritePipe;
+                m_ReadPipe = (byte)(m_WritePipe | 0x80);
             }
         }
         protected override void vread(out byte rtrn)

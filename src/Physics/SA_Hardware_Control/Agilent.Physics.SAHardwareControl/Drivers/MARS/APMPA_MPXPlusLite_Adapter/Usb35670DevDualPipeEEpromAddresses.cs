@@ -37,7 +37,7 @@ namespace HADS
                                          numBlocks * SM_BlockSize, out bytesTransferred, m_ReadPipe, m_AbortHandle);
             }
 
-            if (Encoding.ASCII.GetString(buffer, 0, 19).ToLower() == "64 bytes read mode!")
+            if (Encoding.ASCII.GetString(buffer, bufferOffset, Math.Min(19, bytesTransferred)).ToLower() == "64 bytes read mode!")
             {
                 if (bufferOffset == 0)
                 {

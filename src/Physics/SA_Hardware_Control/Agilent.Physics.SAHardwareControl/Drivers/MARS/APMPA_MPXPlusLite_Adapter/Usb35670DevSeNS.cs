@@ -57,7 +57,7 @@ namespace HADS
             m_UsbDevice.Receive(out rxBuf, 64, out rxCt, m_ReadPipe);
 
             Double result;
-            Double.TryParse(rxBuf.ToString(), out result);
+            result = Double.Parse(rxBuf.ToString(), System.Globalization.CultureInfo.InvariantCulture);
             rtrn = (ulong)result;
         }
 
