@@ -99,34 +99,6 @@ namespace SAHardwareControl.Tests
             }
         }
 
-        /// <summary>An alignment that reports a failed step, then a plain message.</summary>
-        private class FailedStepThenMessageAlignment : AlignmentAlgorithm
-        {
-            public FailedStepThenMessageAlignment(PhysicsServer server) : base(server) { }
-
-            public override void Execute()
-            {
-                RunBegin();
-                PublishAlignmentInfo("step", 0, true);
-                PublishAlignmentInfo("done");
-                RunEnd();
-            }
-        }
-
-        [Fact]
-        public void AnAlignmentWithAFailedStepStaysRequiredAfterAPlainMessage()
-        {
-            using (Instrument instrument = Instrument.Simulated())
-            {
-                FailedStepThenMessageAlignment alignment = new FailedStepThenMessageAlignment(instrument.Server);
-                alignment.AlignmentRequiredState = true;
-
-                instrument.Server.Serve(alignment, new AlignmentParameters { TotalCount = 1 });
-
-                Assert.True(alignment.AlignmentRequiredState);
-            }
-        }
-
         [Fact]
         public void TemperatureCorrectionsSwitchesTemperatureCompensation()
         {

@@ -140,7 +140,10 @@ namespace Agilent.SAPhysics.SweptBuckets
 		public void RemoveCompleteEventHandler(CompleteEventHandler handler, Guid guid)
 		{
 			System.Threading.Monitor.Enter(this);
-			m_CompleteEventsHashtable.Remove(handler);
+			if (m_CompleteEventsHashtable != null)
+			{
+				m_CompleteEventsHashtable.Remove(handler);
+			}
 			System.Threading.Monitor.Exit(this);
 
 		}
@@ -228,7 +231,7 @@ namespace Agilent.SAPhysics.SweptBuckets
 				if ((h == null) || (e is System.Net.Sockets.SocketException ) )
 				{					
 					PhysicsTrace.Trace(TraceEventType.Critical, "SweptBucketsAlgorithm.CompleteCallback() - Client disconnected, removing from hashtable");
-					m_CompleteEventsHashtable.Remove(h);
+					lock (this) m_CompleteEventsHashtable.Remove(h);
 				}
 			}
 		}
@@ -255,7 +258,10 @@ namespace Agilent.SAPhysics.SweptBuckets
 		public void RemoveNewDataEventHandler(NewDataEventHandler handler, Guid guid)
 		{
 			System.Threading.Monitor.Enter(this);
-			m_NewDataEventsHashtable.Remove(handler);
+			if (m_NewDataEventsHashtable != null)
+			{
+				m_NewDataEventsHashtable.Remove(handler);
+			}
 			System.Threading.Monitor.Exit(this);
 
 		}
@@ -343,7 +349,7 @@ namespace Agilent.SAPhysics.SweptBuckets
 				if ((h == null) || (e is System.Net.Sockets.SocketException ) )
 				{					
 					PhysicsTrace.Trace(TraceEventType.Critical, "SweptBucketsAlgorithm.NewDataCallback() - Client disconnected, removing from hashtable");
-					m_NewDataEventsHashtable.Remove(h);
+					lock (this) m_NewDataEventsHashtable.Remove(h);
 				}
 			}
 		}
@@ -370,7 +376,10 @@ namespace Agilent.SAPhysics.SweptBuckets
 		public void RemoveTriggerEventHandler(EventHandler handler, Guid guid)
 		{
 			System.Threading.Monitor.Enter(this);
-			m_TriggerEventsHashtable.Remove(handler);
+			if (m_TriggerEventsHashtable != null)
+			{
+				m_TriggerEventsHashtable.Remove(handler);
+			}
 			System.Threading.Monitor.Exit(this);
 
 		}
@@ -458,7 +467,7 @@ namespace Agilent.SAPhysics.SweptBuckets
 				if ((h == null) || (e is System.Net.Sockets.SocketException ) )
 				{					
 					PhysicsTrace.Trace(TraceEventType.Critical, "SweptBucketsAlgorithm.TriggerCallback() - Client disconnected, removing from hashtable");
-					m_TriggerEventsHashtable.Remove(h);
+					lock (this) m_TriggerEventsHashtable.Remove(h);
 				}
 			}
 		}
@@ -485,7 +494,10 @@ namespace Agilent.SAPhysics.SweptBuckets
 		public void RemoveWaitForTriggerEventHandler(WaitForTriggerEventHandler handler, Guid guid)
 		{
 			System.Threading.Monitor.Enter(this);
-			m_WaitForTriggerEventsHashtable.Remove(handler);
+			if (m_WaitForTriggerEventsHashtable != null)
+			{
+				m_WaitForTriggerEventsHashtable.Remove(handler);
+			}
 			System.Threading.Monitor.Exit(this);
 
 		}
@@ -573,7 +585,7 @@ namespace Agilent.SAPhysics.SweptBuckets
 				if ((h == null) || (e is System.Net.Sockets.SocketException ) )
 				{					
 					PhysicsTrace.Trace(TraceEventType.Critical, "SweptBucketsAlgorithm.WaitForTriggerCallback() - Client disconnected, removing from hashtable");
-					m_WaitForTriggerEventsHashtable.Remove(h);
+					lock (this) m_WaitForTriggerEventsHashtable.Remove(h);
 				}
 			}
 		}
