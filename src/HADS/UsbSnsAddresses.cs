@@ -30,9 +30,9 @@ namespace HADS
                 m_UsbDevice.Send(PowerOff, PowerOff.Length, m_WritePipe);
             }
 
-            String request;
+            String response;
             int received;
-            m_UsbDevice.Receive(out request, 64, out received, m_ReadPipe);
+            m_UsbDevice.Receive(out response, 64, out received, m_ReadPipe);
         }
 
         public override AccessType DefaultAccess { get { return AccessType.WriteOnly; } }

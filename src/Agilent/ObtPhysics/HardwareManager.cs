@@ -774,10 +774,10 @@ namespace Agilent.ObtPhysics
             m_mpaConfig.SerialNumber = usbMpaAssignment.SerialNumber;
             m_mpaConfig.HwId = 156702731; //156.70273Mhz
             bool extraTracing = false;
-            string tempString = usbMpaAssignment.DeviceOptions;
-            if (tempString != null)
+            string deviceOptions = usbMpaAssignment.DeviceOptions;
+            if (deviceOptions != null)
             {
-                extraTracing = tempString.Contains("ExtraTracing");
+                extraTracing = deviceOptions.Contains("ExtraTracing");
                 Trace.WriteLineIf(extraTracing, "USB Mpa Assignment: " + usbMpaAssignment.SerialNumber);
             }
 

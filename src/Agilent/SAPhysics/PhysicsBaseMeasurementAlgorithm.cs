@@ -60,8 +60,8 @@ namespace Agilent.SAPhysics
         /// <returns></returns>
         public static string GetMethodFullName(int stackframe = 1)
         {
-            var stackTrace = new System.Diagnostics.StackFrame(stackframe, false);
-            return stackTrace.GetMethod().DeclaringType.Name + "." + stackTrace.GetMethod().Name;
+            var stackFrame = new System.Diagnostics.StackFrame(stackframe, false);
+            return stackFrame.GetMethod().DeclaringType.Name + "." + stackFrame.GetMethod().Name;
         }
     }
 

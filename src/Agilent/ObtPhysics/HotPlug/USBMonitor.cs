@@ -139,9 +139,9 @@ private HardwareUpdateInfo IsSupportedDevice(string DevID)
 
         private void USBEventHandler(object sender, EventArrivedEventArgs e)
         {
-            ManagementBaseObject str;
-            str = (ManagementBaseObject)e.NewEvent.Properties["TargetInstance"].Value;
-            string dependency = (string)str.Properties["Dependent"].Value;
+            ManagementBaseObject targetInstance;
+            targetInstance = (ManagementBaseObject)e.NewEvent.Properties["TargetInstance"].Value;
+            string dependency = (string)targetInstance.Properties["Dependent"].Value;
             
             Match match = m_PathRegex.Match(dependency);
             string id = match.Groups["ID"].Value;
