@@ -177,7 +177,7 @@ namespace HADS
 
         internal bool Send(string TxBuffer, int TxBufferLen, byte writePipe, EventWaitHandle abortHandle = null, IntPtr overlap = new IntPtr(), WaitHandle[] overlapEvents = null)
         {
-            return Send((object)System.Text.Encoding.ASCII.GetBytes(TxBuffer), TxBufferLen, writePipe, abortHandle, overlap, overlapEvents);
+            return Send(System.Text.Encoding.ASCII.GetBytes(TxBuffer), TxBufferLen, writePipe, abortHandle, overlap, overlapEvents);
         }
 
         internal bool Send(object TxBuffer, int TxBufferLen, byte writePipe, EventWaitHandle abortHandle=null,IntPtr overlap = new IntPtr(), WaitHandle[] overlapEvents = null)
@@ -200,7 +200,7 @@ namespace HADS
         internal bool Receive(out string RxBuffer, int RxBufferLen, out int RxTransferred, byte readPipe, EventWaitHandle abortHandle=null, IntPtr overlap = new IntPtr(), WaitHandle[] overlapEvents = null)
         {
             byte[] RxAsciiString = new byte[RxBufferLen];
-            bool rslt = Receive((object)RxAsciiString, RxBufferLen, out RxTransferred, readPipe, abortHandle, overlap, overlapEvents);
+            bool rslt = Receive(RxAsciiString, RxBufferLen, out RxTransferred, readPipe, abortHandle, overlap, overlapEvents);
             RxBuffer = System.Text.Encoding.ASCII.GetString(RxAsciiString, 0, RxTransferred);
 
             return rslt;

@@ -817,7 +817,7 @@ namespace Agilent.ObtPhysics.HotPlug
                     }
                     else if (hardwareId == chassisHwID)
                     {
-                        return m_Mpa.SetChassisID((ushort)6155, hs[3], "E6618A Multiport Adapter");
+                        return m_Mpa.SetChassisID(6155, hs[3], "E6618A Multiport Adapter");
                     }
 
                     return false;
