@@ -157,23 +157,21 @@ namespace HADS
 
             try
             {
-                Guid key = captureID;
-
-                if (m_CaptureManager.ContainsKey(key) == true)
+                if (m_CaptureManager.ContainsKey(captureID) == true)
                 {
-                    m_CaptureManager.Remove(key);
+                    m_CaptureManager.Remove(captureID);
                     result = true;
                 }
 
-                if (m_CaptureSegmentManager.ContainsKey(key) == true)
+                if (m_CaptureSegmentManager.ContainsKey(captureID) == true)
                 {
-                    Receiver.FreeCaptureMemorySegment(m_CaptureSegmentManager[key]);
-                    m_CaptureSegmentManager.Remove(key);
+                    Receiver.FreeCaptureMemorySegment(m_CaptureSegmentManager[captureID]);
+                    m_CaptureSegmentManager.Remove(captureID);
                 }
 
-                if (m_CaptureSettingsManager.ContainsKey(key) == true)
+                if (m_CaptureSettingsManager.ContainsKey(captureID) == true)
                 {
-                    m_CaptureSettingsManager.Remove(key);
+                    m_CaptureSettingsManager.Remove(captureID);
                 }
             }
             catch (Exception ex)
@@ -237,11 +235,9 @@ namespace HADS
 
             try
             {
-                Guid key = captureID;
-
-                if (m_CaptureManager.ContainsKey(key) == true)
+                if (m_CaptureManager.ContainsKey(captureID) == true)
                 {
-                    capture = m_CaptureManager[key];
+                    capture = m_CaptureManager[captureID];
                 }
                 else
                 {
@@ -338,11 +334,9 @@ namespace HADS
 
             try
             {
-                Guid key = captureID;
-
-                if (m_CaptureSegmentManager.ContainsKey(key) == true)
+                if (m_CaptureSegmentManager.ContainsKey(captureID) == true)
                 {
-                    captureSegment = m_CaptureSegmentManager[key];
+                    captureSegment = m_CaptureSegmentManager[captureID];
                 }
                 else
                 {
@@ -369,11 +363,9 @@ namespace HADS
 
             try
             {
-                Guid key = captureID;
-
-                if (m_CaptureSettingsManager.ContainsKey(key) == true)
+                if (m_CaptureSettingsManager.ContainsKey(captureID) == true)
                 {
-                    captureSettings = m_CaptureSettingsManager[key];
+                    captureSettings = m_CaptureSettingsManager[captureID];
                 }
                 else
                 {
