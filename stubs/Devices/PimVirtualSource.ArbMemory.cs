@@ -11,9 +11,9 @@ namespace Agilent.ObtPhysics
     public partial class PimVirtualSource
     {
         /// <summary>Size of the ARB memory: 512 MSa of 4 bytes.</summary>
-        public const ulong ArbMemorySize = 512UL * 1024 * 1024 * 4;
+        public const ulong ArbMemorySize = 512UL * 1024 * 1024 * BytesPerSample;
 
-        private const ulong BytesPerSample = 4;
+        private const int BytesPerSample = 4;
 
         private readonly Dictionary<string, ulong> m_ArbReserved = new Dictionary<string, ulong>();
         private readonly Dictionary<string, byte[]> m_ArbData = new Dictionary<string, byte[]>();

@@ -36,7 +36,7 @@ namespace Agilent.ObtPhysics
             {
                 if (!ArbFits(name, (ulong)data.Length))
                 {
-                    throw new Exception("ARB memory cannot take the " + data.Length / 4 + " samples of " + name);
+                    throw new Exception("ARB memory cannot take the " + data.Length / BytesPerSample + " samples of " + name);
                 }
                 m_ArbReserved[name] = (ulong)data.Length;
                 m_ArbData[name] = data;
@@ -77,7 +77,7 @@ namespace Agilent.ObtPhysics
                 double value = BitConverter.ToInt16(data, k) / (double)short.MaxValue;
                 sum += value * value;
             }
-            return data.Length < 4 ? 0.0 : Math.Sqrt(sum / (data.Length / 4));
+            return data.Length < BytesPerSample ? 0.0 : Math.Sqrt(sum / (data.Length / BytesPerSample));
         }
 
         private static string WaveformFile(string path, string waveformId)
@@ -94,7 +94,7 @@ namespace Agilent.ObtPhysics
         public void LoadShortVsgWaveform(string referenceName, string path, string waveformId, long startOffset, long length)
         {
             byte[] file = File.ReadAllBytes(WaveformFile(path, waveformId));
-            byte[] data = file.Skip((int)(4 * startOffset)).Take((int)(4 * length)).ToArray();
+            byte[] data = file.Skip((int)(BytesPerSample * startOffset)).Take((int)(BytesPerSample * length)).ToArray();
             StoreArb(string.IsNullOrEmpty(referenceName) ? waveformId + "Short" : referenceName, data, DefaultArbSampleRate, ArbRms(data), 1.0);
         }
 
@@ -207,8 +207,8 @@ namespace Agilent.ObtPhysics
             {
                 leadTime = Math.Ceiling(leadTime * 10e6) / 10e6;
             }
-            long lead = 4 * (long)Math.Round(leadTime * sampleRate);
-            long period = 4 * (long)Math.Round(on.Length / 4 / dutyCycle);
+            long lead = BytesPerSample * (long)Math.Round(leadTime * sampleRate);
+            long period = BytesPerSample * (long)Math.Round(on.Length / BytesPerSample / dutyCycle);
             byte[] pulse = new byte[lead + period];
             Array.Copy(on, 0, pulse, lead, on.Length);
             StoreArb(referenceName, pulse, sampleRate, ArbRms(pulse), scale);
