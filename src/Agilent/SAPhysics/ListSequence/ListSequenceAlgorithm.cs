@@ -1359,9 +1359,9 @@ namespace Agilent.SAPhysics.ListSequence
 
             try
             {
-                AsyncResult foo = (AsyncResult)result;
-                handler = (WaitingToArmTriggerEventHandler)foo.AsyncDelegate;
-                handler.EndInvoke(foo);
+                AsyncResult asyncResult = (AsyncResult)result;
+                handler = (WaitingToArmTriggerEventHandler)asyncResult.AsyncDelegate;
+                handler.EndInvoke(asyncResult);
             }
             catch (Exception t)
             {
@@ -1459,9 +1459,9 @@ namespace Agilent.SAPhysics.ListSequence
             
             try 
 			{
-                AsyncResult foo = (AsyncResult)result;
-                handler = (WaitForTriggerEventHandler)foo.AsyncDelegate;
-                handler.EndInvoke(foo);
+                AsyncResult asyncResult = (AsyncResult)result;
+                handler = (WaitForTriggerEventHandler)asyncResult.AsyncDelegate;
+                handler.EndInvoke(asyncResult);
             }
             catch (Exception t)
             {
@@ -1562,9 +1562,9 @@ namespace Agilent.SAPhysics.ListSequence
             
             try 
 			{
-                AsyncResult foo = (AsyncResult)result;
-                handler = (System.EventHandler)foo.AsyncDelegate;
-                handler.EndInvoke(foo);
+                AsyncResult asyncResult = (AsyncResult)result;
+                handler = (System.EventHandler)asyncResult.AsyncDelegate;
+                handler.EndInvoke(asyncResult);
             }
             catch (Exception t)
             {
@@ -1665,9 +1665,9 @@ namespace Agilent.SAPhysics.ListSequence
             
             try 
 			{
-                AsyncResult foo = (AsyncResult)result;
-                handler = (CompleteEventHandler)foo.AsyncDelegate;
-                handler.EndInvoke(foo);
+                AsyncResult asyncResult = (AsyncResult)result;
+                handler = (CompleteEventHandler)asyncResult.AsyncDelegate;
+                handler.EndInvoke(asyncResult);
             }
             catch (Exception t)
             {
@@ -1768,9 +1768,9 @@ namespace Agilent.SAPhysics.ListSequence
             
             try 
 			{
-                AsyncResult foo = (AsyncResult)result;
-                handler = (System.EventHandler)foo.AsyncDelegate;
-                handler.EndInvoke(foo);
+                AsyncResult asyncResult = (AsyncResult)result;
+                handler = (System.EventHandler)asyncResult.AsyncDelegate;
+                handler.EndInvoke(asyncResult);
             }
             catch (Exception t)
             {
@@ -1871,10 +1871,10 @@ namespace Agilent.SAPhysics.ListSequence
 
             try
 			{
-                AsyncResult foo = (AsyncResult)result;
+                AsyncResult asyncResult = (AsyncResult)result;
 
-                handler = (AcquisitionCompleteEventHandler)foo.AsyncDelegate;
-                handler.EndInvoke(foo);
+                handler = (AcquisitionCompleteEventHandler)asyncResult.AsyncDelegate;
+                handler.EndInvoke(asyncResult);
             }
             catch (Exception t)
             {

@@ -1605,12 +1605,12 @@ namespace Agilent.SAPhysics.PowerAcquisition
                 }
             }
             IEnumerator enumerator = m_CompleteEventsHashtable.Keys.GetEnumerator();
-            ArrayList removeItems = new ArrayList();
+            ArrayList handlers = new ArrayList();
             while (enumerator.MoveNext())
             {
-                removeItems.Add(enumerator.Current);
+                handlers.Add(enumerator.Current);
             }
-            enumerator = removeItems.GetEnumerator();
+            enumerator = handlers.GetEnumerator();
             while (enumerator.MoveNext())
             {
                 CompleteEventHandler handlerDelegate = null;
@@ -1711,12 +1711,12 @@ namespace Agilent.SAPhysics.PowerAcquisition
                 }
             }
             IEnumerator enumerator = m_NewDataEventsHashtable.Keys.GetEnumerator();
-            ArrayList removeItems = new ArrayList();
+            ArrayList handlers = new ArrayList();
             while (enumerator.MoveNext())
             {
-                removeItems.Add(enumerator.Current);
+                handlers.Add(enumerator.Current);
             }
-            enumerator = removeItems.GetEnumerator();
+            enumerator = handlers.GetEnumerator();
             while (enumerator.MoveNext())
             {
                 NewDataEventHandler handlerDelegate = null;
@@ -1820,12 +1820,12 @@ namespace Agilent.SAPhysics.PowerAcquisition
                 }
             }
             IEnumerator enumerator = m_TriggerEventsHashtable.Keys.GetEnumerator();
-            ArrayList removeItems = new ArrayList();
+            ArrayList handlers = new ArrayList();
             while (enumerator.MoveNext())
             {
-                removeItems.Add(enumerator.Current);
+                handlers.Add(enumerator.Current);
             }
-            enumerator = removeItems.GetEnumerator();
+            enumerator = handlers.GetEnumerator();
             while (enumerator.MoveNext())
             {
                 EventHandler handlerDelegate = null;
@@ -1926,12 +1926,12 @@ namespace Agilent.SAPhysics.PowerAcquisition
                 }
             }
             IEnumerator enumerator = m_WaitForTriggerEventsHashtable.Keys.GetEnumerator();
-            ArrayList removeItems = new ArrayList();
+            ArrayList handlers = new ArrayList();
             while (enumerator.MoveNext())
             {
-                removeItems.Add(enumerator.Current);
+                handlers.Add(enumerator.Current);
             }
-            enumerator = removeItems.GetEnumerator();
+            enumerator = handlers.GetEnumerator();
             while (enumerator.MoveNext())
             {
                 WaitForTriggerEventHandler handlerDelegate = null;

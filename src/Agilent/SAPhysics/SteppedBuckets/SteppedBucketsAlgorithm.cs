@@ -55,7 +55,7 @@ namespace Agilent.SAPhysics.SteppedBuckets
 
         // Outputs here.
         private CompleteEventArgs m_Outputs;
-        private NewDataEventArgs m_Outputs1;
+        private NewDataEventArgs m_IncrementalOutputs;
 
         //Over-range indicator
         private bool m_AdcOverload = false;
@@ -480,7 +480,7 @@ namespace Agilent.SAPhysics.SteppedBuckets
                 m_Inputs = (SteppedBucketsParameters)((ICloneable)parameters).Clone();
 
                 m_Outputs = new CompleteEventArgs();
-                m_Outputs1 = m_Outputs;
+                m_IncrementalOutputs = m_Outputs;
 
                 if (m_Inputs.DataSourceLocationType == DataSource.LocationType.Default)
                 {
@@ -1306,7 +1306,7 @@ namespace Agilent.SAPhysics.SteppedBuckets
                     throw new Exception("Data available timeout in DoPseMeasurement");
                 }
 
-                float[] m_spectrumImag = null;
+                float[] spectrumFloat = null;
 
                 // retrieve the data
                 double startFrequency = m_PSEZero.CenterFrequency; // answer in Hz
@@ -1355,11 +1355,11 @@ namespace Agilent.SAPhysics.SteppedBuckets
 
                 if (dataTypeFloat)
                 {
-                    m_spectrumImag = new float[m_ActualAcquisitionPoints];
+                    spectrumFloat = new float[m_ActualAcquisitionPoints];
                     // real
                     for (int SpectraIndex = 0; SpectraIndex < m_ActualAcquisitionPoints; ++SpectraIndex)
                     {
-                        m_spectrumImag[SpectraIndex] = (float)m_spectrum[SpectraIndex];
+                        spectrumFloat[SpectraIndex] = (float)m_spectrum[SpectraIndex];
                     }
                 }
             }
