@@ -169,12 +169,12 @@ namespace Agilent.SAPhysics.CapturePlayback
                             m_DeepCaptureBufferDouble = new double[262144];
                         }
 
-                        inputs = new HADS.SigAcq.CapturePlaybackSettings((int)m_Inputs.Channel,
+                        inputs = new HADS.SigAcq.CapturePlaybackSettings(m_Inputs.Channel,
                                                                          m_Inputs.Offset + (long)(capture.Offset[m_Inputs.Channel]),
                                                                          m_Inputs.Length,
                                                                          capture.DataSource,
                                                                          capture.GainCompensation[m_Inputs.Channel],
-                                                                         (Object)(m_DeepCaptureBufferDouble),
+                                                                         m_DeepCaptureBufferDouble,
                                                                          misp,
                                                                          m_currentAbortHandler,
                                                                          DSPSignal.DataType.DOUBLE);
@@ -202,12 +202,12 @@ namespace Agilent.SAPhysics.CapturePlayback
                             m_DeepCaptureBufferFloat = new float[262144];
                         }
 
-                        inputs = new HADS.SigAcq.CapturePlaybackSettings((int)m_Inputs.Channel,
+                        inputs = new HADS.SigAcq.CapturePlaybackSettings(m_Inputs.Channel,
                                                                          m_Inputs.Offset + (long)(capture.Offset[m_Inputs.Channel]),
                                                                          m_Inputs.Length,
                                                                          capture.DataSource,
                                                                          capture.GainCompensation[m_Inputs.Channel],
-                                                                         (Object)(m_DeepCaptureBufferFloat),
+                                                                         m_DeepCaptureBufferFloat,
                                                                          misp,
                                                                          m_currentAbortHandler,
                                                                          DSPSignal.DataType.FLOAT);
@@ -233,7 +233,7 @@ namespace Agilent.SAPhysics.CapturePlayback
                     for (int i = 0; i < m_Inputs.DataMarshallingObject.ClientBuffers.Count; i++)
                     {
                         ClientSideBuffer ClientBuffer = m_Inputs.DataMarshallingObject.GetBuffer(i);
-                        Object TargetBuffer = (Object)ClientBuffer.ClientBuffer;
+                        Object TargetBuffer = ClientBuffer.ClientBuffer;
 
                         m_Inputs.Offset = ClientBuffer.DataOffset;
                         m_Inputs.Length = ClientBuffer.DataLength;
@@ -265,7 +265,7 @@ namespace Agilent.SAPhysics.CapturePlayback
 
                         Agilent.SAPhysics.DSPSignal.DataType DataType = (TargetBuffer is double[]) ? DSPSignal.DataType.DOUBLE : DSPSignal.DataType.FLOAT;
 
-                        inputs = new HADS.SigAcq.CapturePlaybackSettings((int)m_Inputs.Channel,
+                        inputs = new HADS.SigAcq.CapturePlaybackSettings(m_Inputs.Channel,
                                                                          m_Inputs.Offset + (long)(capture.Offset[m_Inputs.Channel]),
                                                                          m_Inputs.Length,
                                                                          capture.DataSource,

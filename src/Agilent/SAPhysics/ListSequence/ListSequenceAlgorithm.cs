@@ -369,7 +369,7 @@ namespace Agilent.SAPhysics.ListSequence
 
             for (int i = 0; i < info.NumAcquisitions; i++)
             {
-                var acquisitionInfo = info.ListSequenceAcquisitionInfo[i] as ListSequenceAcquisitionInfo;
+                var acquisitionInfo = info.ListSequenceAcquisitionInfo[i];
                 var acquisition = new HADS.SigAcq.SacqListSeqAcqConfig();
 
                 acquisition.AcquisitionId = acquisitionInfo.AcquisitionId;
@@ -464,7 +464,7 @@ namespace Agilent.SAPhysics.ListSequence
                             var autoFrontEndSetup = acquisition.FrontEndSetup as ModularFrontEndSetup;
 
                             acquisition.FEGainModeAuto = true;
-                            acquisition.Power = ((IFrontEndSetup)autoFrontEndSetup).NominalPower;
+                            acquisition.Power = autoFrontEndSetup.NominalPower;
                             acquisition.MixerLevelOffset = autoFrontEndSetup.MixerLevelOffset;
                             acquisition.PeakToAverage = autoFrontEndSetup.PeakToAveragePowerRatio;
 
@@ -475,7 +475,7 @@ namespace Agilent.SAPhysics.ListSequence
                             var manualFrontEndSetup = acquisition.FrontEndSetup as ManualFrontEndSetup;
 
                             acquisition.FEGainModeAuto = false;
-                            acquisition.Power = ((IFrontEndSetup)manualFrontEndSetup).InputPower;
+                            acquisition.Power = manualFrontEndSetup.InputPower;
                             acquisition.MixerLevelOffset = manualFrontEndSetup.MixerLevelOffset;
                             acquisition.PeakToAverage = 0;
                             acquisition.FEGainState = manualFrontEndSetup.FrontEndGain;
@@ -957,7 +957,7 @@ namespace Agilent.SAPhysics.ListSequence
 			// This method converts the default parameters of ListSequenceAlgorithm to the type
 			// suitable to PMBR signal acquisition input structure. It also converts from the SA default
 			// input units to the units used by the HW driver.
-			ListSequenceParameters listSequenceinputs = m_Inputs as ListSequenceParameters;
+			ListSequenceParameters listSequenceinputs = m_Inputs;
 
 			var sacqConfig = m_sacqListSeqConfig;
 

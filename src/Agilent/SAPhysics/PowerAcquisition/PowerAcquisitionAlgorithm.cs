@@ -428,7 +428,7 @@ namespace Agilent.SAPhysics.PowerAcquisition
 
             // For Nasty B2U USB modules, SettleAdditionalBasedOnFreq is used to increase settling time.
             HADS.USBNoiseSourceControl usbNSControl =
-                (HADS.USBNoiseSourceControl)HADS.UsbDeviceManager.Instance.GetUsbDevice<HADS.USBNoiseSourceControl>();
+                HADS.UsbDeviceManager.Instance.GetUsbDevice<HADS.USBNoiseSourceControl>();
             if (usbNSControl != null)
             {
                 usbNSControl.SettleAdditionalBasedOnFreq(m_Inputs.CenterFrequency);

@@ -202,7 +202,7 @@ namespace Agilent.SAPhysics.SteppedBuckets
             double minSweepTime = (double)tmpAcqPoints / pp.SweepTime;
 
             int maxSamples = (int)Math.Floor(2.0e8 /
-                (double)minSweepTime);
+                minSweepTime);
             double maxSampleRate = maxSamples * minSweepTime;
 
             // this is the sample rate that the x4 FPGA can process with 160MHz
@@ -305,7 +305,7 @@ namespace Agilent.SAPhysics.SteppedBuckets
                 {
                     previewBw = rbw;
                     int idealNumberOfSamples = (int)Math.Ceiling(previewBw * maxSampleWidthBw /
-                        (double)minSweepTime);
+                        minSweepTime);
                     // make sure we are set to at least 1 sample
                     if (idealNumberOfSamples < 1)
                     {
@@ -417,7 +417,7 @@ namespace Agilent.SAPhysics.SteppedBuckets
                         adfSize = adfSize * 2;
                     
                     applySampRateEstimated = purePreStopFrequency* (double)adfSize / (double)(NumberOfRepeat1Estimated - 1);
-                    if ((double)applySampRateEstimated > 2.0e8 || (double)purePreStopFrequency > guardBwEstimated)
+                    if (applySampRateEstimated > 2.0e8 || purePreStopFrequency > guardBwEstimated)
                     {
                         applyNum += 1;
                         continue;
@@ -425,7 +425,7 @@ namespace Agilent.SAPhysics.SteppedBuckets
                     else
                         break;
 
-                } while ((double)applySampRateEstimated > 2.0e8 || (double)purePreStopFrequency > guardBwEstimated);
+                } while (applySampRateEstimated > 2.0e8 || purePreStopFrequency > guardBwEstimated);
 
                 if (frequencySpan < loMultiplierEstimated)
                 {
@@ -435,7 +435,7 @@ namespace Agilent.SAPhysics.SteppedBuckets
                 int numberOfSamples = (int)Math.Ceiling(loMultEstGuardBandPSA2c / loMultiplierEstimated * applySampRateEstimated);
                 int numberOfSteps = (int)(1.3 + 0.38 * rbw/pp.VideoBW1);
                 int isIFdither = 0;
-                double marginTime = (long)Math.Ceiling((double)numberOfSamples * (double)numberOfSteps - (double)((double)numberOfSteps - 1) * numberOfSamples * (double)isIFdither / 100.0) / applySampRateEstimated;
+                double marginTime = (long)Math.Ceiling((double)numberOfSamples * (double)numberOfSteps - ((double)numberOfSteps - 1) * numberOfSamples * (double)isIFdither / 100.0) / applySampRateEstimated;
                 previewAcqTime = marginTime * applyNum;
                 //measuredTime is not computed yet .till now, we can compute the max of measure time.
 
@@ -847,7 +847,7 @@ namespace Agilent.SAPhysics.SteppedBuckets
                                 m_Detector1OutputData = new double[m_Detector1BucketsProcessed];	//[M-SweptSHLiHardware] modify for bucket rework
                                 for (int i = 0; i <= (m_Detector1BucketsProcessed - 1); i++)  //[M-SweptSHLiHardware] modify for bucket rework
                                 {
-                                    m_Detector1OutputData[i] = (double)0;
+                                    m_Detector1OutputData[i] = 0;
                                 }
                                 if (outputs is CompleteEventArgs)
                                 {
@@ -867,7 +867,7 @@ namespace Agilent.SAPhysics.SteppedBuckets
                                 m_Detector2OutputData = new double[m_Detector2BucketsProcessed];	//[M-SweptSHLiHardware] modify for bucket rework
                                 for (int i = 0; i <= (m_Detector2BucketsProcessed - 1); i++)  //[M-SweptSHLiHardware] modify for bucket rework
                                 {
-                                    m_Detector2OutputData[i] = (double)0;
+                                    m_Detector2OutputData[i] = 0;
                                 }
                                 if (outputs is CompleteEventArgs)
                                 {
@@ -887,7 +887,7 @@ namespace Agilent.SAPhysics.SteppedBuckets
                                 m_Detector3OutputData = new double[m_Detector3BucketsProcessed];	//[M-SweptSHLiHardware] modify for bucket rework
                                 for (int i = 0; i <= (m_Detector3BucketsProcessed - 1); i++)  //[M-SweptSHLiHardware] modify for bucket rework
                                 {
-                                    m_Detector3OutputData[i] = (double)0;
+                                    m_Detector3OutputData[i] = 0;
                                 }
                                 if (outputs is CompleteEventArgs)
                                 {
@@ -913,7 +913,7 @@ namespace Agilent.SAPhysics.SteppedBuckets
                                 }
                                 for (int i = 0; i <= (m_Detector1BucketsProcessed - 1); i++)  //[M-SweptSHLiHardware] modify for bucket rework
                                 {
-                                    m_Detector1OutputDataFloat[i] = (float)0;
+                                    m_Detector1OutputDataFloat[i] = 0;
                                 }
 
                                 if (outputs is CompleteEventArgs)
@@ -938,7 +938,7 @@ namespace Agilent.SAPhysics.SteppedBuckets
                                 }
                                 for (int i = 0; i <= (m_Detector2BucketsProcessed - 1); i++)  //[M-SweptSHLiHardware] modify for bucket rework
                                 {
-                                    m_Detector2OutputDataFloat[i] = (float)0;
+                                    m_Detector2OutputDataFloat[i] = 0;
                                 }
 
                                 if (outputs is CompleteEventArgs)
@@ -963,7 +963,7 @@ namespace Agilent.SAPhysics.SteppedBuckets
                                 }
                                 for (int i = 0; i <= (m_Detector3BucketsProcessed - 1); i++)  //[M-SweptSHLiHardware] modify for bucket rework
                                 {
-                                    m_Detector3OutputDataFloat[i] = (float)0;
+                                    m_Detector3OutputDataFloat[i] = 0;
                                 }
 
                                 if (outputs is CompleteEventArgs)
@@ -1359,7 +1359,7 @@ namespace Agilent.SAPhysics.SteppedBuckets
                     // real
                     for (int SpectraIndex = 0; SpectraIndex < m_ActualAcquisitionPoints; ++SpectraIndex)
                     {
-                        spectrumFloat[SpectraIndex] = (float)m_spectrum[SpectraIndex];
+                        spectrumFloat[SpectraIndex] = m_spectrum[SpectraIndex];
                     }
                 }
             }
@@ -1523,7 +1523,7 @@ namespace Agilent.SAPhysics.SteppedBuckets
                 }
                 else if (applyFreSpan * 1.25 < 1000)
                 {
-                    double temp_ratio = (double)800;
+                    double temp_ratio = 800;
                     int step_bucket = ((int)Math.Ceiling((double)(m_ActualAcquisitionPoints - 1) * temp_ratio / applyFreSpan + 1.0) - m_ActualAcquisitionPoints + 1) / 2 * 2;
                     m_PseBuckets = m_ActualAcquisitionPoints + step_bucket;
 

@@ -50,7 +50,7 @@ namespace Agilent.SAPhysics.SweptBuckets
 			try
 			{
 				// copy input arguments for access
-				m_Inputs = ((PhysicsParameters)(parameters as SweptBucketsParameters)).Clone() as SweptBucketsParameters;
+				m_Inputs = (parameters as SweptBucketsParameters).Clone() as SweptBucketsParameters;
 				m_Outputs = new CompleteEventArgs();			
 				PhysicsTrace.Trace(TraceEventType.Error, "SweptBucketsAlgorithm Unsupported request");
 			}
