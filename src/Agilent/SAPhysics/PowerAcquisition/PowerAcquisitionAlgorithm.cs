@@ -402,9 +402,7 @@ namespace Agilent.SAPhysics.PowerAcquisition
             // it here temporarily
             ArmTrigger();
 
-            double returnValue = m_Receiver.ReadPower(ref overload);
-
-            return returnValue;
+            return m_Receiver.ReadPower(ref overload);
         }
 
         private void ArmTrigger()
@@ -1598,8 +1596,7 @@ namespace Agilent.SAPhysics.PowerAcquisition
             PhysicsResultEventArgs result = args as PhysicsResultEventArgs;
             if (result != null)
             {
-                bool useRequestID = true;
-                if (useRequestID && result.RequestID == Guid.Empty)
+                if (result.RequestID == Guid.Empty)
                 {
                     result.SetRequestID(CurrentRequestID);
                 }
@@ -1704,8 +1701,7 @@ namespace Agilent.SAPhysics.PowerAcquisition
             PhysicsResultEventArgs result = args as PhysicsResultEventArgs;
             if (result != null)
             {
-                bool useRequestID = true;
-                if (useRequestID && result.RequestID == Guid.Empty)
+                if (result.RequestID == Guid.Empty)
                 {
                     result.SetRequestID(CurrentRequestID);
                 }
@@ -1813,8 +1809,7 @@ namespace Agilent.SAPhysics.PowerAcquisition
             PhysicsResultEventArgs result = args as PhysicsResultEventArgs;
             if (result != null)
             {
-                bool useRequestID = true;
-                if (useRequestID && result.RequestID == Guid.Empty)
+                if (result.RequestID == Guid.Empty)
                 {
                     result.SetRequestID(CurrentRequestID);
                 }
@@ -1919,8 +1914,7 @@ namespace Agilent.SAPhysics.PowerAcquisition
             PhysicsResultEventArgs result = args as PhysicsResultEventArgs;
             if (result != null)
             {
-                bool useRequestID = true;
-                if (useRequestID && result.RequestID == Guid.Empty)
+                if (result.RequestID == Guid.Empty)
                 {
                     result.SetRequestID(CurrentRequestID);
                 }
