@@ -369,7 +369,7 @@ namespace Agilent.SAPhysics.ListSequence
 
             for (int i = 0; i < info.NumAcquisitions; i++)
             {
-                var acquisitionInfo = info.ListSequenceAcquisitionInfo[i] as ListSequenceAcquisitionInfo;
+                var acquisitionInfo = info.ListSequenceAcquisitionInfo[i];
                 var acquisition = new HADS.SigAcq.SacqListSeqAcqConfig();
 
                 acquisition.AcquisitionId = acquisitionInfo.AcquisitionId;
@@ -464,7 +464,7 @@ namespace Agilent.SAPhysics.ListSequence
                             var autoFrontEndSetup = acquisition.FrontEndSetup as ModularFrontEndSetup;
 
                             acquisition.FEGainModeAuto = true;
-                            acquisition.Power = ((IFrontEndSetup)autoFrontEndSetup).NominalPower;
+                            acquisition.Power = autoFrontEndSetup.NominalPower;
                             acquisition.MixerLevelOffset = autoFrontEndSetup.MixerLevelOffset;
                             acquisition.PeakToAverage = autoFrontEndSetup.PeakToAveragePowerRatio;
 
@@ -475,7 +475,7 @@ namespace Agilent.SAPhysics.ListSequence
                             var manualFrontEndSetup = acquisition.FrontEndSetup as ManualFrontEndSetup;
 
                             acquisition.FEGainModeAuto = false;
-                            acquisition.Power = ((IFrontEndSetup)manualFrontEndSetup).InputPower;
+                            acquisition.Power = manualFrontEndSetup.InputPower;
                             acquisition.MixerLevelOffset = manualFrontEndSetup.MixerLevelOffset;
                             acquisition.PeakToAverage = 0;
                             acquisition.FEGainState = manualFrontEndSetup.FrontEndGain;
@@ -957,7 +957,7 @@ namespace Agilent.SAPhysics.ListSequence
 			// This method converts the default parameters of ListSequenceAlgorithm to the type
 			// suitable to PMBR signal acquisition input structure. It also converts from the SA default
 			// input units to the units used by the HW driver.
-			ListSequenceParameters listSequenceinputs = m_Inputs as ListSequenceParameters;
+			ListSequenceParameters listSequenceinputs = m_Inputs;
 
 			var sacqConfig = m_sacqListSeqConfig;
 
@@ -1359,9 +1359,9 @@ namespace Agilent.SAPhysics.ListSequence
 
             try
             {
-                AsyncResult foo = (AsyncResult)result;
-                handler = (WaitingToArmTriggerEventHandler)foo.AsyncDelegate;
-                handler.EndInvoke(foo);
+                AsyncResult asyncResult = (AsyncResult)result;
+                handler = (WaitingToArmTriggerEventHandler)asyncResult.AsyncDelegate;
+                handler.EndInvoke(asyncResult);
             }
             catch (Exception t)
             {
@@ -1459,9 +1459,9 @@ namespace Agilent.SAPhysics.ListSequence
             
             try 
 			{
-                AsyncResult foo = (AsyncResult)result;
-                handler = (WaitForTriggerEventHandler)foo.AsyncDelegate;
-                handler.EndInvoke(foo);
+                AsyncResult asyncResult = (AsyncResult)result;
+                handler = (WaitForTriggerEventHandler)asyncResult.AsyncDelegate;
+                handler.EndInvoke(asyncResult);
             }
             catch (Exception t)
             {
@@ -1562,9 +1562,9 @@ namespace Agilent.SAPhysics.ListSequence
             
             try 
 			{
-                AsyncResult foo = (AsyncResult)result;
-                handler = (System.EventHandler)foo.AsyncDelegate;
-                handler.EndInvoke(foo);
+                AsyncResult asyncResult = (AsyncResult)result;
+                handler = (System.EventHandler)asyncResult.AsyncDelegate;
+                handler.EndInvoke(asyncResult);
             }
             catch (Exception t)
             {
@@ -1665,9 +1665,9 @@ namespace Agilent.SAPhysics.ListSequence
             
             try 
 			{
-                AsyncResult foo = (AsyncResult)result;
-                handler = (CompleteEventHandler)foo.AsyncDelegate;
-                handler.EndInvoke(foo);
+                AsyncResult asyncResult = (AsyncResult)result;
+                handler = (CompleteEventHandler)asyncResult.AsyncDelegate;
+                handler.EndInvoke(asyncResult);
             }
             catch (Exception t)
             {
@@ -1768,9 +1768,9 @@ namespace Agilent.SAPhysics.ListSequence
             
             try 
 			{
-                AsyncResult foo = (AsyncResult)result;
-                handler = (System.EventHandler)foo.AsyncDelegate;
-                handler.EndInvoke(foo);
+                AsyncResult asyncResult = (AsyncResult)result;
+                handler = (System.EventHandler)asyncResult.AsyncDelegate;
+                handler.EndInvoke(asyncResult);
             }
             catch (Exception t)
             {
@@ -1871,10 +1871,10 @@ namespace Agilent.SAPhysics.ListSequence
 
             try
 			{
-                AsyncResult foo = (AsyncResult)result;
+                AsyncResult asyncResult = (AsyncResult)result;
 
-                handler = (AcquisitionCompleteEventHandler)foo.AsyncDelegate;
-                handler.EndInvoke(foo);
+                handler = (AcquisitionCompleteEventHandler)asyncResult.AsyncDelegate;
+                handler.EndInvoke(asyncResult);
             }
             catch (Exception t)
             {

@@ -402,9 +402,7 @@ namespace Agilent.SAPhysics.PowerAcquisition
             // it here temporarily
             ArmTrigger();
 
-            double returnValue = m_Receiver.ReadPower(ref overload);
-
-            return returnValue;
+            return m_Receiver.ReadPower(ref overload);
         }
 
         private void ArmTrigger()
@@ -428,7 +426,7 @@ namespace Agilent.SAPhysics.PowerAcquisition
 
             // For Nasty B2U USB modules, SettleAdditionalBasedOnFreq is used to increase settling time.
             HADS.USBNoiseSourceControl usbNSControl =
-                (HADS.USBNoiseSourceControl)HADS.UsbDeviceManager.Instance.GetUsbDevice<HADS.USBNoiseSourceControl>();
+                HADS.UsbDeviceManager.Instance.GetUsbDevice<HADS.USBNoiseSourceControl>();
             if (usbNSControl != null)
             {
                 usbNSControl.SettleAdditionalBasedOnFreq(m_Inputs.CenterFrequency);
@@ -1598,19 +1596,18 @@ namespace Agilent.SAPhysics.PowerAcquisition
             PhysicsResultEventArgs result = args as PhysicsResultEventArgs;
             if (result != null)
             {
-                bool useRequestID = true;
-                if (useRequestID && result.RequestID == Guid.Empty)
+                if (result.RequestID == Guid.Empty)
                 {
                     result.SetRequestID(CurrentRequestID);
                 }
             }
             IEnumerator enumerator = m_CompleteEventsHashtable.Keys.GetEnumerator();
-            ArrayList removeItems = new ArrayList();
+            ArrayList handlers = new ArrayList();
             while (enumerator.MoveNext())
             {
-                removeItems.Add(enumerator.Current);
+                handlers.Add(enumerator.Current);
             }
-            enumerator = removeItems.GetEnumerator();
+            enumerator = handlers.GetEnumerator();
             while (enumerator.MoveNext())
             {
                 CompleteEventHandler handlerDelegate = null;
@@ -1704,19 +1701,18 @@ namespace Agilent.SAPhysics.PowerAcquisition
             PhysicsResultEventArgs result = args as PhysicsResultEventArgs;
             if (result != null)
             {
-                bool useRequestID = true;
-                if (useRequestID && result.RequestID == Guid.Empty)
+                if (result.RequestID == Guid.Empty)
                 {
                     result.SetRequestID(CurrentRequestID);
                 }
             }
             IEnumerator enumerator = m_NewDataEventsHashtable.Keys.GetEnumerator();
-            ArrayList removeItems = new ArrayList();
+            ArrayList handlers = new ArrayList();
             while (enumerator.MoveNext())
             {
-                removeItems.Add(enumerator.Current);
+                handlers.Add(enumerator.Current);
             }
-            enumerator = removeItems.GetEnumerator();
+            enumerator = handlers.GetEnumerator();
             while (enumerator.MoveNext())
             {
                 NewDataEventHandler handlerDelegate = null;
@@ -1813,19 +1809,18 @@ namespace Agilent.SAPhysics.PowerAcquisition
             PhysicsResultEventArgs result = args as PhysicsResultEventArgs;
             if (result != null)
             {
-                bool useRequestID = true;
-                if (useRequestID && result.RequestID == Guid.Empty)
+                if (result.RequestID == Guid.Empty)
                 {
                     result.SetRequestID(CurrentRequestID);
                 }
             }
             IEnumerator enumerator = m_TriggerEventsHashtable.Keys.GetEnumerator();
-            ArrayList removeItems = new ArrayList();
+            ArrayList handlers = new ArrayList();
             while (enumerator.MoveNext())
             {
-                removeItems.Add(enumerator.Current);
+                handlers.Add(enumerator.Current);
             }
-            enumerator = removeItems.GetEnumerator();
+            enumerator = handlers.GetEnumerator();
             while (enumerator.MoveNext())
             {
                 EventHandler handlerDelegate = null;
@@ -1919,19 +1914,18 @@ namespace Agilent.SAPhysics.PowerAcquisition
             PhysicsResultEventArgs result = args as PhysicsResultEventArgs;
             if (result != null)
             {
-                bool useRequestID = true;
-                if (useRequestID && result.RequestID == Guid.Empty)
+                if (result.RequestID == Guid.Empty)
                 {
                     result.SetRequestID(CurrentRequestID);
                 }
             }
             IEnumerator enumerator = m_WaitForTriggerEventsHashtable.Keys.GetEnumerator();
-            ArrayList removeItems = new ArrayList();
+            ArrayList handlers = new ArrayList();
             while (enumerator.MoveNext())
             {
-                removeItems.Add(enumerator.Current);
+                handlers.Add(enumerator.Current);
             }
-            enumerator = removeItems.GetEnumerator();
+            enumerator = handlers.GetEnumerator();
             while (enumerator.MoveNext())
             {
                 WaitForTriggerEventHandler handlerDelegate = null;
