@@ -59,7 +59,7 @@ namespace Agilent.SAPhysics.Alignment
       m_GroupPriorities["Source_Verify"] = 52;
       m_GroupPriorities["MPA"] = 996;
 
-      List<Type> fairportedAssemblies = new List<Type>(Assembly.GetExecutingAssembly().GetExportedTypes());
+      List<Type> exportedTypes = new List<Type>(Assembly.GetExecutingAssembly().GetExportedTypes());
 
       //
       // collect all alignments

@@ -532,11 +532,11 @@ namespace Agilent.SAPhysics.Alignment
                     {
                         buf.Append(m_Inputs.AlignmentHeader.ToString());
 
-                        IPimDiagAccess receiverReceiver = HardwareFactory.Instance.HardwareManager.GetReceiver() as IPimDiagAccess;
+                        IPimDiagAccess receiverDiagAccess = HardwareFactory.Instance.HardwareManager.GetReceiver() as IPimDiagAccess;
                         string[] assemblyInfo;
-                        if (receiverReceiver != null)
+                        if (receiverDiagAccess != null)
                         {
-                            receiverReceiver.GetAssemblyHeader(out assemblyInfo);
+                            receiverDiagAccess.GetAssemblyHeader(out assemblyInfo);
                             foreach (var assemblyInfoLine in assemblyInfo)
                             {
                                 string[] assemblyInfoSplit = assemblyInfoLine.Split(',');

@@ -122,11 +122,11 @@ namespace Agilent.SAPhysics.FECSelfTest
                 bResult = true;
 
                 
-                String callerString = HardwareFactory.Instance.HardwareManager.m_HWConstructInfo.InstrumentModelNumber;
+                String modelNumber = HardwareFactory.Instance.HardwareManager.m_HWConstructInfo.InstrumentModelNumber;
                 String identifierString = "";
-                if (callerString == "M9420A" || callerString == "M9421A")
+                if (modelNumber == "M9420A" || modelNumber == "M9421A")
                 {
-                    identifierString = String.Format("FECSelfTest_{0}", callerString);
+                    identifierString = String.Format("FECSelfTest_{0}", modelNumber);
                     
                 } else {
                     identifierString = String.Format("FECSelfTest_{0}", HardwareFactory.Instance.HardwareManager.HardwareConfigurationGroup);
@@ -240,7 +240,7 @@ namespace Agilent.SAPhysics.FECSelfTest
 
 
                 //Do FEC calculation
-                double peakToRms = DeltaPowerInDb;
+                double totalPowerLoss = DeltaPowerInDb;
                 int index = 0;
                 for (int i = 0; i < srcPowerArray.Length; i++)
                 {
@@ -249,7 +249,7 @@ namespace Agilent.SAPhysics.FECSelfTest
                     sb.AppendFormat("Pwr(dBm):{0, -5:0.0}", srcPowerArray[i]);
                     
                     testfailed |= m_FECSelfTestUtils.CheckLimit(sb.ToString(), measuredPower[index] - 
-                        peakToRms, srcPowerArray[i] - 15, srcPowerArray[i] + 15);
+                        totalPowerLoss, srcPowerArray[i] - 15, srcPowerArray[i] + 15);
                     index++;
                 }
 

@@ -32,8 +32,8 @@ namespace Agilent.SAPhysics.PhysicsStatus
         {
             if (m_Algorithm == null)
             {
-                StatusReporter translator = StatusReporter.Instance;
-                m_Algorithm = new PhysicsStatusAlgorithm(server, translator);
+                StatusReporter statusReporter = StatusReporter.Instance;
+                m_Algorithm = new PhysicsStatusAlgorithm(server, statusReporter);
             }
 
             return m_Algorithm;
@@ -52,8 +52,8 @@ namespace Agilent.SAPhysics.PhysicsStatus
         public override IPhysicsAlgorithm ConstructAlgorithmForInternalUse(PhysicsServer server, Hashtable args)
         {
 
-            StatusReporter translator = StatusReporter.Instance;
-            return new PhysicsStatusAlgorithm(server, translator);
+            StatusReporter statusReporter = StatusReporter.Instance;
+            return new PhysicsStatusAlgorithm(server, statusReporter);
         }
         #endregion
 

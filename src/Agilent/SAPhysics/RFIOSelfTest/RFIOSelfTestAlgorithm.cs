@@ -572,11 +572,11 @@ namespace Agilent.SAPhysics.RFIOSelfTest
                         {
                             break;
                         }
-                        StringBuilder religionStringList = new StringBuilder();
-                        religionStringList.AppendFormat("{0}/", srcAmp);
-                        religionStringList.AppendFormat("{0}/", freqHz / 1e6);
+                        StringBuilder pwrFreqSettings = new StringBuilder();
+                        pwrFreqSettings.AppendFormat("{0}/", srcAmp);
+                        pwrFreqSettings.AppendFormat("{0}/", freqHz / 1e6);
                             
-                        selfTestFailed |= m_RFIOSelfTestUtils.CheckLimit(religionStringList.ToString(), measuredPower - totalPowerLoss, srcPowerArray[srcPwrIdx] - 13.5, srcPowerArray[srcPwrIdx] + 13.5);
+                        selfTestFailed |= m_RFIOSelfTestUtils.CheckLimit(pwrFreqSettings.ToString(), measuredPower - totalPowerLoss, srcPowerArray[srcPwrIdx] - 13.5, srcPowerArray[srcPwrIdx] + 13.5);
                     }
 
                     if (mesurementResult == false)

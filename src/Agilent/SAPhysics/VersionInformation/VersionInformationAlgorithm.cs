@@ -118,7 +118,7 @@ namespace Agilent.SAPhysics.VersionInformation
 			string info4 = "";
 			string mxa_fw = "0";
 			string info6 = "";
-			string args = "PXIe Controller";	// info7
+			string deviceName = "PXIe Controller";	// info7
 			string id_mfr = "174";				// info9
 			
 			// Registry setting is only for Visualization and Automation systems reporting invalid BIOS.SVID.
@@ -141,7 +141,7 @@ namespace Agilent.SAPhysics.VersionInformation
 			tbuild.Append(",");
 			tbuild.Append(info6);
 			tbuild.Append(",");
-			tbuild.Append(args);
+			tbuild.Append(deviceName);
 			tbuild.Append(",");
 			tbuild.Append("-");
 			tbuild.Append(",");
