@@ -357,7 +357,7 @@ namespace Agilent.SAPhysics.FECSelfTest
             ListSequenceRequest aListSequenceRequest, int stepsAtEachFreq, double freq, double[] srcPowerArr) 
         {
 
-            aListSequenceRequest.NumAcquisitions = (Int32)stepsAtEachFreq;
+            aListSequenceRequest.NumAcquisitions = stepsAtEachFreq;
             aListSequenceRequest.ListSequenceAcquisitionInfo = new ListSequenceAcquisitionInfo[aListSequenceRequest.NumAcquisitions];
             int index = 0;
             for (int i = 0; i < stepsAtEachFreq; i++)
@@ -376,7 +376,7 @@ namespace Agilent.SAPhysics.FECSelfTest
                 aListSequenceRequest.ListSequenceAcquisitionInfo[index].AcquisitionTime = 0.1;
                 aListSequenceRequest.ListSequenceAcquisitionInfo[index].AcquisitionRecovery = 1e-3;
                 aListSequenceRequest.ListSequenceAcquisitionInfo[index].AutoFeGain = 0;
-                aListSequenceRequest.ListSequenceAcquisitionInfo[index].IFBW = (double)1e6;
+                aListSequenceRequest.ListSequenceAcquisitionInfo[index].IFBW = 1e6;
                 aListSequenceRequest.ListSequenceAcquisitionInfo[index].NumPowerAccumulations = 1;
                 aListSequenceRequest.ListSequenceAcquisitionInfo[index].AcquisitionId = Guid.NewGuid();
                 aListSequenceRequest.ListSequenceAcquisitionInfo[index].ChannelFilterShape = 

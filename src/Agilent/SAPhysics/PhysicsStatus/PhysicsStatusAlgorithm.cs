@@ -150,7 +150,7 @@ namespace Agilent.SAPhysics.PhysicsStatus
                 // Adjustments is not used since we have no API to report backwards the adjustments.
                 var adjustmentParameterArray = new ArrayList();
 
-                args.SetCurrentAdjustments((Array)adjustmentParameterArray.ToArray());
+                args.SetCurrentAdjustments(adjustmentParameterArray.ToArray());
             }
             finally
             {

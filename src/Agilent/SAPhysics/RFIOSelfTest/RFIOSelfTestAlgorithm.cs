@@ -779,7 +779,7 @@ namespace Agilent.SAPhysics.RFIOSelfTest
                         if (System.Runtime.Remoting.RemotingServices.IsTransparentProxy(handler.Target))
                         {
                             // Invoke the event handler asynchronously
-                            handler.BeginInvoke(this, (Object)args, new AsyncCallback(CompleteCallback), null);
+                            handler.BeginInvoke(this, args, new AsyncCallback(CompleteCallback), null);
                         }
                         else
                         {

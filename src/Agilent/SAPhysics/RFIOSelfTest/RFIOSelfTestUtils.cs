@@ -13,7 +13,7 @@ namespace Agilent.SAPhysics.RFIOSelfTest
 		StreamWriter	m_StreamWriter;
 		StreamWriter	m_CurrentResultWriter;
 		StringBuilder   m_ResultSb;
-		long			RFIOSelfTestLogLimitInByte = (long) 64000000;
+		long			RFIOSelfTestLogLimitInByte = 64000000;
 
 		/// <summary>
 		/// Default constructor
