@@ -44,7 +44,7 @@ namespace Agilent.SAPhysics.ResourceLock
             }
             catch (Exception xcptn)
             {
-                ErrorUtil.InsertAndTraceException(this, (ReportEnumType)8, null, xcptn);
+                ErrorUtil.InsertAndTraceException(this, ReportEnumType.FAIL, null, xcptn);
             }
             finally
             {
