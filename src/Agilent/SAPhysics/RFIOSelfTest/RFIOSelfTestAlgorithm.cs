@@ -572,11 +572,11 @@ namespace Agilent.SAPhysics.RFIOSelfTest
                         {
                             break;
                         }
-                        StringBuilder religionStringList = new StringBuilder();
-                        religionStringList.AppendFormat("{0}/", srcAmp);
-                        religionStringList.AppendFormat("{0}/", freqHz / 1e6);
+                        StringBuilder pwrFreqSettings = new StringBuilder();
+                        pwrFreqSettings.AppendFormat("{0}/", srcAmp);
+                        pwrFreqSettings.AppendFormat("{0}/", freqHz / 1e6);
                             
-                        selfTestFailed |= m_RFIOSelfTestUtils.CheckLimit(religionStringList.ToString(), measuredPower - totalPowerLoss, srcPowerArray[srcPwrIdx] - 13.5, srcPowerArray[srcPwrIdx] + 13.5);
+                        selfTestFailed |= m_RFIOSelfTestUtils.CheckLimit(pwrFreqSettings.ToString(), measuredPower - totalPowerLoss, srcPowerArray[srcPwrIdx] - 13.5, srcPowerArray[srcPwrIdx] + 13.5);
                     }
 
                     if (mesurementResult == false)
@@ -779,7 +779,7 @@ namespace Agilent.SAPhysics.RFIOSelfTest
                         if (System.Runtime.Remoting.RemotingServices.IsTransparentProxy(handler.Target))
                         {
                             // Invoke the event handler asynchronously
-                            handler.BeginInvoke(this, (Object)args, new AsyncCallback(CompleteCallback), null);
+                            handler.BeginInvoke(this, args, new AsyncCallback(CompleteCallback), null);
                         }
                         else
                         {
