@@ -722,7 +722,7 @@ namespace Agilent.SAPhysics.PowerServo
                                               null, "FrontEndSetup should not be null");
                 return;
             }
-            if (PowerRangingMode.Optimized != ((IFrontEndSetup)(parameters.FrontEndSetup as ModularFrontEndSetup)).RangingMode)
+            if (PowerRangingMode.Optimized != parameters.FrontEndSetup.RangingMode)
             {
                 ErrorUtil.InsertAndTraceError(this, ReportEnumType.FatalError,
                                               null, "Ranging mode is not supported");
@@ -1021,7 +1021,7 @@ namespace Agilent.SAPhysics.PowerServo
             {
                 ModularFrontEndSetup peakPwrCfg = inputs.FrontEndSetup as ModularFrontEndSetup;
 
-                vsaSetting.InputPower = ((IFrontEndSetup)peakPwrCfg).NominalPower;
+                vsaSetting.InputPower = peakPwrCfg.NominalPower;
                 vsaSetting.PeakToAverage = peakPwrCfg.PeakToAveragePowerRatio;
                 if (m_Inputs.NoiseFigurePath)
                 {
@@ -1176,10 +1176,10 @@ namespace Agilent.SAPhysics.PowerServo
             {
                 if (isFftAcq)
                 {
-                    ReadMagnitudeData(ref servoPass, (int)acqInfo.FftLength);
+                    ReadMagnitudeData(ref servoPass, acqInfo.FftLength);
                     //setup fft parameters to call dsp fft.
                     HADS.SigAcq.RxChannleFilterSetting filterSetting = new HADS.SigAcq.RxChannleFilterSetting(channel.FilterType, channel.FilterBw, channel.FilterAlpha);
-                    readPwr = m_Receiver.CalcPowerFromFftData(0, channel.IFBW, filterSetting, (int)acqInfo.FftLength, false);
+                    readPwr = m_Receiver.CalcPowerFromFftData(0, channel.IFBW, filterSetting, acqInfo.FftLength, false);
                 }
                 else if (isPwrAcq)
                 {
@@ -1239,13 +1239,13 @@ namespace Agilent.SAPhysics.PowerServo
 
             if (isFftAcq)
             {
-                if (RawFftData == null || RawFftData.Length != (int)acqInfo.FftLength)
+                if (RawFftData == null || RawFftData.Length != acqInfo.FftLength)
                 {
-                    RawFftData = new double[(int)acqInfo.FftLength];
+                    RawFftData = new double[acqInfo.FftLength];
                 }
                 m_Receiver.GetRawFftData(ref RawFftData);
                 m_Outputs.SetRawFftData(RawFftData);
-                m_Outputs.SetActualFftSize((int)acqInfo.FftLength);
+                m_Outputs.SetActualFftSize(acqInfo.FftLength);
             }
             else
             {
@@ -1291,7 +1291,7 @@ namespace Agilent.SAPhysics.PowerServo
                 if (isFftAcq)
                 {
                     SetupFFTAcquisition(acqInfo, 0);
-                    ReadMagnitudeData(ref overload, (int)acqInfo.FftLength);
+                    ReadMagnitudeData(ref overload, acqInfo.FftLength);
                 }
                 else if (isPwrAcq)
                 {
@@ -1311,7 +1311,7 @@ namespace Agilent.SAPhysics.PowerServo
                 if (isFftAcq)
                 {
                     filterSetting = new HADS.SigAcq.RxChannleFilterSetting(acqInfo.Channels[0].FilterType, acqInfo.Channels[0].FilterBw, acqInfo.Channels[0].FilterAlpha);
-                    refPwr = m_Receiver.CalcPowerFromFftData(0, acqInfo.Channels[0].IFBW, filterSetting, (int)acqInfo.FftLength, false);
+                    refPwr = m_Receiver.CalcPowerFromFftData(0, acqInfo.Channels[0].IFBW, filterSetting, acqInfo.FftLength, false);
                 }
                 else if (isPwrAcq)
                 {
@@ -1336,9 +1336,9 @@ namespace Agilent.SAPhysics.PowerServo
                         for (int j = 0; j < avgNum; j++)
                         {
 
-                            ReadMagnitudeData(ref overload, (int)acqInfo.FftLength);
+                            ReadMagnitudeData(ref overload, acqInfo.FftLength);
                             sumPowLin = m_Receiver.CalcPowerFromFftData(channel.OffsetFrequency,
-                                channel.IFBW, filterSetting, (int)acqInfo.FftLength, false);
+                                channel.IFBW, filterSetting, acqInfo.FftLength, false);
                             sumPowLin = Math.Pow(10.0, (sumPowLin / 10.0));
                             sumPwr += sumPowLin;
                         }
@@ -1346,7 +1346,7 @@ namespace Agilent.SAPhysics.PowerServo
                     }
                     else
                     {
-                        readPwr = m_Receiver.CalcPowerFromFftData(channel.OffsetFrequency, channel.IFBW, filterSetting, (int)acqInfo.FftLength, false);
+                        readPwr = m_Receiver.CalcPowerFromFftData(channel.OffsetFrequency, channel.IFBW, filterSetting, acqInfo.FftLength, false);
                     }
                 }
                 else if (isPwrAcq)
@@ -1400,7 +1400,7 @@ namespace Agilent.SAPhysics.PowerServo
         {
             double vsaFreq = m_Inputs.VsaCenterFreq;
             bool overload = false;
-            double[] harmPwr = new double[(int)(m_Inputs.MaxHarmNum)];
+            double[] harmPwr = new double[m_Inputs.MaxHarmNum];
 
             m_Receiver.SaveAcquisitionStates();
             SetupPowerAcquisition(acqInfo, 0);
@@ -1435,7 +1435,7 @@ namespace Agilent.SAPhysics.PowerServo
         /// <param name="acqInfo"> acqinfo includes parameters related to the measurement.</param>
         private void measSpecHarms(AcquisitionInfo acqInfo)
         {	
-            double[] harms = new double[(int)(m_Inputs.MaxHarmNum)];
+            double[] harms = new double[m_Inputs.MaxHarmNum];
             double vsaFreq = m_Inputs.VsaCenterFreq;
             bool overload = false;
             double specStartFreq = 0.0;
@@ -1479,7 +1479,7 @@ namespace Agilent.SAPhysics.PowerServo
         private void measFftHarms(AcquisitionInfo acqInfo)
         {
 
-            double[] harms = new double[(int)(m_Inputs.MaxHarmNum)];
+            double[] harms = new double[m_Inputs.MaxHarmNum];
             double vsaFreq = m_Inputs.VsaCenterFreq;
             bool overload = false;
             //setup fft parameters to call dsp fft.
@@ -1501,10 +1501,10 @@ namespace Agilent.SAPhysics.PowerServo
                 bool saturated = false;
                 //Additional params if 0, center, ifbw and acqtime are same as existing cust instrum setup.
                 m_Receiver.SetTestFreq(vsaFreq * (harmCount + 1), 0, false);
-                ReadMagnitudeData(ref saturated, (int)acqInfo.FftLength);
+                ReadMagnitudeData(ref saturated, acqInfo.FftLength);
                 //Actually FilterBw is reserved already in receiver.
                 filterSetting = new HADS.SigAcq.RxChannleFilterSetting(channel.FilterType, channel.FilterBw, channel.FilterAlpha);
-                harms[harmCount] = m_Receiver.CalcPowerFromFftData(0, channel.IFBW, filterSetting, (int)acqInfo.FftLength, true);
+                harms[harmCount] = m_Receiver.CalcPowerFromFftData(0, channel.IFBW, filterSetting, acqInfo.FftLength, true);
 
                 if(saturated)
                 {
@@ -1591,7 +1591,7 @@ namespace Agilent.SAPhysics.PowerServo
 
             bool offsetFreqNoTouch = (m_Inputs.VsaOffsetFreq != 0) ? true : false;
             m_Receiver.SetTestFreq(m_Inputs.VsaCenterFreq, m_Inputs.VsaOffsetFreq, offsetFreqNoTouch);
-            System.Array.Resize<double>(ref dblData, (int)resultBins);
+            System.Array.Resize<double>(ref dblData, resultBins);
             ReadPowerSpectrum(ref dblData, ref overload, ref fStart, ref fDelta);
             m_Outputs.SetSpecFreqDelta(fDelta);
             m_Outputs.SetSpecFreqStart(fStart);
@@ -1608,7 +1608,7 @@ namespace Agilent.SAPhysics.PowerServo
         {
             bool overload = false;
             double fftPwr = 0.0;
-            int fftLen = (int)acqInfo.FftLength;
+            int fftLen = acqInfo.FftLength;
 
             //configure the instrument FFTAcqSetting from the parameter
             SetupFFTAcquisition(acqInfo, 0);
@@ -1626,7 +1626,7 @@ namespace Agilent.SAPhysics.PowerServo
 
             //setup fft parameters to call dsp fft.
             HADS.SigAcq.RxChannleFilterSetting filterSetting = new HADS.SigAcq.RxChannleFilterSetting(channel.FilterType, channel.FilterBw, channel.FilterAlpha);
-            fftPwr = m_Receiver.CalcPowerFromFftData(0, channel.IFBW, filterSetting, (int)acqInfo.FftLength, false);
+            fftPwr = m_Receiver.CalcPowerFromFftData(0, channel.IFBW, filterSetting, acqInfo.FftLength, false);
 
             m_Outputs.SetFftPwrData(fftPwr);
             m_Outputs.SetActualFftSize(fftLen);
