@@ -1141,12 +1141,12 @@ namespace Agilent.SAPhysics.PowerServo
             m_Sw1.Reset();
             m_Sw1.Start();
 
-            bool servoPass = false;
+            bool overloadInServo = false;
             double readPwr = 0.0;
             int servoCount = 0;
             double slaveOffsetFromMaster = 4.5;
             bool servoContinue = false;
-            bool tempServo = true;
+            bool servoPass = true;
             bool isFftAcq = (acqInfo.AcquisitionMode == AcquisitionMode.Fft);
             bool isPwrAcq = (acqInfo.AcquisitionMode == AcquisitionMode.Power);
             double targetPout = m_Inputs.TargetPout;
@@ -1176,14 +1176,14 @@ namespace Agilent.SAPhysics.PowerServo
             {
                 if (isFftAcq)
                 {
-                    ReadMagnitudeData(ref servoPass, acqInfo.FftLength);
+                    ReadMagnitudeData(ref overloadInServo, acqInfo.FftLength);
                     //setup fft parameters to call dsp fft.
                     HADS.SigAcq.RxChannleFilterSetting filterSetting = new HADS.SigAcq.RxChannleFilterSetting(channel.FilterType, channel.FilterBw, channel.FilterAlpha);
                     readPwr = m_Receiver.CalcPowerFromFftData(0, channel.IFBW, filterSetting, acqInfo.FftLength, false);
                 }
                 else if (isPwrAcq)
                 {
-                    readPwr = ReadPower(ref servoPass);
+                    readPwr = ReadPower(ref overloadInServo);
                 }
 
                 if (Math.Abs(readPwr - targetPout) > m_Inputs.PoutMargin)
@@ -1207,7 +1207,7 @@ namespace Agilent.SAPhysics.PowerServo
                     }
                     else // The power servo could not reach the target power with the given source settings and VSA setup 
                     {
-                        tempServo = false;
+                        servoPass = false;
                         string errMessage = string.Format("measPout = {0}, Out of power servo range!", readPwr.ToString());
                         ErrorUtil.InsertAndTraceError(this, ReportEnumType.Error, null, errMessage);
                         break;
@@ -1220,7 +1220,7 @@ namespace Agilent.SAPhysics.PowerServo
             // Check if the power servo has been successful and if not ensure the failure is logged
             if ((vsgBasebandPower > 0) || ((Math.Abs(readPwr - targetPout) > m_Inputs.PoutMargin)))
             {
-                tempServo = false;
+                servoPass = false;
             }
 
             // FE-Src: Extact the latest source power info.
@@ -1232,8 +1232,8 @@ namespace Agilent.SAPhysics.PowerServo
             m_Outputs.SetTime_PowerServo(m_Sw1.ElapsedTicks / m_SwFreq * 1000);
             m_Outputs.SetServoCount(servoCount);
             m_Outputs.SetPout_ChannelPower(readPwr);
-            m_Outputs.SetServoPass(tempServo);
-            m_Outputs.SetOverloadInServo(servoPass);
+            m_Outputs.SetServoPass(servoPass);
+            m_Outputs.SetOverloadInServo(overloadInServo);
             m_Outputs.SetVsgRFPower(m_Source.ReadRFPower());
             m_Outputs.SetVsgBasebandPower(m_Source.ReadBasebandPower());
 
@@ -1253,7 +1253,7 @@ namespace Agilent.SAPhysics.PowerServo
                 m_Outputs.SetActualFftSize(0);
             }
 
-            return tempServo;
+            return servoPass;
         }
 
         private bool IsSameAcqModeWithPowerServo(AcquisitionMode acqMode)
