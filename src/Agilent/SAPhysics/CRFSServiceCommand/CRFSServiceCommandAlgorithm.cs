@@ -10,6 +10,7 @@ using Agilent.Physics;
 using Agilent.ObtPhysics;
 using Agilent.ObtPhysics.Mpa;
 using Agilent.Physics.Logging;
+using Agilent.SAPhysics.AlignmentData;
 
 namespace Agilent.SAPhysics.CRFSServiceCommand
 {
@@ -67,7 +68,7 @@ namespace Agilent.SAPhysics.CRFSServiceCommand
 
 					case CRFSourceServiceCommand.GetCalTableSize:
 						int tableLoc = (int) Math.Round(m_Inputs.Parameters[0], MidpointRounding.AwayFromZero);
-						tableLoc -= 7000;
+						tableLoc -= AlignmentDataAlgorithm.SourceCalFileNumberOffset_Min;
 						m_Outputs.SetCalTableSize(m_Source.GetCalFileSize(tableLoc));
 						break;
 
@@ -176,7 +177,7 @@ namespace Agilent.SAPhysics.CRFSServiceCommand
 			string prefix = HADS.HardwareFactory.Instance.HardwareManager.GetPrefix(this.m_Source as PimObject);
 
 			// Table based cal
-			return this.m_Source.GetCalFileMap(7000, prefix);
+			return this.m_Source.GetCalFileMap(AlignmentDataAlgorithm.SourceCalFileNumberOffset_Min, prefix);
 		}
 
 		private void ReloadCalData()
@@ -189,11 +190,11 @@ namespace Agilent.SAPhysics.CRFSServiceCommand
 			string prefix = HADS.HardwareFactory.Instance.HardwareManager.GetPrefix(this.m_Source as PimObject);
 
 			System.Collections.Generic.List<int> calFileList = new System.Collections.Generic.List<int>();
-			calFileList = this.m_Source.GetCalFileIds(7000, prefix);
+			calFileList = this.m_Source.GetCalFileIds(AlignmentDataAlgorithm.SourceCalFileNumberOffset_Min, prefix);
 
 			for (int i = 0; i < calFileList.Count; i++)
 			{
-				m_Source.ReadCalFile(calFileList[i] - 7000);
+				m_Source.ReadCalFile(calFileList[i] - AlignmentDataAlgorithm.SourceCalFileNumberOffset_Min);
 			}
 		}
 
@@ -202,11 +203,11 @@ namespace Agilent.SAPhysics.CRFSServiceCommand
 			string prefix = HADS.HardwareFactory.Instance.HardwareManager.GetPrefix(this.m_Source as PimObject);
 
 			System.Collections.Generic.List<int> calFileList = new System.Collections.Generic.List<int>();
-			calFileList = this.m_Source.GetCalFileIds(7000, prefix);
+			calFileList = this.m_Source.GetCalFileIds(AlignmentDataAlgorithm.SourceCalFileNumberOffset_Min, prefix);
 
 			for (int i = 0; i < calFileList.Count; i++)
 			{
-				m_Source.WriteCalFile(calFileList[i] - 7000);
+				m_Source.WriteCalFile(calFileList[i] - AlignmentDataAlgorithm.SourceCalFileNumberOffset_Min);
 			}
 		}
 
